@@ -411,7 +411,7 @@ namespace NR2003SeasonBuilder
                     foreach (KeyValuePair<string, string> pair in labels)
                         AddCandidate(pair.Value, "track.ini: " + pair.Key, CreatorLabelScore(pair.Key, true));
 
-                    string exactTrackIniMatch;
+                    string exactTrackIniMatch = "";
                     bool exactTrackIniArchiveMatch = !String.IsNullOrWhiteSpace(archiveCandidate)
                         && TryMatchCreatorCandidateInText(text, archiveCandidate, out exactTrackIniMatch);
                     if (exactTrackIniArchiveMatch)
@@ -469,7 +469,7 @@ namespace NR2003SeasonBuilder
                     string text = ReadCreatorTextFile(file);
                     foreach (KeyValuePair<string, string> pair in DetectLabelledCreators(text))
                         AddCandidate(pair.Value, Path.GetFileName(file) + ": " + pair.Key, CreatorLabelScore(pair.Key, false));
-                    string exactTextMatch;
+                    string exactTextMatch = "";
                     bool exactTextArchiveMatch = !String.IsNullOrWhiteSpace(archiveCandidate)
                         && TryMatchCreatorCandidateInText(text, archiveCandidate, out exactTextMatch);
                     if (exactTextArchiveMatch)

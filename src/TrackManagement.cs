@@ -6,7 +6,6 @@ using System.Linq;
 using System.Drawing.Drawing2D;
 using System.Runtime.Serialization;
 using System.Windows.Forms;
-using NR2003SeasonBuilder.LanguagePacks;
 
 namespace NR2003SeasonBuilder
 {
@@ -231,5 +230,107 @@ namespace NR2003SeasonBuilder
             Rows = new List<TrackLibraryRow>();
             ChangedRows = new List<TrackLibraryRow>();
         }
+    }
+
+    sealed class TrackFileInventoryItem
+    {
+        public string Source { get; set; }
+        public string RelativeFolder { get; set; }
+        public string Venue { get; set; }
+        public string Track { get; set; }
+        public string Folder { get; set; }
+        public string Status { get; set; }
+        public string CopyCheck { get; set; }
+        public string Issue { get; set; }
+        public string Length { get; set; }
+        public string Type { get; set; }
+        public string Surface { get; set; }
+        public string Tags { get; set; }
+        public string Creator { get; set; }
+        public string Rating { get; set; }
+        public string FilePath { get; set; }
+        public string PhysicalPath { get; set; }
+        public bool HasIssue { get; set; }
+        public bool HasIniIssue { get; set; }
+        public TrackLibraryRow Row { get; set; }
+    }
+
+    sealed class TrackManagerViewState
+    {
+        public string BrowserMode { get; set; }
+        public string ExpandedVenue { get; set; }
+        public HashSet<string> ExpandedVenues { get; private set; }
+        public string PendingJumpVenue { get; set; }
+        public int VenueScrollY { get; set; }
+        public int VenueListFirstDisplayedRow { get; set; }
+        public int VenueListHorizontalOffset { get; set; }
+        public int VenueListSelectedColumnIndex { get; set; }
+        public string VenueListSelectedFolder { get; set; }
+        public string VenueListSelectedPhysicalSource { get; set; }
+        public string VenueListSelectedPhysicalPath { get; set; }
+        public int VersionFirstDisplayedRow { get; set; }
+        public int VersionHorizontalOffset { get; set; }
+        public int SelectedColumnIndex { get; set; }
+        public string SelectedFolder { get; set; }
+        public string SelectedPhysicalSource { get; set; }
+        public string SelectedPhysicalPath { get; set; }
+
+        public TrackManagerViewState()
+        {
+            BrowserMode = "Cards";
+            ExpandedVenues = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            VenueListFirstDisplayedRow = -1;
+            VersionFirstDisplayedRow = -1;
+        }
+    }
+
+    sealed class TrackManagerVenueDetailState
+    {
+        public string ViewMode { get; set; }
+        public string Venue { get; set; }
+        public Panel Panel { get; set; }
+        public DataGridView Grid { get; set; }
+    }
+
+    sealed class VenueFacilitySignature
+    {
+        public string Venue { get; set; }
+        public List<TrackLibraryRow> Rows { get; set; }
+        public HashSet<string> Locations { get; set; }
+        public List<double> Lengths { get; set; }
+        public List<HashSet<string>> EvidenceTokenSets { get; set; }
+    }
+
+    sealed class VenueCardCacheEntry
+    {
+        public Control Card { get; set; }
+        public string Signature { get; set; }
+    }
+
+    sealed class VenueMergeChoice
+    {
+        public string VenueKey { get; set; }
+        public string DisplayText { get; set; }
+
+        public override string ToString()
+        {
+            return DisplayText ?? "";
+        }
+    }
+
+    sealed class ArchiveBackupResult
+    {
+        public bool Success { get; set; }
+        public bool AlreadyArchived { get; set; }
+        public bool Conflict { get; set; }
+        public string Destination { get; set; }
+        public string Message { get; set; }
+    }
+
+    sealed class PapyrusStockFingerprint
+    {
+        public string DatFile { get; set; }
+        public string Sha256 { get; set; }
+        public string Id { get; set; }
     }
 }
