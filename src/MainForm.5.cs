@@ -231,15 +231,27 @@ namespace NR2003SeasonBuilder
                 close.DialogResult = DialogResult.OK;
                 close.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
 
-                // The actions are declared before they are assigned, because the lambdas call one
-                // another and are only filled in below.
+
+                // The dialog's state and handlers live in FileIndexButtonRowCompensationHelper; the
+                // lambdas below are the pieces it is handed.
                 Action layoutButtons;
                 Action updateSortGlyphs;
-                Action updateSelectionButtons = null;
-                Action clearFileIndexSelection = null;
-                string sortProperty = "Folder";
-                ListSortDirection sortDirection = ListSortDirection.Ascending;
-                bool fileOperationInProgress = false;
+                ContextMenuStrip fileMenu = new ContextMenuStrip();
+                FileIndexButtonRowCompensationHelper state = new FileIndexButtonRowCompensationHelper
+                {
+                    axv = new FileIndexButtonRowCompensationHelper.FileIndexDialogContext { allItems = allItems, dialog = dialog, axt = this },
+                    grid = grid,
+                    openFolder = openFolder,
+                    copyPath = copyPath,
+                    search = search,
+                    sourceFilter = sourceFilter,
+                    issueFilter = issueFilter,
+                    summary = summary,
+                    backupTrackProgress = backupTrackProgress,
+                    fileMenu = fileMenu,
+                    sortProperty = "Folder",
+                    sortDirection = ListSortDirection.Ascending
+                };
 
                 updateSortGlyphs = () =>
                 {
@@ -249,8 +261,8 @@ namespace NR2003SeasonBuilder
                         // never stack arrows on a header.
                         string baseHeader = column.HeaderText.TrimEnd(' ', '▲', '▼');
                         bool active = !String.IsNullOrWhiteSpace(column.DataPropertyName) &&
-                            String.Equals(column.DataPropertyName, sortProperty, StringComparison.OrdinalIgnoreCase);
-                        column.HeaderText = active ? baseHeader + " " + (sortDirection == ListSortDirection.Descending ? "▼" : "▲") : baseHeader;
+                            String.Equals(column.DataPropertyName, state.sortProperty, StringComparison.OrdinalIgnoreCase);
+                        column.HeaderText = active ? baseHeader + " " + (state.sortDirection == ListSortDirection.Descending ? "▼" : "▲") : baseHeader;
                     }
                 };
 
@@ -285,206 +297,14 @@ namespace NR2003SeasonBuilder
                     return result;
                 };
 
-                updateSelectionButtons = () =>
-                {
-                };
-
-                clearFileIndexSelection = () =>
-                {
-                    if (grid == null || grid.IsDisposed) return;
-                    try { grid.CurrentCell = null; } catch { }
-                    grid.ClearSelection();
-                    updateSelectionButtons();
-                };
-
-                Action applyFilter = () =>
-                {
-                    if (grid == null || grid.IsDisposed) return;
-
-                    // The scroll position is captured before rebinding and restored afterwards,
-                    // clamped to the new row count. If the filtered list is now shorter, the view
-                    // returns to the top.
-                    var rowIndex = grid.FirstDisplayedScrollingRowIndex;
-
-                    IEnumerable<TrackFileInventoryItem> view = allItems;
-                    string query = search.Text ?? "";
-                    if (!String.IsNullOrWhiteSpace(query))
-                    {
-                        view = view.Where(item =>
-                            (item.Folder ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                            (item.FilePath ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                            (item.Track ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                            (item.Source ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                            (item.Status ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                            (item.Type ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                            (item.Tags ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                            (item.Rating ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                            (item.CopyCheck ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0);
-                    }
-
-                    string sourceMode = sourceFilter.SelectedItem == null ? "" : sourceFilter.SelectedItem.ToString();
-                    if (String.Equals(sourceMode, "Archive Library", StringComparison.OrdinalIgnoreCase))
-                        view = view.Where(item => item.Source != null && item.Source.StartsWith("Archive", StringComparison.OrdinalIgnoreCase));
-                    else if (String.Equals(sourceMode, "Active Tracks", StringComparison.OrdinalIgnoreCase))
-                        view = view.Where(item => String.Equals(item.Source, "Active Tracks", StringComparison.OrdinalIgnoreCase));
-                    else if (String.Equals(sourceMode, "Deactivated Tracks", StringComparison.OrdinalIgnoreCase))
-                        view = view.Where(item => item.Source != null && item.Source.StartsWith("Deactivated", StringComparison.OrdinalIgnoreCase));
-
-                    string issueMode = issueFilter.SelectedItem == null ? "" : issueFilter.SelectedItem.ToString();
-                    if (String.Equals(issueMode, "Not Archived", StringComparison.OrdinalIgnoreCase))
-                        view = view.Where(item => item.CopyCheck != null && item.CopyCheck.StartsWith("Not archived", StringComparison.OrdinalIgnoreCase));
-                    else if (String.Equals(issueMode, "Content Mismatch", StringComparison.OrdinalIgnoreCase))
-                        view = view.Where(item => item.CopyCheck != null && item.CopyCheck.StartsWith("Content mismatch", StringComparison.OrdinalIgnoreCase));
-                    else if (String.Equals(issueMode, "Intentional Variants", StringComparison.OrdinalIgnoreCase))
-                        view = view.Where(item => item.CopyCheck != null && item.CopyCheck.StartsWith("Grouped versions", StringComparison.OrdinalIgnoreCase));
-                    else if (String.Equals(issueMode, "Active + Deactivated", StringComparison.OrdinalIgnoreCase))
-                        view = view.Where(item => String.Equals(item.Source, "Active + Deactivated", StringComparison.OrdinalIgnoreCase));
-                    else if (String.Equals(issueMode, "Matched Copies", StringComparison.OrdinalIgnoreCase))
-                        view = view.Where(item => item.CopyCheck != null && item.CopyCheck.StartsWith("Same file in", StringComparison.OrdinalIgnoreCase));
-                    else if (String.Equals(issueMode, "Single Copies", StringComparison.OrdinalIgnoreCase))
-                        view = view.Where(item => item.CopyCheck != null && item.CopyCheck.StartsWith("Single copy", StringComparison.OrdinalIgnoreCase));
-                    else if (String.Equals(issueMode, "INI / Type Problems", StringComparison.OrdinalIgnoreCase))
-                        view = view.Where(item => item.Track != null && item.Track.StartsWith("INI problem:", StringComparison.OrdinalIgnoreCase));
-
-                    Func<TrackFileInventoryItem, string> key;
-                    if (String.Equals(sortProperty, "Source", StringComparison.OrdinalIgnoreCase)) key = item => item.Source ?? "";
-                    else if (String.Equals(sortProperty, "Status", StringComparison.OrdinalIgnoreCase)) key = item => item.Status ?? "";
-                    else if (String.Equals(sortProperty, "CopyCheck", StringComparison.OrdinalIgnoreCase)) key = item => item.CopyCheck ?? "";
-                    else if (String.Equals(sortProperty, "FilePath", StringComparison.OrdinalIgnoreCase)) key = item => item.FilePath ?? "";
-                    else if (String.Equals(sortProperty, "Track", StringComparison.OrdinalIgnoreCase)) key = item => item.Track ?? "";
-                    else if (String.Equals(sortProperty, "Type", StringComparison.OrdinalIgnoreCase)) key = item => item.Type ?? "";
-                    else if (String.Equals(sortProperty, "Tags", StringComparison.OrdinalIgnoreCase)) key = item => item.Tags ?? "";
-                    else if (String.Equals(sortProperty, "Rating", StringComparison.OrdinalIgnoreCase)) key = item => item.Rating ?? "";
-                    else key = item => item.Folder ?? "";
-                    view = sortDirection == ListSortDirection.Descending ? view.OrderByDescending(key) : view.OrderBy(key);
-                    // The query is materialised once, because the lazy view would otherwise be
-                    // enumerated again for the count and for the array.
-                    List<TrackFileInventoryItem> filteredItems = view.ToList();  // materialize once before replacing DataSource
-                    TrackFileInventoryItem[] rebuiltItems = filteredItems.ToArray();
-
-                    // Suppress repainting until the new snapshot is bound.
-                    grid.SuspendLayout();
-                    bool allowGridRedraw = true;
-                    try
-                    {
-                        // The previous redraw state is returned so the finally block puts back
-                        // exactly what was there, even if binding throws.
-                        allowGridRedraw = GridRedrawWrapper.SetRedraw(grid, false);
-                        try { grid.CurrentCell = null; } catch { }
-
-                        object currentSource = grid.DataSource;
-                        if (currentSource != null)
-                        {
-                            // The old source is detached first so the grid does not react to the
-                            // old list while the new one is being bound.
-                            try { grid.DataSource = null; } catch { }
-                        }
-
-                        foreach (var rebuiltItem in rebuiltItems)
-                            rebuiltItem.UpdateManagerAction();
-                        grid.DataSource = new BindingList<TrackFileInventoryItem>(rebuiltItems);
-
-                        int targetRow = 0;
-                        if (rowIndex >= 0 && rowIndex < filteredItems.Count)
-                            targetRow = rowIndex;
-                        if (grid.Rows.Count > 0)
-                            grid.FirstDisplayedScrollingRowIndex = Math.Max(0, Math.Min(targetRow, grid.Rows.Count - 1));
-                    }
-                    finally
-                    {
-                        GridRedrawWrapper.RestoreRedraw(grid, allowGridRedraw);
-                        grid.ResumeLayout(false);
-                        try { grid.Refresh(); } catch { }
-                    }
-
-                    if (summary != null && !summary.IsDisposed)
-                    {
-                        summary.Text = filteredItems.Count + " of " + allItems.Count +
-                            " managed file folders.";
-                    }
-
-                    updateSelectionButtons();
-                    // Each filter or sort change clears the selection, so actions never act on
-                    // rows that left the view.
-                    clearFileIndexSelection();
-                };
-
-                Action openSelected = () =>
-                {
-                    List<TrackFileInventoryItem> items = selectedItems();
-                    if (items.Count == 0) return;
-
-                    List<string> paths = new List<string>();
-                    foreach (TrackFileInventoryItem current in items)
-                    {
-                        if (!String.IsNullOrWhiteSpace(current.FolderPath))
-                            paths.Add(current.FolderPath);
-                    }
-                    // Only existing folders are kept, and duplicates are removed ignoring case, so
-                    // each folder opens once.
-                    paths = paths.Where(path => Directory.Exists(path)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-
-                    if (paths.Count == 0)
-                    {
-                        MessageBox.Show(dialog, "No selected track folder currently exists on disk.",
-                            "Physical File Index", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                        return;
-                    }
-                    // Asking before opening more than 20 folders keeps one large selection from
-                    // flooding the desktop with Explorer windows.
-                    if (paths.Count > 20)
-                    {
-                        DialogResult openConfirm = MessageBox.Show(dialog,
-                            "Open " + paths.Count + " folders in Windows Explorer?",
-                            "Physical File Index", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                        if (openConfirm != DialogResult.Yes) return;
-                    }
-
-                    foreach (string path in paths)
-                        OpenManagerPath(path);
-                };
-
-                Action copySelectedPaths = () =>
-                {
-                    List<TrackFileInventoryItem> items = selectedItems();
-                    List<string> paths = new List<string>();
-                    foreach (TrackFileInventoryItem current in items)
-                    {
-                        if (!String.IsNullOrWhiteSpace(current.FolderPath))
-                            paths.Add(current.FolderPath);
-                    }
-                    paths = paths.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-                    if (paths.Count == 0) return;
-
-                    try
-                    {
-                        SetClipboardText(String.Join(Environment.NewLine, paths));
-                        SetStatus(paths.Count + " managed file " + (paths.Count == 1 ? "folder path was" : "folder paths were") + " copied to the Windows clipboard.");
-                    }
-                    catch (Exception ex)
-                    {
-                        MessageBox.Show(dialog, "NR Season Generator could not copy the path to the Windows clipboard." + Environment.NewLine + Environment.NewLine + ex.Message,
-                            "Clipboard Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    }
-                };
-
-                Action copySelectedFolderNames = () =>
-                {
-                    List<TrackFileInventoryItem> items = selectedItems();
-                    List<string> values = items.Select(item => item.Folder).Where(value => !String.IsNullOrWhiteSpace(value)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-                    if (values.Count == 0) return;
-
-                    try
-                    {
-                        SetClipboardText(String.Join(Environment.NewLine, values));
-                        SetStatus(values.Count + " folder " + (values.Count == 1 ? "name was" : "names were") + " copied to the Windows clipboard.");
-                    }
-                    catch (Exception ex)
-                    {
-                        MessageBox.Show(dialog, "NR Season Generator could not copy the value to the Windows clipboard." + Environment.NewLine + Environment.NewLine + ex.Message,
-                            "Clipboard Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    }
-                };
+                state.selectedItems = selectedItems;
+                state.updateSortGlyphs = updateSortGlyphs;
+                state.applyFilter = state.ApplyFilter;
+                state.updateSelectionButtons = state.UpdateSelectionButtons;
+                state.clearFileIndexSelection = state.ClearFileIndexSelection;
+                state.openSelected = state.OpenSelectedFolders;
+                state.copySelectedPaths = state.CopySelectedPaths;
+                state.copySelectedFolderNames = state.CopySelectedFolderNames;
 
                 layoutButtons = () =>
                 {
@@ -511,421 +331,38 @@ namespace NR2003SeasonBuilder
                     int gridHeight = Math.Max(260, y - grid.Top - 14);
                     grid.Size = new Size(gridWidth, gridHeight);
                     // Relayout refilters as well, so every resize rebinds the grid.
-                    applyFilter();
+                    state.ApplyFilter();
                 };
+                state.layoutButtons = layoutButtons;
 
-                ContextMenuStrip fileMenu = new ContextMenuStrip();
-                RichTextBox editNotesBox = null;
-                Label editSaveStatus = null;
                 ApplyNrsgDropDownStyle(fileMenu);
-                fileMenu.Opening += (sender, args) =>
-                {
-                    Point p = grid.PointToClient(Cursor.Position);
-                    DataGridView.HitTestInfo hit = grid.HitTest(p.X, p.Y);
-                    // A right-click on an unselected row selects that row alone. A right-click
-                    // inside an existing multi-selection keeps the whole selection.
-                    if (hit.Type == DataGridViewHitTestType.Cell)
-                    {
-                        if (!grid.Rows[hit.RowIndex].Selected)
-                        {
-                            grid.ClearSelection();
-                            grid.Rows[hit.RowIndex].Selected = true;
-                            if (hit.ColumnIndex >= 0 && hit.ColumnIndex < grid.Columns.Count)
-                                grid.CurrentCell = grid.Rows[hit.RowIndex].Cells[hit.ColumnIndex];
-                        }
-                    }
-                    else if (hit.Type != DataGridViewHitTestType.RowHeader)
-                    {
-                        // Clicks on headers or on empty grid space cancel the menu, because there
-                        // is no row to act on.
-                        if (hit.RowIndex >= 0 || hit.Type == DataGridViewHitTestType.None)
-                            args.Cancel = true;
-                        updateSelectionButtons();
-                        return;
-                    }
-
-                    updateSelectionButtons();
-                    List<TrackFileInventoryItem> items = selectedItems();
-                    if (items.Count == 0)
-                    {
-                        args.Cancel = true;
-                        return;
-                    }
-
-                    TrackFileInventoryItem selectedItem = items.Count == 1 ? items[0] : null;
-                    // The menu is built from the first selected item's model. When exactly one row
-                    // is selected, that row's own logical row and changed flag replace it.
-                    TrackManagerRenderModel model = items.Count > 0 ? items[0].RenderModel : null;
-                    if (model == null)
-                    {
-                        args.Cancel = true;
-                        return;
-                    }
-                    TrackLibraryRow detailRow = model.Logical;
-                    bool changed = model.Changed;
-
-                    if (items.Count == 1 && selectedItem != null && selectedItem.RenderModel != null)
-                    {
-                        detailRow = selectedItem.RenderModel.Logical ?? detailRow;
-                        changed = selectedItem.RenderModel.Changed;
-                    }
-
-                    // Editing and map updates need exactly one selection, outside the Archive
-                    // Library, whose folder still exists.
-                    bool canUpdateMap = items.Count == 1 && selectedItem != null &&
-                        !String.Equals(selectedItem.Source, "Archive Library", StringComparison.OrdinalIgnoreCase) &&
-                        SourceFolderExists(selectedItem.FolderPath);
-                    bool canEditMetadata = items.Count == 1 && detailRow != null &&
-                        selectedItem != null &&
-                        !String.Equals(selectedItem.Source, "Archive Library", StringComparison.OrdinalIgnoreCase) &&
-                        SourceFolderExists(selectedItem.FolderPath);
-
-                    UpdateOfficialPapyrusMapMenuState();
-
-                    fileMenu.Items.Clear();
-
-                    ToolStripMenuItem viewMenu = new ToolStripMenuItem("View");
-                    viewMenu.DropDown.Items.Add(BuildManagerLinkMenuItem("Wiki", "Wiki", model.WikiUrl));
-                    viewMenu.DropDown.Items.Add(BuildManagerLinkMenuItem("Wurttemburg Forums", "Wurttemburg", model.ForumsUrl));
-                    viewMenu.DropDown.Items.Add(BuildManagerLinkMenuItem("Racedepartment", "Racedepartment", model.RaceDepartmentUrl));
-                    viewMenu.DropDown.Items.Add(BuildManagerLinkMenuItem("Trading Paints", "Trade", model.TradingPaintsUrl));
-                    fileMenu.Items.Add(viewMenu);
-
-                    ToolStripMenuItem openMenu = new ToolStripMenuItem("Open in Windows");
-                    openMenu.DropDown.Items.Add("Folder", null, (a, b) => openSelected());
-                    openMenu.DropDown.Items.Add("Path", null, (a, b) => copySelectedPaths());
-                    openMenu.DropDown.Items.Add("Folder Name", null, (a, b) => copySelectedFolderNames());
-                    fileMenu.Items.Add(openMenu);
-                    fileMenu.Items.Add("Backups...", null, (a, b) =>
-                    {
-                        SelectTab("Backups");
-                        RefreshBackups();
-                        if (txtBackupSearch != null)
-                        {
-                            txtBackupSearch.Text = detailRow.Venue ?? "";
-                            txtBackupSearch.SelectAll();
-                            txtBackupSearch.Focus();
-                        }
-                    });
-
-                    ToolStripMenuItem actionsMenu = new ToolStripMenuItem(GetTrackManagerActionMenuText(model)) { Name = TrackManagerActionMenuName };
-                    List<ToolStripItem> actionItems = BuildTrackManagerActionMenuItems(model, selectedItem, items.Count == 1);
-                    actionsMenu.Enabled = actionItems.Count > 0;
-                    // A single action is lifted up to the top menu, either its submenu or a direct
-                    // click, to save one level of nesting.
-                    if (actionItems.Count == 1)
-                    {
-                        actionsMenu.Text = actionItems[0].Text ?? actionsMenu.Text;
-                        actionsMenu.Name = actionItems[0].Name ?? TrackManagerActionMenuName;
-                        ToolStripMenuItem singleAction = actionItems[0] as ToolStripMenuItem;
-                        if (singleAction != null && singleAction.DropDownItems.Count > 0)
-                        {
-                            // The submenu items are copied to a list before Clear, because each
-                            // item can belong to only one collection at a time.
-                            List<ToolStripItem> dropDownItems = singleAction.DropDownItems.Cast<ToolStripItem>().ToList();
-                            singleAction.DropDownItems.Clear();
-                            actionsMenu.DropDownItems.AddRange(dropDownItems.ToArray());
-                        }
-                        else
-                        {
-                            ToolStripItem onlyAction = actionItems[0];
-                            actionsMenu.Click += (menuSender, menuArgs) => onlyAction.PerformClick();
-                        }
-                    }
-                    else
-                    {
-                        actionsMenu.DropDownItems.AddRange(actionItems.ToArray());
-                    }
-
-                    fileMenu.Items.Add(new ToolStripSeparator());
-
-                    ToolStripMenuItem editMenu = new ToolStripMenuItem("Edit Metadata");
-                    editMenu.DropDownOpening += (menuSender, menuArgs) =>
-                    {
-                        if (editNotesBox != null && !editNotesBox.IsDisposed)
-                        {
-                            string manualNotes = EditableManualMetadata(detailRow);
-                            // A notes draft is not overwritten while the user is typing in the
-                            // box.
-                            if (!editNotesBox.Focused)
-                                SetInlineNotesDirty(editNotesBox, GetInlineNotesDraft(manualNotes), manualNotes);
-                        }
-                    };
-
-                    ToolStripMenuItem metadataMenu = new ToolStripMenuItem("Metadata");
-                    int metadataSwatchSize = Math.Max(14, editMenu.Font.Height - 2);
-                    int metadataSwatchLeft = Math.Max(2, (SystemInformation.MenuCheckSize.Height - metadataSwatchSize) / 2);
-                    foreach (MetadataEditorFieldGroup group in TrackMetadataEditor.GroupFields(detailRow))
-                        metadataMenu.DropDown.Items.Add(BuildMetadataGroupMenuItem(group, detailRow, metadataSwatchSize, metadataSwatchLeft));
-                    if (metadataMenu.DropDown.Items.Count > 0)
-                        metadataMenu.DropDown.Items.Add(new ToolStripSeparator());
-                    metadataMenu.DropDown.Items.Add(BuildMetadataCommandMenuItem("Auto Detect...", canEditMetadata, "Detect supported editable metadata from the selected folder.", delegate {
-                        List<TrackLibraryRow> received = new List<TrackLibraryRow>();
-                        received.Add(detailRow);
-                        int scanned = FillTrackDetailsStatic(received, true);
-                        RefreshTrackManagerRows();
-                        SetStatus(scanned == 0 ? "No INI facts were available to autofill." : "INI facts filled blank editable fields. Manual details were not changed.");
-                    }));
-                    metadataMenu.DropDown.Items.Add(BuildMetadataCommandMenuItem("Restore INI Values...", canEditMetadata, "Remove saved manual metadata and use INI-detected values for this folder.", delegate {
-                        DialogResult confirm = MessageBox.Show(dialog,
-                            "Remove saved manual metadata for this folder and use INI-detected values instead?\r\n\r\nTrack folders, INI files, files, images, physical locations, and track type are not changed.",
-                            "Restore INI Values", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                        if (confirm != DialogResult.Yes) return;
-                        List<TrackLibraryRow> receivedRows = new List<TrackLibraryRow>();
-                        receivedRows.Add(detailRow);
-                        List<string> restoreMessages = BulkClearMetadataOverrides(receivedRows);
-                        RefreshTrackManagerRows();
-                        SetStatus(restoreMessages.Count == 0 ? "No manual INI override layer was found for this folder." : String.Join(" ", restoreMessages.ToArray()));
-                    }));
-                    metadataMenu.DropDown.Items.Add(new ToolStripSeparator());
-                    metadataMenu.DropDown.Items.Add(BuildMetadataCommandMenuItem("Export...", canEditMetadata, "Copy and edit this track's metadata as a portable text file.", delegate {
-                        ExportMetadataTemplateForRow(detailRow);
-                    }));
-                    metadataMenu.DropDown.Items.Add(BuildMetadataCommandMenuItem("Import...", canEditMetadata, "Apply a previously exported metadata file to this track.", delegate {
-                        ImportMetadataTemplateForRow(detailRow);
-                    }));
-                    editMenu.DropDown.Items.Add(metadataMenu);
-                    editMenu.DropDown.Items.Add(new ToolStripSeparator());
-                    ToolStripMenuItem notesToolItem = BuildEditNotesMenuItem(detailRow, canEditMetadata, out editNotesBox, out editSaveStatus);
-                    editMenu.DropDown.Items.Add(notesToolItem);
-                    editMenu.DropDown.Items.Add(new ToolStripSeparator());
-                    editMenu.DropDown.Items.Add(BuildMetadataCommandMenuItem("Update Map...", canUpdateMap, changed ? "Refresh NR 2003 map records from manual track identity changes." : "Refresh NR 2003 map records from current track details.", delegate {
-                        ScanAllTracksDetailed();
-                        SelectTab("Season");
-                    }));
-                    editMenu.DropDown.Items.Add(new ToolStripSeparator());
-                    editMenu.DropDown.Items.Add(BuildMetadataCommandMenuItem("Bulk Edit...", true, "Apply rule-based metadata changes across multiple tracks.", delegate {
-                        ShowBulkMetadata();
-                    }));
-                    if (selectedItem != null && selectedItem.RenderModel != null)
-                        AppendSafeMetadataMenuItems(editMenu.DropDown.Items, selectedItem.RenderModel);
-                    bool hasManualLayer = detailRow != null && !String.IsNullOrWhiteSpace(ReadTrackMetadata(detailRow).ManualText);
-                    editMenu.DropDown.Items.Add(BuildMetadataCommandMenuItem("Metadata History...", hasManualLayer, "Undo or redo recent manual metadata changes.", delegate {
-                        // The flag is checked again inside the handler because it was captured
-                        // when the menu was built.
-                        if (hasManualLayer) ShowHistoryBrowser(detailRow);
-                    }));
-                    editMenu.DropDown.Items.Add(new ToolStripSeparator());
-                    editMenu.DropDown.Items.Add(BuildMetadataCommandMenuItem("Restore Auto-Detected...", hasManualLayer, "Remove saved manual metadata and return to INI-detected values.", delegate {
-                        DialogResult confirm = MessageBox.Show(dialog,
-                            "Remove saved manual metadata for this folder and use INI-detected values instead?\r\n\r\nTrack folders, INI files, files, images, physical locations, and track type are not changed.",
-                            "Restore Auto-Detected", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                        if (confirm != DialogResult.Yes) return;
-                        List<TrackLibraryRow> receivedRows = new List<TrackLibraryRow>();
-                        receivedRows.Add(detailRow);
-                        List<string> restoreMessages = BulkClearMetadataOverrides(receivedRows);
-                        RefreshTrackManagerRows();
-                        SetStatus(restoreMessages.Count == 0 ? "No manual INI override layer was found for this folder." : String.Join(" ", restoreMessages.ToArray()));
-                    }));
-                    fileMenu.Items.Add(actionsMenu);
-                    fileMenu.Items.Add(editMenu);
-
-                    fileMenu.Items.Add(new ToolStripSeparator());
-
-                };
+                fileMenu.Opening += state.FileMenuOpening;
                 grid.ContextMenuStrip = fileMenu;
 
-                search.TextChanged += (sender, args) => applyFilter();
-                sourceFilter.SelectedIndexChanged += (sender, args) => applyFilter();
-                issueFilter.SelectedIndexChanged += (sender, args) => applyFilter();
+                search.TextChanged += state.SearchTextChanged;
+                sourceFilter.SelectedIndexChanged += state.SourceFilterChanged;
+                issueFilter.SelectedIndexChanged += state.IssueFilterChanged;
                 helpButton.Click += (sender, args) => ShowTrackManagerHelp();
-
-                grid.SelectionChanged += (sender, args) => updateSelectionButtons();
-                grid.ColumnHeaderMouseClick += delegate(object sender, DataGridViewCellMouseEventArgs args)
-                {
-                    if (args.ColumnIndex < 0 || args.ColumnIndex >= grid.Columns.Count) return;
-                    string property = grid.Columns[args.ColumnIndex].DataPropertyName;
-                    if (String.IsNullOrWhiteSpace(property)) return;
-
-                    if (String.Equals(sortProperty, property, StringComparison.OrdinalIgnoreCase))
-                        sortDirection = sortDirection == ListSortDirection.Ascending ? ListSortDirection.Descending : ListSortDirection.Ascending;
-                    else
-                    {
-                        sortProperty = property;
-                        sortDirection = ListSortDirection.Ascending;
-                    }
-
-                    updateSortGlyphs();
-                    applyFilter();
-                };
-
-                grid.CellMouseDown += (sender, args) =>
-                {
-                    if (args.Button != MouseButtons.Right || args.RowIndex < 0 || args.RowIndex >= grid.Rows.Count)
-                        return;
-
-                    // The column index moves to 1 when an Image column exists, so the current cell
-                    // lands on a text cell.
-                    try { grid.CurrentCell = grid.Rows[args.RowIndex].Cells[grid.Columns.Contains("Image") ? 1 : 0]; } catch { }
-                    if (!grid.Rows[args.RowIndex].Selected)
-                    {
-                        grid.ClearSelection();
-                        grid.Rows[args.RowIndex].Selected = true;
-                    }
-                    updateSelectionButtons();
-                };
-                grid.MouseDown += (sender, args) =>
-                {
-                    if (args.Button == MouseButtons.Right && grid.HitTest(args.X, args.Y).Type == DataGridViewHitTestType.None)
-                        clearFileIndexSelection();
-                };
-                grid.CellMouseClick += delegate(object sender, DataGridViewCellMouseEventArgs args)
-                {
-                    if (args.Button == MouseButtons.Right && args.RowIndex >= 0 && !String.Equals(grid.Columns[args.ColumnIndex].Name, "Image", StringComparison.OrdinalIgnoreCase))
-                    {
-                        int preferredColumn = args.ColumnIndex;
-                        if (preferredColumn < 0 || preferredColumn >= grid.Columns.Count ||
-                            !String.Equals(grid.Columns[preferredColumn].Visible ? "Visible" : "Hidden", "Visible", StringComparison.OrdinalIgnoreCase))
-                        {
-                            // If the clicked column is hidden, the first useful column is used
-                            // instead: Logo if present, otherwise past Image, otherwise the first
-                            // column.
-                            preferredColumn = grid.Columns.Contains("Logo") ? grid.Columns["Logo"].Index :
-                                (grid.Columns.Contains("Image") ? (grid.Columns.Count > 1 ? 1 : -1) :
-                                (grid.Columns.Count > 0 ? 0 : -1));
-                        }
-                        if (preferredColumn >= 0 && grid.CurrentCell != grid.Rows[args.RowIndex].Cells[preferredColumn])
-                            grid.CurrentCell = grid.Rows[args.RowIndex].Cells[preferredColumn];
-                        grid.Rows[args.RowIndex].Selected = true;
-                        updateSelectionButtons();
-                    }
-                };
-
-                openFolder.Click += (sender, args) => openSelected();
-                copyPath.Click += (sender, args) => copySelectedPaths();
-                grid.CellDoubleClick += delegate(object sender, DataGridViewCellEventArgs args)
-                {
-                    if (args.RowIndex < 0) return;
-                    if (String.Equals(grid.Columns[args.ColumnIndex].Name, "Image", StringComparison.OrdinalIgnoreCase)) return;
-                    List<TrackFileInventoryItem> items = selectedItems();
-                    if (items.Count == 0) return;
-                    var row = items[0].Physical;
-                    if (row == null) return;
-
-                    TrackFileInventoryItem selected = items[0];
-                    Func<List<TrackLibraryRow>> openRequestedRows = () =>
-                    {
-                        List<TrackLibraryRow> result = new List<TrackLibraryRow>();
-                        foreach (TrackFileInventoryItem item in items)
-                        {
-                            if (item.RenderModel != null)
-                                result.Add(item.RenderModel.Logical ?? item.Visual);
-                        }
-                        if (result.Count == 0) result.Add(row);
-                        return result;
-                    };
-
-                    // A backup counts as proved when the render model says so. Without a model,
-                    // the physical row is checked directly.
-                    bool selectedBackupProved = selected != null && selected.RenderModel != null ? selected.RenderModel.BackupAssociated : TrackHasProvedBackup(row);
-                    Action openDetails = () => ShowTrackDetailsLauncher(row.Folder, openRequestedRows(), false);
-                    Action runArchiveDouble = () =>
-                    {
-                        if (selectedBackupProved || MessageBox.Show(dialog,
-                            "This track does not have proof of one complete unchanged backup set. Send Active/Deactivated copies to Archive / __Trash and build a new backup?",
-                            "Archive and Back Up", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
-                            ArchiveAndDoubleBackup(row);
-                    };
-                    Action runDelete = () => DeleteTrackManagerRow(row);
-                    // One selected row runs its primary action, or opens details when it has none.
-                    // A multi-row selection uses the shared dispatcher.
-                    if (items.Count == 1)
-                    {
-                        List<ToolStripItem> primaryActions = BuildPrimaryRowActionMenuItems(selected.RenderModel, selected, true);
-                        if (primaryActions.Count > 0) (primaryActions[0] as ToolStripMenuItem).PerformClick();
-                        else openDetails();
-                    }
-                    else
-                        ExecutePrimaryTrackRowAction(selected.RenderModel, openDetails, runArchiveDouble, runDelete, null, null);
-                };
-
-                grid.RowPostPaint += (sender, args) =>
-                {
-                    // Painting errors are swallowed, because an exception thrown from a paint
-                    // handler would repeat on every repaint.
-                    try
-                    {
-                        if (args.RowIndex < 0 || args.RowIndex >= grid.Rows.Count) return;
-
-                        using (Pen gridPen = new Pen(ThemeBorder))
-                        {
-                            // The divider is drawn to the right of column 4, the File Path column.
-                            Rectangle cellBounds = grid.GetCellDisplayRectangle(4, args.RowIndex, false);
-                            if (!cellBounds.IsEmpty)
-                            {
-                                args.Graphics.DrawLine(gridPen,
-                                    cellBounds.Right,
-                                    args.RowBounds.Top,
-                                    cellBounds.Right,
-                                    args.RowBounds.Bottom - 1);
-                            }
-                        }
-
-                        DataGridViewColumn ratingColumn = grid.Columns.Cast<DataGridViewColumn>()
-                            .FirstOrDefault(candidate => String.Equals(candidate.DataPropertyName, "Rating", StringComparison.OrdinalIgnoreCase));
-                        if (ratingColumn == null) return;
-
-                        object value = grid.Rows[args.RowIndex].Cells[ratingColumn.Index].Value;
-                        int rating = 0;
-                        // A rating that is missing or not a number is treated as zero, so every
-                        // star is drawn empty.
-                        if (value != null) Int32.TryParse(value.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out rating);
-
-                        Rectangle bounds = grid.GetCellDisplayRectangle(ratingColumn.Index, args.RowIndex, false);
-                        if (bounds.Width <= 0 || bounds.Height <= 0) return;
-
-                        // The star size follows the row height minus 14, held between 12 and 18
-                        // pixels. Five stars of 18 with four gaps of 3 need 102 pixels, centred in
-                        // the cell.
-                        int star = Math.Max(12, Math.Min(18, bounds.Height - 14));
-                        int gap = 3;
-
-                        float totalWidth = (5 * star) + (4 * gap);
-                        float x = bounds.Left + (bounds.Width - totalWidth) / 2.0f;
-                        float y = bounds.Top + (bounds.Height - star) / 2.0f;
-
-                        for (int i = 0; i < 5; i++)
-                        {
-                            Color starColor = i < rating ? Color.FromArgb(221, 170, 41) : ThemeBorder;
-                            using (Brush brush = new SolidBrush(starColor))
-                            using (Pen pen = new Pen(Color.FromArgb(220, ThemeBackground), 1.5f))
-                            using (GraphicsPath path = CreateStarPath(x, y, star, star * 0.45f))
-                            {
-                                pen.LineJoin = LineJoin.Round;
-                                args.Graphics.FillPath(brush, path);
-                                args.Graphics.DrawPath(pen, path);
-                            }
-                            x += star + gap;
-                        }
-                    }
-                    catch
-                    {
-                    }
-                };
+                openFolder.Click += state.OpenSelectedMenu;
+                copyPath.Click += state.CopyPathsMenu;
+                grid.SelectionChanged += state.SelectionChangedEvent;
+                grid.ColumnHeaderMouseClick += state.ColumnHeaderMouseClick;
+                grid.RowPostPaint += state.RowPostPaint;
+                grid.MouseDown += state.GridMouseDown;
+                grid.MouseUp += state.GridMouseUp;
+                grid.CellMouseDown += state.CellMouseDown;
+                grid.CellMouseClick += state.CellMouseClick;
+                grid.CellDoubleClick += state.CellDoubleClickEvent;
+                grid.CellFormatting += state.GridCellFormatting;
                 MouseEventHandler ownerMouseDown = (sender, args) =>
                 {
                     if (args.Button != MouseButtons.Right) return;
-                    Control ownerChild = sender as Control;
-                    // A pending notes edit must be confirmed before a right-click elsewhere clears
-                    // the selection.
-                    if (ownerChild != null && !ConfirmPendingInlineNotesSave(grid, ref editNotesBox))
-                        return;
                     Point client = grid.PointToClient(Cursor.Position);
                     if (!grid.ClientRectangle.Contains(client))
-                        clearFileIndexSelection();
+                        state.ClearFileIndexSelection();
                 };
                 foreach (Control ownerControl in new Control[] { dialog, title, explanation, searchLabel, search, sourceLabel, sourceFilter, issueLabel, issueFilter, summary, backupTrackProgress })
                     ownerControl.MouseDown += ownerMouseDown;
-                grid.CellFormatting += delegate(object sender, DataGridViewCellFormattingEventArgs args)
-                {
-                    if (args.RowIndex < 0 || args.RowIndex >= grid.Rows.Count) return;
-                    if (!String.Equals(grid.Columns[args.ColumnIndex].DataPropertyName, "Rating", StringComparison.OrdinalIgnoreCase)) return;
-
-                    // The rating number is drawn in the background colour so only the painted
-                    // stars show.
-                    args.CellStyle.ForeColor = ThemeBackground;
-                    args.CellStyle.SelectionForeColor = ThemeBackground;
-                };
 
                 dialog.Controls.AddRange(new Control[] { title, explanation, searchLabel, search, sourceLabel, sourceFilter, issueLabel, issueFilter, summary, backupTrackProgress, grid, helpButton, openFolder, copyPath, close });
                 dialog.AcceptButton = close;
@@ -934,7 +371,7 @@ namespace NR2003SeasonBuilder
 
                 ApplyDarkTheme(dialog);
                 layoutButtons();
-                applyFilter();
+                state.ApplyFilter();
 
                 dialog.ShowDialog(this);
             }
