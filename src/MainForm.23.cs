@@ -358,7 +358,8 @@ namespace NR2003SeasonBuilder
 					CopyDirectorySaferWithProgress(source, tempDestination, copyProgress);
 					// Directory.Move throws if the destination already exists, so a folder created
 					// there after the existence check is not overwritten; the catch below then
-					// removes the temporary copy.
+					// removes the temporary copy. A variant's own parent folder does not exist yet.
+					Directory.CreateDirectory(Path.GetDirectoryName(destination));
 					Directory.Move(tempDestination, destination);
 				}).ConfigureAwait(true);
 				// Cleared once the move succeeds so the catch block never deletes the moved
