@@ -307,6 +307,7 @@ namespace NR2003SeasonBuilder
             historicalGrid.DataError += (sender, e) => { e.ThrowException = false; };
             // Horizontal scrolling is driven by a separate scrollbar control, which is recomputed
             // whenever the visible width or total column width changes.
+            historicalHScroll.Scroll += (sender, args) => ScrollHistoricalGridHorizontally();
             historicalGrid.SizeChanged += (sender, args) => UpdateHistoricalScrollBars();
             historicalGrid.ColumnWidthChanged += (sender, args) => UpdateHistoricalScrollBars();
             historicalGrid.ColumnStateChanged += (sender, args) => UpdateHistoricalScrollBars();
@@ -510,6 +511,7 @@ namespace NR2003SeasonBuilder
             customGrid.SelectionChanged += (sender, args) => customGrid.Invalidate();
             customGrid.EditingControlShowing += TrackComboEditingControlShowing;
             customGrid.DataError += (sender, e) => { e.ThrowException = false; };
+            customHScroll.Scroll += (sender, args) => ScrollCustomGridHorizontally();
             customGrid.SizeChanged += (sender, args) => UpdateCustomScrollBars();
             customGrid.ColumnWidthChanged += (sender, args) => UpdateCustomScrollBars();
             customGrid.ColumnStateChanged += (sender, args) => UpdateCustomScrollBars();

@@ -106,29 +106,16 @@ namespace NR2003SeasonBuilder
         }
 
         /// <summary>
-        /// Creates the page's own horizontal scrollbar and lays the grid out under the button
+        /// Adds the page's own horizontal scrollbar and lays the grid out under the button
         /// rows, the scrollbar under the grid and the export button, if the page has one, in the
         /// bottom-right corner. The layout is redone on every resize. The grid's own horizontal
         /// bar is turned off so only the separate scrollbar is shown.
         /// </summary>
         private void FinalizeScrollableSchedulePage(TabPage page, DataGridView grid)
         {
-            HScrollBar scrollBar = new HScrollBar { Visible = false };
-            if (grid == customGrid)
-            {
-                customHScroll = scrollBar;
-                scrollBar.Scroll += (sender, args) => ScrollCustomGridHorizontally();
-                grid.Scroll += (sender, args) => UpdateCustomScrollBars();
-            }
-            else
-            {
-                historicalHScroll = scrollBar;
-                scrollBar.Scroll += (sender, args) => ScrollHistoricalGridHorizontally();
-                grid.Scroll += (sender, args) => UpdateHistoricalScrollBars();
-                // UpdateTrackPreview writes to the preview on every selection change, so it must
-                // exist before the Inspector window first shows it.
-                if (trackPreview == null) trackPreview = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
-            }
+            HScrollBar scrollBar = grid == customGrid ? customHScroll : historicalHScroll;
+            scrollBar.Visible = false;
+            grid.Scroll += (sender, args) => UpdateScheduleScrollBar(grid, scrollBar);
             grid.ScrollBars = ScrollBars.Vertical;
             page.Controls.Add(scrollBar);
             Control export = page.Controls["CustomExportButton"];
