@@ -26,6 +26,10 @@ namespace NR2003SeasonBuilder
                 return;
             }
 
+            // The main thread's message context is made before the splash thread starts, so the
+            // main form's timers and await continuations are delivered to this thread's loop (Mono
+            // binds them to the first thread that makes one).
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             SplashScreen startupSplash = null;
             ManualResetEvent splashReady = new ManualResetEvent(false);
             // The splash runs its own message loop on a separate STA thread so it keeps painting
