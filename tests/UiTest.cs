@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -17,31 +18,59 @@ namespace NR2003SeasonBuilder.Tests
     /// </summary>
     internal static class UiTest
     {
+        // Every test runs on this one STA thread: Mono binds the Windows Forms message context,
+        // and with it timers and await continuations, to the first thread that makes one.
+        private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+
+        static UiTest()
+        {
+            Thread thread = new Thread(delegate() { foreach (Action action in Work.GetConsumingEnumerable()) action(); });
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+        }
+
         public static void Run(Action<MainForm> body, Action beforeStart = null)
         {
             Exception failure = null;
-            Thread thread = new Thread(delegate()
+            using (ManualResetEvent done = new ManualResetEvent(false))
             {
-                try
+                Work.Add(delegate()
                 {
-                    string data = PortableDataStore.DataDirectory;
-                    if (Directory.Exists(data)) Directory.Delete(data, true);
-                    PortableDataStore.EnsureInitialized();
-                    if (beforeStart != null) beforeStart();
-                    using (MainForm form = new MainForm())
+                    try
                     {
-                        form.Show();
-                        Application.DoEvents();
-                        body(form);
-                        form.Close();
+                        string data = PortableDataStore.DataDirectory;
+                        if (Directory.Exists(data)) Directory.Delete(data, true);
+                        PortableDataStore.EnsureInitialized();
+                        if (beforeStart != null) beforeStart();
+                        using (MainForm form = new MainForm())
+                        {
+                            form.Show();
+                            Application.DoEvents();
+                            body(form);
+                            form.Close();
+                        }
                     }
-                }
-                catch (Exception ex) { failure = ex; }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
+                    catch (Exception ex) { failure = ex; }
+                    finally { done.Set(); }
+                });
+                done.WaitOne();
+            }
             if (failure != null) throw new Exception(failure.ToString(), failure);
+        }
+
+        /// <summary>
+        /// Pumps the message loop until the condition holds, failing after the timeout.
+        /// </summary>
+        public static void WaitFor(Func<bool> condition, int seconds = 20)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end) throw new TimeoutException("Condition not reached in " + seconds + " s");
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
         }
 
         public static T Field<T>(object target, string name)
