@@ -368,9 +368,10 @@ namespace NR2003SeasonBuilder
             /// </summary>
             internal void GridMouseDown(object sender, MouseEventArgs e)
             {
-                // Any left press on the grid clears selection first; CellMouseDown then reselects
-                // the clicked row, so only clicks outside cells leave nothing selected.
-                if (e.Button != MouseButtons.Left) { return; }
+                // A plain left press on the grid clears selection first; CellMouseDown then
+                // reselects the clicked row, so only clicks outside cells leave nothing selected.
+                // Ctrl and Shift presses keep the selection for the grid's own multi-select.
+                if (e.Button != MouseButtons.Left || (Control.ModifierKeys & (Keys.Shift | Keys.Control)) != 0) { return; }
                 clearFileIndexSelection();
             }
 
@@ -471,7 +472,8 @@ namespace NR2003SeasonBuilder
             internal void GridCellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
             {
                 if (e.RowIndex < 0 || e.ColumnIndex < 0) { return; }
-                string header = grid.Columns[e.ColumnIndex].HeaderText;
+                // The sort arrow is stripped, so the sorted column keeps its styling.
+                string header = grid.Columns[e.ColumnIndex].HeaderText.TrimEnd(' ', '▲', '▼');
                 DataGridViewCell cell = grid.Rows[e.RowIndex].Cells[e.ColumnIndex];
                 TrackFileInventoryItem displayedItem = grid.Rows[e.RowIndex].DataBoundItem as TrackFileInventoryItem;
                 if (string.Equals(header, "Status", StringComparison.OrdinalIgnoreCase))
