@@ -172,7 +172,7 @@ namespace NR2003SeasonBuilder
             mainToolTip.SetToolTip(exportCustom,"Export the current schedule as season.ini");
             exportCustom.Click += delegate { ExportCustom(); };
             Button seasonMenuButton = MakeButton(page,"Season",910,35,76); seasonMenuButton.Name="MainSeasonButton";
-            mainToolTip.SetToolTip(seasonMenuButton,"Save or load the current season, or reset its race dates.");
+            mainToolTip.SetToolTip(seasonMenuButton,"Save or load the current season, reset its race dates, pick favorite tracks, or view its statistics, calendar and season.ini.");
             Button customColumns = MakeButton(page,"Columns",994,35,70); customColumns.Name="ColumnsButton"; customColumns.Click += delegate { ShowColumnChooser(customGrid, customColumns); };
             Button helpButton = MakeButton(page,"Help",1078,35,58); helpButton.Name="MainHelpButton"; helpButton.Click += delegate { ShowReadme(); };
             Button donateButton = MakeButton(page,"Donate",1144,35,72); donateButton.Name="MainDonateButton"; mainToolTip.SetToolTip(donateButton,"Open the NR Season Generator donation page in your default browser."); donateButton.Click += delegate { OpenDonationPage(); };
@@ -187,6 +187,11 @@ namespace NR2003SeasonBuilder
             seasonGeneratorSeasonMenu.Items.Add(new ToolStripSeparator());
             // This reapplies the automatic weekly dates, overwriting any per-race date changes.
             seasonGeneratorSeasonMenu.Items.Add("Reset Race Dates", null, delegate { ApplyWeeklyDates(); statusLabel.Text="Race dates reset to the automatic weekly schedule."; });
+            seasonGeneratorSeasonMenu.Items.Add(new ToolStripSeparator());
+            seasonGeneratorSeasonMenu.Items.Add("Favorite Tracks", null, delegate { ManageFavoriteTracks(); });
+            seasonGeneratorSeasonMenu.Items.Add("Season Statistics", null, delegate { ShowSeasonStatistics(); });
+            seasonGeneratorSeasonMenu.Items.Add("Calendar Preview", null, delegate { ShowCalendarPreview(); });
+            seasonGeneratorSeasonMenu.Items.Add("season.ini Preview", null, delegate { PreviewCustom(); });
             // The menu opens just below the button.
             seasonMenuButton.Click += delegate { seasonGeneratorSeasonMenu.Show(seasonMenuButton, new Point(0, seasonMenuButton.Height)); };
             MakeButton(page,"Move Up",112,74,68).Click += delegate { MoveCustomSelected(-1); };
@@ -208,7 +213,7 @@ namespace NR2003SeasonBuilder
             MakeButton(page,"Single Track",356,74,86).Click += delegate { AddOneCustomTrack(); };
             MakeButton(page,"Add Track Type",448,74,102).Click += delegate { AddCustomTrackType(); };
             MakeButton(page,"Delete Race",556,74,82).Click += delegate { DeleteSelectedCustomRace(); };
-            MakeButton(page,"Shuffle List",644,74,82).Click += delegate { RandomizeCustom(); statusLabel.Text="Race list shuffled."; };
+            MakeButton(page,"Shuffle List",644,74,82).Click += delegate { RandomizeCustom(); if (!historicalSeasonMode) statusLabel.Text="Race list shuffled."; };
             Button nukeCustom = MakeButton(page,"Nuke List",732,74,72);
             // As with the export button, visual styles must be off for the red background to take
             // effect.
@@ -216,15 +221,26 @@ namespace NR2003SeasonBuilder
             nukeCustom.BackColor=Color.FromArgb(150,42,42);
             nukeCustom.ForeColor=Color.White;
             nukeCustom.Click += delegate { NukeCustomList(); };
-            customStats.Text="No races";customStats.AutoSize=true;customStats.Location=new Point(556,80);
+            customStats.Text="No races";customStats.AutoSize=true;customStats.Location=new Point(592,117);
             page.Controls.Add(customStats);
             // Reset is scoped to this page.
-            Button resetHistorical = MakeButton(page,"Reset Historical",684,74,112); resetHistorical.Name="ResetHistoricalButton";
+            Button resetHistorical = MakeButton(page,"Reset Historical",812,74,112); resetHistorical.Name="ResetHistoricalButton";
             resetHistorical.Click += delegate { ResetHistoricalSeason(); };
-            Button missingTracksButton = MakeButton(page,"Missing Tracks",804,74,104); missingTracksButton.Name="MissingTracksButton";
+            Button missingTracksButton = MakeButton(page,"Missing Tracks",932,74,104); missingTracksButton.Name="MissingTracksButton";
             missingTracksButton.Click += delegate { ShowMissingTrackSummary(); };
-            Button autoFillButton = MakeButton(page,"Auto-fill Best Match",916,74,142); autoFillButton.Name="AutoFillButton";
+            Button autoFillButton = MakeButton(page,"Auto-fill Best Match",1044,74,142); autoFillButton.Name="AutoFillButton";
             autoFillButton.Click += delegate { AutoFillHistoricalMissingTracks(); };
+            // Third row: the season's year, first race date and race count, then the stats line.
+            page.Controls.Add(new Label {Text="Year", AutoSize=true, Location=new Point(112,117)});
+            customYear.Location=new Point(148,113); customYear.Width=64; page.Controls.Add(customYear);
+            page.Controls.Add(new Label {Text="First Race", AutoSize=true, Location=new Point(224,117)});
+            customFirstDate.Location=new Point(292,113); customFirstDate.Width=108; page.Controls.Add(customFirstDate);
+            page.Controls.Add(new Label {Text="Races", AutoSize=true, Location=new Point(412,117)});
+            customRaceCount.Location=new Point(456,113); customRaceCount.Width=56; page.Controls.Add(customRaceCount);
+            // The count is also set by code after every edit, so it is applied only on this click.
+            Button applyRaceCount = MakeButton(page,"Apply",518,112,60); applyRaceCount.Name="ApplyRaceCountButton";
+            mainToolTip.SetToolTip(applyRaceCount,"Trim the race list to this count, or repeat its races until it is reached.");
+            applyRaceCount.Click += delegate { ApplyCustomRaceCount(); };
             // The grid is configured before it is added and before the page is finalized, so the
             // finalizing step sees its columns and settings.
             ConfigureCustomGrid();

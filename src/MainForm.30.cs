@@ -549,6 +549,7 @@ namespace NR2003SeasonBuilder
                 historicalSourceSeries = loadedSourceSeries;
                 historicalSourceYear = loadedSourceYear;
                 historicalSeasonModified = loadedModified;
+                if (customTracks.Count > 0) customRaceCount.Value = Math.Min(customRaceCount.Maximum, customTracks.Count);
                 // Mode is applied after the rows are added so the column locks and control states
                 // match the loaded file.
                 SetHistoricalSeasonMode(loadedHistorical);

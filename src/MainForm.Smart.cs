@@ -227,7 +227,7 @@ namespace NR2003SeasonBuilder
         /// only on Save.
         /// </summary>
         private void ManageFavoriteTracks()
-        { if(string.IsNullOrWhiteSpace(lastTracksFolder)||!Directory.Exists(lastTracksFolder)){MessageBox.Show("Use Add Tracks once so the program knows your tracks folder.");return;} var allVersions=LoadSeasonGeneratorCandidates(lastTracksFolder,false,out _,out _).GroupBy(NormalizeVenueKey).Select(g=>g.First()).OrderBy(t=>t.TrackName).ToList(); Form f=new Form { Text="Favorite Tracks", Icon=LoadAppIcon(), StartPosition=FormStartPosition.CenterParent, ClientSize=new Size(430,540)}; CheckedListBox venues=new CheckedListBox { CheckOnClick=true, Location=new Point(12,12), Size=new Size(406,470)}; foreach(TrackEntry v in allVersions) venues.Items.Add(v,favoriteVenueKeys.Contains(NormalizeVenueKey(v))); venues.DisplayMember="TrackName"; f.Controls.Add(venues); Button ok=new Button { Text="Save", DialogResult=DialogResult.OK, Location=new Point(244,496), Size=new Size(82,30)}; Button cancel=new Button { Text="Cancel", DialogResult=DialogResult.Cancel, Location=new Point(336,496), Size=new Size(82,30)}; f.Controls.Add(ok); f.Controls.Add(cancel); f.AcceptButton=ok; f.CancelButton=cancel; ApplyDarkTheme(f); if(f.ShowDialog(this)!=DialogResult.OK) return; favoriteVenueKeys.Clear(); foreach(TrackEntry checkedVenue in venues.CheckedItems) favoriteVenueKeys.Add(NormalizeVenueKey(checkedVenue)); SavePreferences(); statusLabel.Text=favoriteVenueKeys.Count+" favorite venues saved."; }
+        { if(string.IsNullOrWhiteSpace(lastTracksFolder)||!Directory.Exists(lastTracksFolder)){MessageBox.Show("Use Select Tracks Folder once so the program knows your tracks folder.");return;} var allVersions=LoadSeasonGeneratorCandidates(lastTracksFolder,false,out _,out _).GroupBy(NormalizeVenueKey).Select(g=>g.First()).OrderBy(t=>t.TrackName).ToList(); Form f=new Form { Text="Favorite Tracks", Icon=LoadAppIcon(), StartPosition=FormStartPosition.CenterParent, ClientSize=new Size(430,540)}; CheckedListBox venues=new CheckedListBox { CheckOnClick=true, Location=new Point(12,12), Size=new Size(406,470)}; foreach(TrackEntry v in allVersions) venues.Items.Add(v,favoriteVenueKeys.Contains(NormalizeVenueKey(v))); venues.DisplayMember="TrackName"; f.Controls.Add(venues); Button ok=new Button { Text="Save", DialogResult=DialogResult.OK, Location=new Point(244,496), Size=new Size(82,30)}; Button cancel=new Button { Text="Cancel", DialogResult=DialogResult.Cancel, Location=new Point(336,496), Size=new Size(82,30)}; f.Controls.Add(ok); f.Controls.Add(cancel); f.AcceptButton=ok; f.CancelButton=cancel; ApplyDarkTheme(f); if(f.ShowDialog(this)!=DialogResult.OK) return; favoriteVenueKeys.Clear(); foreach(TrackEntry checkedVenue in venues.CheckedItems) favoriteVenueKeys.Add(NormalizeVenueKey(checkedVenue)); SavePreferences(); statusLabel.Text=favoriteVenueKeys.Count+" favorite venues saved."; }
         private void AddOneCustomTrack()
         {
             if(!AllowHistoricalStructureChange()) return;
@@ -239,6 +239,7 @@ namespace NR2003SeasonBuilder
                     if(pick.ShowDialog(this)!=DialogResult.OK) return;
                     lastTracksFolder=pick.SelectedPath;
                     SavePreferences();
+                    UpdateSeasonGeneratorSourceLabel(null);
                 }
             }
 
@@ -317,6 +318,7 @@ namespace NR2003SeasonBuilder
                     if(pick.ShowDialog(dialog)!=DialogResult.OK) return;
                     lastTracksFolder=pick.SelectedPath;
                     SavePreferences();
+                    UpdateSeasonGeneratorSourceLabel(null);
                     loadFolders();
                 }
             };
@@ -359,7 +361,7 @@ namespace NR2003SeasonBuilder
         private void CustomGridMouseMove(object sender,MouseEventArgs e)
         { if(historicalSeasonMode) return; if(e.Button==MouseButtons.Left&&dragRowIndex>=0&&dragRowIndex<customTracks.Count) customGrid.DoDragDrop(customTracks[dragRowIndex],DragDropEffects.Move); }
         private void CustomGridDragDrop(object sender,DragEventArgs e)
-        { if(!AllowHistoricalStructureChange()) return; if(!e.Data.GetDataPresent(typeof(TrackEntry))) return; Point p=customGrid.PointToClient(new Point(e.X,e.Y)); int drop=customGrid.HitTest(p.X,p.Y).RowIndex; if(drop<0) drop=customTracks.Count-1; TrackEntry item=(TrackEntry)e.Data.GetData(typeof(TrackEntry)); int old=customTracks.IndexOf(item); if(old<0||old==drop) return; customTracks.RemoveAt(old); if(drop>old) drop--; customTracks.Insert(drop,item); RefreshCustomOrder(); }
+        { if(!AllowHistoricalStructureChange()) return; if(!e.Data.GetDataPresent(typeof(TrackEntry))) return; Point p=customGrid.PointToClient(new Point(e.X,e.Y)); int drop=customGrid.HitTest(p.X,p.Y).RowIndex; if(drop<0) drop=customTracks.Count; TrackEntry item=(TrackEntry)e.Data.GetData(typeof(TrackEntry)); int old=customTracks.IndexOf(item); if(old<0||old==drop) return; customTracks.RemoveAt(old); if(drop>old) drop--; customTracks.Insert(drop,item); RefreshCustomOrder(); }
         private void ClearCustom()
         { if(!AllowHistoricalStructureChange()) return; SetHistoricalSeasonMode(false); customTracks.Clear(); customPaths.Clear(); customRaceCount.Value=1; }
         private List<TrackEntry> LoadInstalledTrackPool()
