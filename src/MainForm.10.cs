@@ -126,14 +126,18 @@ namespace NR2003SeasonBuilder
             else MessageBox.Show(this, "No matching track folder is available in Deactivated Tracks or Archive Library.", "Track Manager", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
-        private async void PerformSelectedTrackBatchAction(string requestedAction)
+        /// <summary>
+        /// Runs Activate, Reactivate or Deactivate on the List view's selected rows, or on the given
+        /// rows when a single-row action passes its own.
+        /// </summary>
+        private async void PerformSelectedTrackBatchAction(string requestedAction, List<TrackLibraryRow> rows = null)
         {
             requestedAction = requestedAction ?? "";
             if (!string.Equals(requestedAction, "Activate", StringComparison.OrdinalIgnoreCase)
                 && !string.Equals(requestedAction, "Reactivate", StringComparison.OrdinalIgnoreCase)
                 && !string.Equals(requestedAction, "Deactivate", StringComparison.OrdinalIgnoreCase))
                 return;
-            if (trackVenueListGrid == null || trackVenueListGrid.IsDisposed || !trackVenueListGrid.Visible) return;
+            if (rows == null && (trackVenueListGrid == null || trackVenueListGrid.IsDisposed || !trackVenueListGrid.Visible)) return;
             if (IsTrackManagerExternalMode())
             {
                 MessageBox.Show(this, "Batch Activate, Deactivate, and Reactivate are unavailable in External Management mode.", "Track Manager", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -141,7 +145,7 @@ namespace NR2003SeasonBuilder
             }
             // Only rows whose current primary action matches the request are kept. A mixed
             // selection therefore acts only on the tracks that fit the action.
-            List<TrackLibraryRow> selected = SelectedTrackManagerRows(trackVenueListGrid)
+            List<TrackLibraryRow> selected = (rows ?? SelectedTrackManagerRows(trackVenueListGrid))
                 .Where(row => row != null && !row.IsPhysicalCopyProjection && string.Equals(TrackManagerPrimaryActionText(row), requestedAction, StringComparison.OrdinalIgnoreCase))
                 .ToList();
             if (selected.Count == 0)

@@ -295,7 +295,7 @@ namespace NR2003SeasonBuilder
             bool loaded = false;
             string fantasyRepairMarker = PortableDataStore.PathFor("fantasy_detection_v2_repair.done");
             // The marker file makes the repair of manual positive fantasy flags run once. It is
-            // written only after a successful load.
+            // written after a successful load, or at once when no metadata file exists yet.
             bool repairLegacyManualFantasyFlags = !File.Exists(fantasyRepairMarker);
             bool repairedManualFantasyFlags = false;
             bool metadataChanged = false;
@@ -392,6 +392,13 @@ namespace NR2003SeasonBuilder
             // Runs when the JSON file is absent, unreadable, or holds no track list.
             if (!loaded)
             {
+                // Without a metadata file there is nothing to repair, so a Fantasy mark saved from
+                // now on is never cleared by the repair on the next start.
+                if (repairLegacyManualFantasyFlags && !File.Exists(TrackMetadataJsonPath))
+                {
+                    try { File.WriteAllText(fantasyRepairMarker, "Fantasy detection v2 positive-override repair completed.", Encoding.UTF8); }
+                    catch { }
+                }
                 // Migration from the legacy TSV sidecars.
                 LoadTrackTypeOverrides();
                 LoadFantasyOverrides();

@@ -391,7 +391,7 @@ namespace NR2003SeasonBuilder
             // called after row or hidden-set changes or this returns stale lists.
             IEnumerable<TrackLibraryRow> rows = CachedMainTrackManagerPhysicalRows(source);
             if (trackManagerDuplicateOnly)
-                rows = rows.Where(row => !string.IsNullOrWhiteSpace(row.PhysicalPath) && exactDuplicatePaths.Contains(row.PhysicalPath));
+                rows = rows.Where(row => !string.IsNullOrWhiteSpace(row.PhysicalPath) && exactDuplicatePaths.Contains(NormalizeTrackPath(row.PhysicalPath)));
             return rows;
         }
 

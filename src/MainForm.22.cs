@@ -464,7 +464,11 @@ namespace NR2003SeasonBuilder {
                 List<string> paths = trackManagerAllRows.Select(PreferredExistingTrackPath).Where(path => !string.IsNullOrWhiteSpace(path) && Directory.Exists(path)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 HashSet<string> duplicates = await Task.Run(() => FindExactDuplicatePaths(paths));
                 exactDuplicatePaths.Clear();
-                foreach (string path in duplicates) exactDuplicatePaths.Add(path);
+                // Each track is compared by one folder, so every folder of a duplicate track is
+                // marked (normalized), and each view finds its own copy of it.
+                foreach (TrackLibraryRow row in trackManagerAllRows.Where(row => duplicates.Contains(PreferredExistingTrackPath(row))))
+                    foreach (string path in new[] { row.PhysicalPath, row.LibraryPath, row.ActivePath, row.DeactivatedPath })
+                        if (!string.IsNullOrWhiteSpace(path)) exactDuplicatePaths.Add(NormalizeTrackPath(path));
                 trackManagerDuplicateOnly = true;
                 ShowVenueBrowser();
                 statusLabel.Text = duplicates.Count == 0 ? "No exact duplicate track folders found." : duplicates.Count.ToString() + " exact duplicate folders found.";

@@ -308,8 +308,8 @@ namespace NR2003SeasonBuilder
                     if (!string.IsNullOrWhiteSpace(preferredPath)) Clipboard.SetText(preferredPath);
                 });
                 versionMenu.Items.Add("Copy Folder Name", null, delegate(object menuSender, EventArgs menuEvent) {
-                    // A null folder becomes an empty string here.
-                    Clipboard.SetText(selectedRow.Folder ?? "");
+                    // Nothing is copied for a row without a folder name, for the same reason.
+                    if (!string.IsNullOrWhiteSpace(selectedRow.Folder)) Clipboard.SetText(selectedRow.Folder);
                 });
                 versionMenu.Items.Add(new ToolStripSeparator());
                 // Physical-copy rows get only disabled info lines instead of a lifecycle action.
