@@ -726,13 +726,23 @@ namespace NR2003SeasonBuilder
         private void ApplyHistoricalFilter()
         {
             string search = Normalize(historicalSearch.Text);
+            List<DataGridViewRow> hidden = new List<DataGridViewRow>();
             foreach (DataGridViewRow row in historicalGrid.Rows)
             {
                 HistoricalRow item = row.DataBoundItem as HistoricalRow;
                 if (item == null) continue;
                 string hay = Normalize(item.RaceName + " " + item.Venue + " " + item.MatchedFolder + " " + item.Surface + " " + item.MatchStatus);
-                row.Visible = search.Length == 0 || hay.Contains(search);
+                if (search.Length == 0 || hay.Contains(search)) row.Visible = true;
+                else hidden.Add(row);
             }
+
+            // The grid refuses to hide the row at the binding position, so the current cell first
+            // moves to the first row still shown. When no row matches, that one row stays shown.
+            CurrencyManager currency = (CurrencyManager)BindingContext[historicalRows];
+            DataGridViewCell shownCell = historicalGrid.Rows.Cast<DataGridViewRow>().Where(row => row.Visible && !hidden.Contains(row))
+                .SelectMany(row => row.Cells.Cast<DataGridViewCell>()).FirstOrDefault(cell => cell.Visible);
+            if (shownCell != null && hidden.Any(row => row.Index == currency.Position)) historicalGrid.CurrentCell = shownCell;
+            foreach (DataGridViewRow row in hidden.Where(row => row.Index != currency.Position)) row.Visible = false;
         }
 
         /// <summary>

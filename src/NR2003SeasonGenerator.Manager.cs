@@ -40,8 +40,8 @@ namespace NR2003SeasonBuilder
             b.AppendLine(); b.AppendLine("STATUS: " + row.MatchStatus + "   SCORE: " + row.MatchScore);
             b.AppendLine("WHY: " + (String.IsNullOrWhiteSpace(row.MatchReason) ? "No match explanation available." : row.MatchReason));
             b.AppendLine();
-            if (track == null) { b.AppendLine("SUGGESTION:"); b.AppendLine("Choose an installed track from the Matched Track dropdown. Pick the version that represents this venue and era best."); }
-            else { b.AppendLine("SELECTED TRACK:"); b.AppendLine(track.TrackFolder); b.AppendLine(track.TrackName); if (!String.IsNullOrWhiteSpace(track.Location)) b.AppendLine(track.Location); b.AppendLine("track.ini default: " + track.Laps + " laps"); b.AppendLine(); b.AppendLine(row.MatchStatus == "Review" ? "SUGGESTION: Confirm this is the version you want. A yellow row is usable, but the automatic match was not strong enough to trust blindly." : "SUGGESTION: This looks like a strong match. You can still choose another track version from the dropdown."); }
+            if (track == null) { b.AppendLine("SUGGESTION:"); b.AppendLine("Choose an installed track with Change... on this row. Pick the version that represents this venue and era best."); }
+            else { b.AppendLine("SELECTED TRACK:"); b.AppendLine(track.TrackFolder); b.AppendLine(track.TrackName); if (!String.IsNullOrWhiteSpace(track.Location)) b.AppendLine(track.Location); b.AppendLine("track.ini default: " + track.Laps + " laps"); b.AppendLine(); b.AppendLine(row.MatchStatus == "Review" ? "SUGGESTION: Confirm this is the version you want. A yellow row is usable, but the automatic match was not strong enough to trust blindly." : "SUGGESTION: This looks like a strong match. You can still choose another track version with Change... on this row."); }
             trackPreview.Text = b.ToString();
         }
 
