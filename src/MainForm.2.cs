@@ -601,6 +601,10 @@ namespace NR2003SeasonBuilder
             bool managedContentRetired = deactivatedPathChanged && (hadDetectedRows || deactivatedContentChanged);
             trackManagerSourceChangeRenderPending = primarySourcePathsChanged;
             SelectPrimaryTab(1);
+            // The index of the old folders is dropped before the rescan below, so none of its
+            // rows, cards or view states outlive the change.
+            if (!trackManagerScanInProgress && (primarySourcePathsChanged || managedContentRetired))
+                ResetTrackManagerRowsAfterPreferenceChange();
             // A pure mode change with unchanged paths does not rescan. The existing index is kept
             // and only the visible grids are redrawn.
             bool shouldScan = !trackManagerLoadedOnce || primarySourcePathsChanged || managedContentRetired;

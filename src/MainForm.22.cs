@@ -373,7 +373,9 @@ namespace NR2003SeasonBuilder {
             int previousTabIndex = primaryTabs.SelectedIndex;
             try {
                 primaryTabs.SelectedIndex = 1;
-                IntPtr trackManagerHandle = this.Handle;
+                // The tab control's window (and with it the form's) is made before the page's:
+                // a page made first is left outside the tab control under Mono and never shows.
+                IntPtr trackManagerHandle = primaryTabs.Handle;
                 ForceCreateControlTree(primaryTabs.TabPages[1]);
                 primaryTabs.TabPages[1].PerformLayout();
                 trackVenuePanel.PerformLayout();

@@ -445,11 +445,12 @@ namespace NR2003SeasonBuilder
             statusProgress.Value = 100;
             statusProgress.Visible = true;
             // The reset is posted through BeginInvoke and awaits a delay, so the full bar stays
-            // visible for about 0.7 seconds without blocking the UI thread. The continuation runs
-            // on the UI thread, which keeps the write to Value legal.
+            // visible for about 0.7 seconds and is then hidden, without blocking the UI thread. The
+            // continuation runs on the UI thread, which keeps the writes legal.
             BeginInvoke(new Action(async delegate {
                 await Task.Delay(700);
                 statusProgress.Value = 0;
+                statusProgress.Visible = false;
             }));
         }
 
