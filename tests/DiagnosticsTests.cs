@@ -98,26 +98,11 @@ namespace NR2003SeasonBuilder.Tests
         [Fact]
         public void OpenDiagnosticsFolderReachesTheExplorerStandIn()
         {
-            string stubs = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs.TrimEnd(Path.DirectorySeparatorChar));
-            string log = Path.Combine(Path.GetTempPath(), "nrsg-stub-" + Guid.NewGuid().ToString("N") + ".log");
-            string path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + Path.PathSeparator + path);
-            Environment.SetEnvironmentVariable("NRSG_STUB_LOG", log);
-            try
+            Diagnostics("Open Diagnostics Folder", null, (form, logs) =>
             {
-                Diagnostics("Open Diagnostics Folder", null, (form, logs) =>
-                {
-                    UiTest.WaitFor(() => File.Exists(log));
-                    Assert.Equal(new[] { logs }, File.ReadAllLines(log));
-                });
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("PATH", path);
-                Environment.SetEnvironmentVariable("NRSG_STUB_LOG", null);
-                File.Delete(log);
-            }
+                UiTest.WaitFor(() => UiTest.StubCalls().Length > 0);
+                Assert.Equal(new[] { logs }, UiTest.StubCalls());
+            });
         }
 
         private static string[] ExportReport(string button, string pattern, Action<MainForm, string> prepare = null)

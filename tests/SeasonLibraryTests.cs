@@ -223,27 +223,14 @@ namespace NR2003SeasonBuilder.Tests
         public void OpenSelectedTrackFolderStartsExplorerOnTheMatchedFolder()
         {
             string tracks = MakeTracks();
-            string bin = TestTracks.NewRoot();
-            string log = Path.Combine(bin, "explorer.log");
-            File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\necho \"$@\" >> '" + log + "'\n");
-            Process.Start("chmod", "+x \"" + Path.Combine(bin, "explorer.exe") + "\"").WaitForExit();
-            string path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
-            try
+            OnTab(tracks, (form, page) =>
             {
-                OnTab(tracks, (form, page) =>
-                {
-                    Build(page);
-                    Grid(form).CurrentCell = Grid(form).Rows[0].Cells[0];
-                    UiTest.Call(form, "OpenSelectedTrackFolder");
-                    UiTest.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Length > 0);
-                    Assert.Equal(Path.Combine(tracks, "daytona"), File.ReadAllText(log).Trim());
-                });
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("PATH", path);
-            }
+                Build(page);
+                Grid(form).CurrentCell = Grid(form).Rows[0].Cells[0];
+                UiTest.Call(form, "OpenSelectedTrackFolder");
+                UiTest.WaitFor(() => UiTest.StubCalls().Length > 0);
+                Assert.Equal(new[] { Path.Combine(tracks, "daytona") }, UiTest.StubCalls());
+            });
         }
 
         [Fact]

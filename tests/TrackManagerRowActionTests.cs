@@ -15,24 +15,6 @@ namespace NR2003SeasonBuilder.Tests
     /// </summary>
     public class TrackManagerRowActionTests
     {
-        private static readonly string LaunchLog;
-
-        /// <summary>
-        /// Stand-ins for explorer.exe and notepad.exe, first on PATH, log each start.
-        /// </summary>
-        static TrackManagerRowActionTests()
-        {
-            string bin = TestTracks.NewRoot();
-            LaunchLog = Path.Combine(bin, "launch.log");
-            foreach (string name in new[] { "explorer.exe", "notepad.exe" })
-            {
-                string script = Path.Combine(bin, name);
-                File.WriteAllText(script, "#!/bin/sh\necho \"" + name + " $*\" >> \"" + LaunchLog + "\"\n");
-                System.Diagnostics.Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
-            }
-            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        }
-
         private sealed class Library
         {
             public string Archive, Active, Deactivated;
@@ -164,9 +146,9 @@ namespace NR2003SeasonBuilder.Tests
             grid.EndEdit();
         }
 
-        private static bool Launched(string program, string path)
+        private static bool Launched(string path)
         {
-            return File.Exists(LaunchLog) && File.ReadAllLines(LaunchLog).Contains(program + " " + path);
+            return UiTest.StubCalls().Contains(path);
         }
 
         /// <summary>
@@ -244,7 +226,7 @@ namespace NR2003SeasonBuilder.Tests
                 {
                     ClickCell(form, SelectRow(form, "alpha"), "TrackAction");
                     Assert.StartsWith("External Track Management: External Management Mode is enabled.", dialogs.Seen.Single());
-                    UiTest.WaitFor(() => Launched("explorer.exe", archived) && Launched("explorer.exe", library.Active));
+                    UiTest.WaitFor(() => Launched(archived) && Launched(library.Active));
                     Assert.Empty(Directory.GetDirectories(library.Active));
                 }
             }, "External");
@@ -295,13 +277,13 @@ namespace NR2003SeasonBuilder.Tests
                     ClickMenu(grid, "Copy Folder Name");
                     Assert.Equal("alpha", Clipboard.GetText());
                     ClickMenu(grid, "Open Folder");
-                    UiTest.WaitFor(() => Launched("explorer.exe", folder));
+                    UiTest.WaitFor(() => Launched(folder));
                     ClickMenu(grid, "Properties...");
                     Assert.Contains(folder, dialogs.Seen.Last());
 
                     ClickMenu(grid, "Edit track.ini");
                     Assert.Equal(original, File.ReadAllText(Path.Combine(folder, "track(O).ini")));
-                    UiTest.WaitFor(() => Launched("notepad.exe", ini));
+                    UiTest.WaitFor(() => Launched(ini));
                     File.WriteAllText(ini, original.Replace("1 miles", "2 miles"));
                     ClickMenu(grid, "Restore Original track.ini");
                     Assert.Equal(original, File.ReadAllText(ini));
@@ -359,7 +341,7 @@ namespace NR2003SeasonBuilder.Tests
                 DataGridView grid = SelectRow(form, "alpha");
                 typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic)
                     .Invoke(grid, new object[] { new DataGridViewCellEventArgs(grid.Columns["Folder"].Index, SelectedIndex(grid)) });
-                UiTest.WaitFor(() => Launched("explorer.exe", folder));
+                UiTest.WaitFor(() => Launched(folder));
             });
         }
 

@@ -21,9 +21,20 @@ namespace NR2003SeasonBuilder.Tests
         // Every test runs on this one STA thread: Mono binds the Windows Forms message context,
         // and with it timers and await continuations, to the first thread that makes one.
         private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+        private static bool stuck;
+
+        /// <summary>
+        /// The repository's stubs/ (explorer.exe, notepad.exe stand-ins) go first on PATH, as in the
+        /// README's start command; each call they record lands in this file.
+        /// </summary>
+        public static readonly string StubLog = Path.Combine(Path.GetTempPath(), "nrsg-stubs-" + Guid.NewGuid().ToString("N") + ".log");
 
         static UiTest()
         {
+            string repo = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(repo, "stubs"))) repo = Path.GetDirectoryName(repo.TrimEnd(Path.DirectorySeparatorChar));
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(repo, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("NRSG_STUB_LOG", StubLog);
             Thread thread = new Thread(delegate() { foreach (Action action in Work.GetConsumingEnumerable()) action(); });
             thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
@@ -39,6 +50,7 @@ namespace NR2003SeasonBuilder.Tests
                 {
                     try
                     {
+                        File.Delete(StubLog);
                         string data = PortableDataStore.DataDirectory;
                         if (Directory.Exists(data)) Directory.Delete(data, true);
                         PortableDataStore.EnsureInitialized();
@@ -54,7 +66,13 @@ namespace NR2003SeasonBuilder.Tests
                     catch (Exception ex) { failure = ex; }
                     finally { done.Set(); }
                 });
-                done.WaitOne();
+                // A window left waiting (an unanswered dialog) fails the run instead of hanging it;
+                // later tests cannot use the blocked thread, so they fail at once.
+                if (stuck || !done.WaitOne(TimeSpan.FromMinutes(2)))
+                {
+                    stuck = true;
+                    throw new TimeoutException("The test's window did not finish within 2 minutes.");
+                }
             }
             if (failure != null) throw new Exception(failure.ToString(), failure);
         }
@@ -71,6 +89,14 @@ namespace NR2003SeasonBuilder.Tests
                 Application.DoEvents();
                 Thread.Sleep(10);
             }
+        }
+
+        /// <summary>
+        /// The paths the stand-ins were asked to open during the current test, one per call.
+        /// </summary>
+        public static string[] StubCalls()
+        {
+            return File.Exists(StubLog) ? File.ReadAllLines(StubLog) : new string[0];
         }
 
         public static T Field<T>(object target, string name)
