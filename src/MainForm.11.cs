@@ -511,81 +511,92 @@ namespace NR2003SeasonBuilder
         /// </summary>
         void ReconcileKnownTrackManagerAvailabilityFromFileSystem()
         {
-            string activePath = savedActiveTracksFolder ?? "";
-            string deactivatedPath = savedDeactivatedTracksFolder ?? "";
             bool identityUpgradeRequired = false;
             foreach (TrackLibraryRow row in trackManagerAllRows)
             {
-                if (row == null || string.IsNullOrWhiteSpace(row.Folder)) continue;
-                if (!string.IsNullOrWhiteSpace(row.LibraryPath) && Directory.Exists(row.LibraryPath))
-                {
-                    string currentSignature = BuildTrackIdentitySignature(row.LibraryPath);
-                    // A missing signature is filled in from the current contents, and a full
-                    // identity upgrade is flagged for later.
-                    if (string.IsNullOrWhiteSpace(row.IdentitySignature))
-                    {
-                        row.IdentitySignature = currentSignature;
-                        identityUpgradeRequired = true;
-                    }
-                    else if (!string.IsNullOrWhiteSpace(currentSignature) && !IdentitySignaturesCompatible(row.IdentitySignature, currentSignature))
-                    {
-                        identityUpgradeRequired = true;
-                        row.CopyMismatch = true;
-                        row.CopyWarning = "The archived folder contents changed since the cached index was created. Refresh Tracks before moving this track.";
-                    }
-                }
-                else if (!string.IsNullOrWhiteSpace(row.LibraryPath)) row.LibraryPath = null;
-                try
-                {
-                    string expectedActive = !string.IsNullOrWhiteSpace(activePath) && Directory.Exists(activePath)
-                        ? Path.Combine(activePath, row.Folder)
-                        : "";
-                    if (expectedActive.Length > 0 && Directory.Exists(expectedActive))
-                    {
-                        // A same-named folder in the active root is accepted only when its
-                        // contents match the identity, or when there is no identity to check yet.
-                        if (string.IsNullOrWhiteSpace(row.IdentitySignature) || TrackPathMatchesIdentity(row, expectedActive))
-                        {
-                            row.ActivePath = expectedActive;
-                            if (string.IsNullOrWhiteSpace(row.IdentitySignature)) identityUpgradeRequired = true;
-                        }
-                        else
-                        {
-                            row.ActivePath = null;
-                            identityUpgradeRequired = true;
-                        }
-                    }
-                    else if (string.IsNullOrWhiteSpace(row.ActivePath) || !Directory.Exists(row.ActivePath) || !TrackPathMatchesIdentity(row, row.ActivePath)) row.ActivePath = null;
-                }
-                catch { row.ActivePath = null; }
-
-                try
-                {
-                    string expectedDeactivated = !string.IsNullOrWhiteSpace(deactivatedPath) && Directory.Exists(deactivatedPath)
-                        ? Path.Combine(deactivatedPath, row.Folder)
-                        : "";
-                    if (expectedDeactivated.Length > 0 && Directory.Exists(expectedDeactivated))
-                    {
-                        if (string.IsNullOrWhiteSpace(row.IdentitySignature) || TrackPathMatchesIdentity(row, expectedDeactivated))
-                        {
-                            row.DeactivatedPath = expectedDeactivated;
-                            if (string.IsNullOrWhiteSpace(row.IdentitySignature)) identityUpgradeRequired = true;
-                        }
-                        else
-                        {
-                            row.DeactivatedPath = null;
-                            identityUpgradeRequired = true;
-                        }
-                    }
-                    else if (string.IsNullOrWhiteSpace(row.DeactivatedPath) || !Directory.Exists(row.DeactivatedPath) || !TrackPathMatchesIdentity(row, row.DeactivatedPath)) row.DeactivatedPath = null;
-                }
-                catch { row.DeactivatedPath = null; }
-                UpdateTrackRowAvailability(row);
+                if (ReconcileTrackRowAvailabilityFromFileSystem(row)) identityUpgradeRequired = true;
             }
             // The global flag is only ever set here, never cleared, so an earlier upgrade request
             // is preserved.
             if (identityUpgradeRequired) trackManagerIdentityUpgradeRequired = true;
             MarkFolderIdentityConflicts(trackManagerAllRows);
+        }
+
+        /// <summary>
+        /// Rechecks one row against the disk as ReconcileKnownTrackManagerAvailabilityFromFileSystem
+        /// does for every row. Returns true when an identity upgrade is needed.
+        /// </summary>
+        bool ReconcileTrackRowAvailabilityFromFileSystem(TrackLibraryRow row)
+        {
+            string activePath = savedActiveTracksFolder ?? "";
+            string deactivatedPath = savedDeactivatedTracksFolder ?? "";
+            bool identityUpgradeRequired = false;
+            if (row == null || string.IsNullOrWhiteSpace(row.Folder)) return false;
+            if (!string.IsNullOrWhiteSpace(row.LibraryPath) && Directory.Exists(row.LibraryPath))
+            {
+                string currentSignature = BuildTrackIdentitySignature(row.LibraryPath);
+                // A missing signature is filled in from the current contents, and a full
+                // identity upgrade is flagged for later.
+                if (string.IsNullOrWhiteSpace(row.IdentitySignature))
+                {
+                    row.IdentitySignature = currentSignature;
+                    identityUpgradeRequired = true;
+                }
+                else if (!string.IsNullOrWhiteSpace(currentSignature) && !IdentitySignaturesCompatible(row.IdentitySignature, currentSignature))
+                {
+                    identityUpgradeRequired = true;
+                    row.CopyMismatch = true;
+                    row.CopyWarning = "The archived folder contents changed since the cached index was created. Refresh Tracks before moving this track.";
+                }
+            }
+            else if (!string.IsNullOrWhiteSpace(row.LibraryPath)) row.LibraryPath = null;
+            try
+            {
+                string expectedActive = !string.IsNullOrWhiteSpace(activePath) && Directory.Exists(activePath)
+                    ? Path.Combine(activePath, row.Folder)
+                    : "";
+                if (expectedActive.Length > 0 && Directory.Exists(expectedActive))
+                {
+                    // A same-named folder in the active root is accepted only when its
+                    // contents match the identity, or when there is no identity to check yet.
+                    if (string.IsNullOrWhiteSpace(row.IdentitySignature) || TrackPathMatchesIdentity(row, expectedActive))
+                    {
+                        row.ActivePath = expectedActive;
+                        if (string.IsNullOrWhiteSpace(row.IdentitySignature)) identityUpgradeRequired = true;
+                    }
+                    else
+                    {
+                        row.ActivePath = null;
+                        identityUpgradeRequired = true;
+                    }
+                }
+                else if (string.IsNullOrWhiteSpace(row.ActivePath) || !Directory.Exists(row.ActivePath) || !TrackPathMatchesIdentity(row, row.ActivePath)) row.ActivePath = null;
+            }
+            catch { row.ActivePath = null; }
+
+            try
+            {
+                string expectedDeactivated = !string.IsNullOrWhiteSpace(deactivatedPath) && Directory.Exists(deactivatedPath)
+                    ? Path.Combine(deactivatedPath, row.Folder)
+                    : "";
+                if (expectedDeactivated.Length > 0 && Directory.Exists(expectedDeactivated))
+                {
+                    if (string.IsNullOrWhiteSpace(row.IdentitySignature) || TrackPathMatchesIdentity(row, expectedDeactivated))
+                    {
+                        row.DeactivatedPath = expectedDeactivated;
+                        if (string.IsNullOrWhiteSpace(row.IdentitySignature)) identityUpgradeRequired = true;
+                    }
+                    else
+                    {
+                        row.DeactivatedPath = null;
+                        identityUpgradeRequired = true;
+                    }
+                }
+                else if (string.IsNullOrWhiteSpace(row.DeactivatedPath) || !Directory.Exists(row.DeactivatedPath) || !TrackPathMatchesIdentity(row, row.DeactivatedPath)) row.DeactivatedPath = null;
+            }
+            catch { row.DeactivatedPath = null; }
+            UpdateTrackRowAvailability(row);
+            return identityUpgradeRequired;
         }
 
         /// <summary>

@@ -137,7 +137,7 @@ namespace NR2003SeasonBuilder.Tests
                 {
                     timer.Tick += delegate
                     {
-                        Form[] open = Application.OpenForms.Cast<Form>().Where(candidate => candidate != form).ToArray();
+                        Form[] open = Application.OpenForms.Cast<Form>().Where(candidate => candidate != form && candidate.Visible).ToArray();
                         Form dialog = open.FirstOrDefault(candidate => Find(candidate, button) != null);
                         Form messageBox = open.FirstOrDefault(candidate => candidate != dialog);
                         if (messageBox != null) messageBox.Close();

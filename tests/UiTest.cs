@@ -62,6 +62,9 @@ namespace NR2003SeasonBuilder.Tests
                             body(form);
                             form.Close();
                         }
+                        // A window a test left open would otherwise stay in Application.OpenForms
+                        // and be taken for the next test's dialog.
+                        foreach (Form leftover in Application.OpenForms.Cast<Form>().ToList()) leftover.Dispose();
                     }
                     catch (Exception ex) { failure = ex; }
                     finally { done.Set(); }
