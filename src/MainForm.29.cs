@@ -35,36 +35,14 @@ namespace NR2003SeasonBuilder
                 }
             }
 
-            List<TrackEntry> candidates;
-            int usedCacheCount;
-            int refreshedTrackCount;
-            BeginStatusProgress("Checking installed tracks for the Season Generator...", false);
-            UseWaitCursor = true;
-            try
-            {
-                // The true argument and the two out counts report how many tracks came from the
-                // cache and how many were rescanned. The finally block clears the wait cursor even
-                // if loading throws.
-                candidates = LoadSeasonGeneratorCandidates(lastTracksFolder, true, out usedCacheCount, out refreshedTrackCount);
-            }
-            finally
-            {
-                UseWaitCursor = false;
-            }
+            List<TrackEntry> candidates = LoadSeasonGeneratorCandidatesWithStatus();
             // With an empty candidate list there is nothing to generate, so the dialog is never
             // built.
             if (candidates.Count == 0)
             {
-                UpdateStatusProgress("No usable NR2003 tracks were found.", 0);
                 MessageBox.Show("No usable NR2003 track folders were found.");
                 return;
             }
-            // The status text depends on whether anything was rescanned. For example, 40
-            // candidates with 35 reused and 5 refreshed gives "40 installed tracks — 35 reused, 5
-            // refreshed".
-            EndStatusProgress(refreshedTrackCount > 0
-                ? "Loaded " + candidates.Count + " installed tracks — " + usedCacheCount + " reused, " + refreshedTrackCount + " refreshed."
-                : "Loaded " + candidates.Count + " installed tracks from cache.");
             RefreshHistoricalMatchChoices();
             RefreshCustomTrackFolderChoices();
 
