@@ -20,6 +20,28 @@ namespace NR2003SeasonBuilder
     public sealed partial class MainForm : Form, IMessageFilter
     {
         /// <summary>
+        /// Paints tag badges left to right from x and marks the cell as painted.
+        /// </summary>
+        private static void DrawTagBadges(DataGridViewCellPaintingEventArgs e, List<KeyValuePair<string, Color>> tags, int x, int y, int tagWidth, int tagHeight, int tagGap)
+        {
+            using (Font tagFont = new Font("Segoe UI", 8f, FontStyle.Bold))
+            {
+                foreach (KeyValuePair<string, Color> tag in tags)
+                {
+                    // Badges that would cross the right edge (3px margin) are dropped rather
+                    // than clipped; nothing shows that tags were hidden.
+                    if (x + tagWidth > e.CellBounds.Right - 3) break;
+                    Rectangle tagRect = new Rectangle(x, y, tagWidth, tagHeight);
+                    using (Brush brush = new SolidBrush(tag.Value)) e.Graphics.FillRectangle(brush, tagRect);
+                    TextRenderer.DrawText(e.Graphics, tag.Key, tagFont, tagRect, Color.White,
+                        TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
+                    x += tagWidth + tagGap;
+                }
+            }
+            e.Handled = true;
+        }
+
+        /// <summary>
         /// Owner-draws four kinds of Track Manager cell: the split status/action button, tag
         /// badges, star ratings, and the type/surface swatch columns. Each custom branch sets
         /// e.Handled so the grid skips its default painting; any other column returns early and
@@ -121,21 +143,7 @@ namespace NR2003SeasonBuilder
                 int groupWidth = tags.Count == 0 ? 0 : tags.Count * tagWidth + (tags.Count - 1) * tagGap;
                 int x = e.CellBounds.Left + Math.Max(4, (e.CellBounds.Width - groupWidth) / 2);
                 int y = e.CellBounds.Top + Math.Max(2, (e.CellBounds.Height - tagHeight) / 2);
-                using (Font tagFont = new Font("Segoe UI", 8f, FontStyle.Bold))
-                {
-                    foreach (KeyValuePair<string, Color> tag in tags)
-                    {
-                        // Badges that would cross the right edge (3px margin) are dropped rather
-                        // than clipped; nothing shows that tags were hidden.
-                        if (x + tagWidth > e.CellBounds.Right - 3) break;
-                        Rectangle tagRect = new Rectangle(x, y, tagWidth, tagHeight);
-                        using (Brush brush = new SolidBrush(tag.Value)) e.Graphics.FillRectangle(brush, tagRect);
-                        TextRenderer.DrawText(e.Graphics, tag.Key, tagFont, tagRect, Color.White,
-                            TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
-                        x += tagWidth + tagGap;
-                    }
-                }
-                e.Handled = true;
+                DrawTagBadges(e, tags, x, y, tagWidth, tagHeight, tagGap);
                 return;
             }
 
