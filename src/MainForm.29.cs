@@ -555,6 +555,7 @@ namespace NR2003SeasonBuilder
                     return;
                 }
                 SetHistoricalSeasonMode(false);
+                historicalSeasonModified = false;
                 BeginStatusProgress("Generating season...", false);
                 UpdateStatusProgress("Preparing track-type and surface filters...", 8);
                 // DoEvents lets the status bar repaint between the steps, which run on the UI

@@ -118,10 +118,11 @@ namespace NR2003SeasonBuilder
                 // picking the wrong file leaves the current schedule untouched.
                 if (lines.Length == 0 || lines[0] != "NRSB1") { MessageBox.Show("This is not a valid project file."); return; }
                 historicalRows.Clear();
+                string name = null;
                 foreach (var line in lines.Skip(1))
                 {
                     var p = line.Split('\t');
-                    if (p[0] == "NAME" && p.Length > 1) { historicalSeasonName.Text = p[1]; continue; }
+                    if (p[0] == "NAME" && p.Length > 1) { name = p[1]; continue; }
                     if (p[0] == "YEAR" && p.Length > 1 && yearCombo.Items.Contains(p[1])) { yearCombo.SelectedItem = p[1]; continue; }
                     if (p[0] == "EVENT" && p.Length >= 9)
                     {
@@ -157,6 +158,8 @@ namespace NR2003SeasonBuilder
                         historicalRows.Add(row);
                     }
                 }
+                // The name is applied after the year, whose change handler fills in a default name.
+                if (name != null) historicalSeasonName.Text = name;
                 // Choices, colours and the filter are refreshed only after all rows are added,
                 // because they work across the whole list.
                 RefreshHistoricalMatchChoices();

@@ -164,6 +164,16 @@ namespace NR2003SeasonBuilder.Tests
                 // The lineup is locked, so Shuffle List refuses and says nothing of a shuffle.
                 Answer(() => Click(form, "Shuffle List"), ("Historical season is locked", box => box.DialogResult = DialogResult.OK));
                 Assert.NotEqual("Race list shuffled.", Status(form));
+
+                // A Balanced season generated after a modified historical one is a plain custom season.
+                Answer(() => Click(form, "Auto-fill Best Match"),
+                    ("Auto-fill missing historical tracks?", box => box.DialogResult = DialogResult.Yes),
+                    ("Best matches applied", box => box.DialogResult = DialogResult.OK));
+                GenerateWith(form, dialog => Choose(dialog, "Balanced", "Balanced"));
+                Assert.DoesNotContain("Historical", UiTest.Field<Label>(form, "customStats").Text);
+                string file = Path.Combine(TestTracks.NewRoot(), "balanced.nrsb");
+                Answer(() => MenuItem(form, "seasonGeneratorSeasonMenu", "Save Season").PerformClick(), ("Save As", dialog => AnswerFile(dialog, file)));
+                Assert.Contains("MODIFIED\tFalse", File.ReadAllLines(file));
             });
         }
 

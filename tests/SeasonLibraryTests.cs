@@ -192,9 +192,11 @@ namespace NR2003SeasonBuilder.Tests
                     File.ReadLines(file).Take(4));
 
                 Rows(form).Clear();
+                ComboBox year = UiTest.Field<ComboBox>(form, "yearCombo");
+                year.SelectedItem = "1997";
                 Answering(() => UiTest.Call(form, "LoadHistoricalProject"), FileName(file));
                 Assert.Equal(saved, Rows(form).Select(Describe));
-                Assert.Equal("My Season", name.Text);
+                Assert.Equal(("My Season", "1998"), (name.Text, year.SelectedItem));
                 Assert.StartsWith("loaded project; ", Rows(form)[0].MatchReason);
                 Assert.Equal(("Review", "Track not found in current scan"), (Rows(form)[1].MatchStatus, Rows(form)[1].MatchReason));
 
