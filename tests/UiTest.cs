@@ -35,6 +35,9 @@ namespace NR2003SeasonBuilder.Tests
             while (!Directory.Exists(Path.Combine(repo, "stubs"))) repo = Path.GetDirectoryName(repo.TrimEnd(Path.DirectorySeparatorChar));
             Environment.SetEnvironmentVariable("PATH", Path.Combine(repo, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("NRSG_STUB_LOG", StubLog);
+            // Mono's file dialogs open in the last folder used, else in Desktop; where neither
+            // exists a typed full path is refused and the dialog stays open.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
             Thread thread = new Thread(delegate() { foreach (Action action in Work.GetConsumingEnumerable()) action(); });
             thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
