@@ -177,12 +177,13 @@ namespace NR2003SeasonBuilder
             }
 
             // Matches "n" or "night" as a separate token, so a folder such as "bristol_n" counts
-            // as night.
+            // as night. "day" or "daytime" must stand as a word of its own, so "Daytona" gives no
+            // Day label.
             if (text.Contains("night") || Regex.IsMatch(text, @"(?:^|[ _-])n(?:ight)?(?:$|[ _-])"))
             {
                 parts.Add("Night");
             }
-            else if (text.Contains("day"))
+            else if (Regex.IsMatch(text, @"(?<![a-z])day(?:time)?(?![a-z])"))
             {
                 parts.Add("Day");
             }
@@ -404,7 +405,8 @@ namespace NR2003SeasonBuilder
             // Both names match in this one check, and the venue is then picked by whether "texas
             // world" appears in the text.
             if (ContainsAny(combinedNormalized, "texas motor speedway", "texas world speedway")) return combinedNormalized.Contains("texas world") ? "Texas World" : "Texas";
-            if (ContainsAny(combinedNormalized, "kansas speedway", "kansas")) return "Kansas";
+            // Matched at a word start, so "Arkansas" is not taken for Kansas.
+            if (Regex.IsMatch(combinedNormalized, @"\bkansas")) return "Kansas";
             if (ContainsAny(combinedNormalized, "iowa speedway", "iowa")) return "Iowa";
             if (ContainsAny(combinedNormalized, "milwaukee mile", "milwaukee")) return "Milwaukee";
             if (ContainsAny(combinedNormalized, "chicagoland speedway", "chicagoland")) return "Chicagoland";

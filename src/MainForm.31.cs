@@ -209,9 +209,9 @@ namespace NR2003SeasonBuilder
                 candidate=Regex.Replace(candidate.Trim(),@"\s+"," ");
                 if(candidate.Length==0) continue;
                 // A line must mention fantasy or fictional and must not negate it ("not a fantasy
-                // track") or set it false ("fantasy=0"). Only then are the stricter patterns
-                // tried.
-                if(Regex.IsMatch(candidate,@"\b(fantasy|fictional)\b") && !Regex.IsMatch(candidate,@"\b(not|isn'?t|isnt|never|non[- ]?)\s+(a\s+|an\s+)?(fantasy|fictional)\b") && !Regex.IsMatch(candidate,@"\b(fantasy|fictional)([_ -]?(track|venue|layout|course))?\s*[:=]\s*(0|false|no|n|off)\b"))
+                // track", "non-fantasy track") or set it false ("fantasy=0"). Only then are the
+                // stricter patterns tried.
+                if(Regex.IsMatch(candidate,@"\b(fantasy|fictional)\b") && !Regex.IsMatch(candidate,@"\b((not|isn'?t|isnt|never)\s+|non[- ]?\s*)(a\s+|an\s+)?(fantasy|fictional)\b") && !Regex.IsMatch(candidate,@"\b(fantasy|fictional)([_ -]?(track|venue|layout|course))?\s*[:=]\s*(0|false|no|n|off)\b"))
                 {
                     // In track.ini, key/value forms such as "type=fantasy" or "fantasy=1" also
                     // count. Prose is handled by the shared patterns below.
