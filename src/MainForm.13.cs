@@ -553,29 +553,30 @@ namespace NR2003SeasonBuilder
                     if (File.Exists(Path.Combine(current, "track.ini")))
                     {
                         found.Add(current);
-                        continue;
                     }
-
-                    foreach (string child in Directory.EnumerateDirectories(current))
+                    else
                     {
-                        try
+                        foreach (string child in Directory.EnumerateDirectories(current))
                         {
-                            // In the deactivated tree, the conflicts holding folder is skipped so
-                            // parked duplicates are not reported as tracks.
-                            if (string.Equals(sourceName, "deactivated", StringComparison.OrdinalIgnoreCase) &&
-                                string.Equals(Path.GetFileName(child), "_NRSG Conflicts", StringComparison.OrdinalIgnoreCase))
+                            try
                             {
-                                continue;
+                                // In the deactivated tree, the conflicts holding folder is skipped so
+                                // parked duplicates are not reported as tracks.
+                                if (string.Equals(sourceName, "deactivated", StringComparison.OrdinalIgnoreCase) &&
+                                    string.Equals(Path.GetFileName(child), "_NRSG Conflicts", StringComparison.OrdinalIgnoreCase))
+                                {
+                                    continue;
+                                }
+                                var childInfo = new DirectoryInfo(child);
+                                if ((childInfo.Attributes & FileAttributes.ReparsePoint) != 0)
+                                {
+                                    continue;
+                                }
+                                stack.Push(child);
                             }
-                            var childInfo = new DirectoryInfo(child);
-                            if ((childInfo.Attributes & FileAttributes.ReparsePoint) != 0)
+                            catch
                             {
-                                continue;
                             }
-                            stack.Push(child);
-                        }
-                        catch
-                        {
                         }
                     }
                 }

@@ -44,10 +44,12 @@ namespace NR2003SeasonBuilder
 
         private void InvalidateTrackManagerExactDuplicateVerification()
         {
+            // The generation is raised before the cache is cleared, so a fingerprint still being
+            // hashed from before the clear is not stored afterwards.
+            trackManagerExactDuplicateVerificationGeneration++;
             lock (trackManagerExactFolderFingerprintLock)
                 trackManagerExactFolderFingerprintCache.Clear();
             trackManagerVerifiedExactDuplicateHiddenPaths.Clear();
-            trackManagerExactDuplicateVerificationGeneration++;
             trackManagerExactDuplicateVerificationCompletedGeneration = -1;
         }
 
@@ -106,13 +108,15 @@ namespace NR2003SeasonBuilder
         /// Builds a content fingerprint "dirs:files:bytes:sha256" for a folder tree, so two folders
         /// match only when every relative name and every file's bytes agree. Results, including the
         /// empty string for failures, are cached per normalized root until exact-duplicate
-        /// verification is invalidated; a missing folder returns "" without caching.
+        /// verification is invalidated; a missing folder, or a result whose hashing overlapped an
+        /// invalidation, is returned without caching.
         /// </summary>
         private string TrackManagerExactFolderFingerprint(string path)
         {
             string root = NormalizeTrackPath(path);
             if (root.Length == 0 || !Directory.Exists(path)) return "";
             string cached;
+            int generation = trackManagerExactDuplicateVerificationGeneration;
             lock (trackManagerExactFolderFingerprintLock)
                 if (trackManagerExactFolderFingerprintCache.TryGetValue(root, out cached)) return cached ?? "";
             try
@@ -161,7 +165,7 @@ namespace NR2003SeasonBuilder
                     cached = directories.Count.ToString(CultureInfo.InvariantCulture) + ":" + files.Count.ToString(CultureInfo.InvariantCulture) + ":" + totalBytes.ToString(CultureInfo.InvariantCulture) + ":" + digest;
                 }
                 lock (trackManagerExactFolderFingerprintLock)
-                    trackManagerExactFolderFingerprintCache[root] = cached;
+                    if (generation == trackManagerExactDuplicateVerificationGeneration) trackManagerExactFolderFingerprintCache[root] = cached;
                 return cached;
             }
             catch
@@ -169,7 +173,7 @@ namespace NR2003SeasonBuilder
                 // Any I/O failure caches "" so the folder is not rescanned; callers treat "" as
                 // "never matches".
                 lock (trackManagerExactFolderFingerprintLock)
-                    trackManagerExactFolderFingerprintCache[root] = "";
+                    if (generation == trackManagerExactDuplicateVerificationGeneration) trackManagerExactFolderFingerprintCache[root] = "";
                 return "";
             }
         }

@@ -247,10 +247,12 @@ namespace NR2003SeasonBuilder
             for (int i = 0; i < venues.Count; i++)
             {
                 // A newer request has superseded this pass. The panel is made visible again before
-                // returning, because the next pass does its own clear.
+                // returning, because the next pass does its own clear. Status progress this pass
+                // began is ended, because the next pass may not show any.
                 if (renderVersion != trackManagerRenderVersion)
                 {
                     trackVenuePanel.Visible = true;
+                    if (showProgress) EndStatusProgress("Ready");
                     return;
                 }
 
@@ -285,6 +287,7 @@ namespace NR2003SeasonBuilder
             if (renderVersion != trackManagerRenderVersion)
             {
                 trackVenuePanel.Visible = true;
+                if (showProgress) EndStatusProgress("Ready");
                 return;
             }
 

@@ -138,7 +138,7 @@ namespace NR2003SeasonBuilder
 
             // Sources already merged into this source are re-pointed straight at the new target,
             // which keeps merge chains short and free of cycles.
-            foreach (string rowVenueKey in trackManagerVenueMergeOverrides.Keys.Where(key => string.Equals(EffectiveTrackManagerVenueKey(trackManagerVenueMergeOverrides[key]), sourceKey, StringComparison.OrdinalIgnoreCase)).ToList())
+            foreach (string rowVenueKey in trackManagerVenueMergeOverrides.Keys.Where(key => string.Equals(VenueCardTitleOverrideKey(EffectiveTrackManagerVenueKey(trackManagerVenueMergeOverrides[key])), sourceKey, StringComparison.OrdinalIgnoreCase)).ToList())
                 trackManagerVenueMergeOverrides[rowVenueKey] = targetEffective;
             trackManagerVenueMergeOverrides[sourceKey] = targetEffective;
 
