@@ -152,6 +152,8 @@ namespace NR2003SeasonBuilder
 
             try
             {
+                // The title font is not freed with the dialog, so it is disposed here.
+                using (Font titleFont = new Font("Segoe UI Semibold", 14F, FontStyle.Bold))
                 using (Form dialog = new Form())
                 {
                     dialog.Text = openedFromBlockedTab ? "Set Up Track Manager" : "Track Manager Preferences";
@@ -178,7 +180,7 @@ namespace NR2003SeasonBuilder
                     title.Text = openedFromBlockedTab ? "SET UP TRACK MANAGER" : "TRACK MANAGER PREFERENCES";
                     title.AutoSize = true;
                     title.Location = new Point(24, 22);
-                    title.Font = new Font("Segoe UI Semibold", 14F, FontStyle.Bold);
+                    title.Font = titleFont;
                     title.ForeColor = ThemeHeaderText;
                     dialog.Controls.Add(title);
 

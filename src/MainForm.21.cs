@@ -57,6 +57,9 @@ namespace NR2003SeasonBuilder
                     ? ""
                     : Path.Combine(physicalPath, "track.ini");
 
+            // Fonts assigned to controls are not freed with the form, so they are disposed here.
+            using (var titleFont = new Font("Segoe UI", 11f, FontStyle.Bold))
+            using (var subtitleFont = new Font("Segoe UI", 8.5f))
             using (var form = new Form())
             {
                 form.Text = (row.Folder ?? "Track") + " Properties";
@@ -111,7 +114,7 @@ namespace NR2003SeasonBuilder
 
                     AutoSize = true,
                     Location = new Point(12, 8),
-                    Font = new Font("Segoe UI", 11f, FontStyle.Bold),
+                    Font = titleFont,
                     ForeColor = ThemeHeaderText
                 };
 
@@ -126,7 +129,7 @@ namespace NR2003SeasonBuilder
 
                     AutoSize = true,
                     Location = new Point(12, 31),
-                    Font = new Font("Segoe UI", 8.5f),
+                    Font = subtitleFont,
                     ForeColor = ThemeMutedText
                 };
 
@@ -628,6 +631,8 @@ namespace NR2003SeasonBuilder
             // path too.
             createBackup = !backupAlreadyExists;
 
+            // The title font is not freed with the dialog, so it is disposed here.
+            using (var titleFont = new Font(Font, FontStyle.Bold))
             using (var dialog = new Form())
             {
                 dialog.Text = "Track Manager - Edit track.ini";
@@ -659,10 +664,7 @@ namespace NR2003SeasonBuilder
                     AutoSize = false,
                     Location = new Point(20, 18),
                     Size = new Size(520, 28),
-                    Font =
-                        new Font(
-                            Font,
-                            FontStyle.Bold)
+                    Font = titleFont
                 };
 
                 var message = new Label

@@ -199,7 +199,9 @@ namespace NR2003SeasonBuilder
                 // Backup actions appear only for selected rows that can be backed up.
                 // Conflict actions appear only when exactly one selected row has
                 // different content or intentional variants. Delete and move actions are
-                // not exposed by this file index.
+                // not exposed by this file index. The previous opening's items are disposed, not
+                // only removed.
+                foreach (ToolStripItem oldItem in fileMenu.Items.Cast<ToolStripItem>().ToList()) oldItem.Dispose();
                 fileMenu.Items.Clear();
                 // The menu is cancelled while a backup or resolver runs, so a second file
                 // operation cannot start over the first.

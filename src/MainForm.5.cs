@@ -374,6 +374,8 @@ namespace NR2003SeasonBuilder
                 state.ApplyFilter();
 
                 dialog.ShowDialog(this);
+                // The grid does not dispose its context menu, so it is disposed with the dialog.
+                fileMenu.Dispose();
             }
         }
 

@@ -321,10 +321,12 @@ namespace NR2003SeasonBuilder
                 // 1048576, so 157286400 bytes is written as "150.0".
                 try
                 {
-                    Process current = Process.GetCurrentProcess();
-                    writer.WriteLine("Working Set MB\t" + (current.WorkingSet64 / 1048576.0).ToString("0.0", CultureInfo.InvariantCulture));
-                    writer.WriteLine("Private Memory MB\t" + (current.PrivateMemorySize64 / 1048576.0).ToString("0.0", CultureInfo.InvariantCulture));
-                    writer.WriteLine("Process Threads\t" + current.Threads.Count.ToString(CultureInfo.InvariantCulture));
+                    using (Process current = Process.GetCurrentProcess())
+                    {
+                        writer.WriteLine("Working Set MB\t" + (current.WorkingSet64 / 1048576.0).ToString("0.0", CultureInfo.InvariantCulture));
+                        writer.WriteLine("Private Memory MB\t" + (current.PrivateMemorySize64 / 1048576.0).ToString("0.0", CultureInfo.InvariantCulture));
+                        writer.WriteLine("Process Threads\t" + current.Threads.Count.ToString(CultureInfo.InvariantCulture));
+                    }
                 }
                 catch
                 {

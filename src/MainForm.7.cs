@@ -622,8 +622,9 @@ namespace NR2003SeasonBuilder
             trackTypeDropDown.Items.Add(host);
             ApplyNrsgDropDownStyle(trackTypeDropDown);
             // The field is cleared on close so the next click on the filter builds a fresh popup,
-            // and the toggle check above sees it as closed.
-            trackTypeDropDown.Closed += delegate { trackTypeDropDown = null; };
+            // and the toggle check above sees it as closed. The closed popup and its list are
+            // disposed on the next UI tick.
+            trackTypeDropDown.Closed += delegate(object sender, ToolStripDropDownClosedEventArgs e) { trackTypeDropDown = null; BeginInvoke(new Action(((ToolStripDropDown)sender).Dispose)); };
             trackTypeDropDown.Show(owner, new Point(0, owner.Height));
             // Focus and selection are reset after Show has finished, so keyboard input goes to the
             // list and no row starts out highlighted.
