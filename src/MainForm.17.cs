@@ -351,8 +351,8 @@ namespace NR2003SeasonBuilder
             if (Regex.IsMatch(normalized, @"\bproject short tracks?\b") || Regex.IsMatch(text, @"(?<![A-Za-z0-9])PST(?![A-Za-z0-9])"))
                 yield return "Project Short Track (PST)";
 
-            // The ampersand is a space in normalized, so that spelling is matched on the raw text.
-            if (Regex.IsMatch(normalized, @"\bfreddy and sean enterprises\b") || Regex.IsMatch(text, @"\bfreddy\s*&\s*sean\s+enterprises\b", RegexOptions.IgnoreCase) || Regex.IsMatch(text, @"(?<![A-Za-z0-9])FSE(?![A-Za-z0-9])"))
+            // The ampersand is a space in normalized, so "freddy & sean" reads "freddy sean".
+            if (Regex.IsMatch(normalized, @"\bfreddy (?:and )?sean enterprises\b") || Regex.IsMatch(text, @"(?<![A-Za-z0-9])FSE(?![A-Za-z0-9])"))
                 yield return "Freddy and Sean Enterprises (FSE)";
 
             if (Regex.IsMatch(normalized, @"\bjacks? track shoppe\b"))
