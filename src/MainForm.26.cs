@@ -245,7 +245,7 @@ namespace NR2003SeasonBuilder
         private static bool IsLikelyRoadCourse(string venue)
         {
             string v = (venue ?? "").ToLowerInvariant();
-            return v.Contains("road") || v.Contains("glen") || v.Contains("sonoma") || v.Contains("riverside") || v.Contains("circuit") || v.Contains("street") || v.Contains("portland") || v.Contains("laguna");
+            return v.Contains("road") || v.Contains("glen") || v.Contains("sonoma") || v.Contains("riverside") || v.Contains("circuit") || v.Contains("street") || v.Contains("portland") || v.Contains("laguna") || v.Contains("sears point") || v.Contains("infineon") || v.Contains("roval");
         }
 
         private void BuildHistoricalSchedule()

@@ -92,7 +92,7 @@ namespace NR2003SeasonBuilder
             string s = (name ?? "").ToLowerInvariant();
             return s.Contains("sonoma") || s.Contains("watkins") || s.Contains("riverside") || s.Contains("road america")
                 || s.Contains("circuit of the americas") || s.Contains("cota") || s.Contains("roval")
-                || s.Contains("mexico") || s.Contains("coronado") || s.Contains("san diego");
+                || s.Contains("mexico") || s.Contains("coronado") || s.Contains("san diego") || s.Contains("sears point") || s.Contains("infineon");
         }
 
         private static string MakeVenueId(string track)

@@ -188,7 +188,7 @@ namespace NR2003SeasonBuilder
             return v.Contains("road") || v.Contains("glen") || v.Contains("sonoma") || v.Contains("riverside") ||
                    v.Contains("circuit") || v.Contains("street") || v.Contains("portland") ||
                    v.Contains("laguna") || v.Contains("mid-ohio") || v.Contains("road america") ||
-                   v.Contains("mosport") || v.Contains("mexico");
+                   v.Contains("mosport") || v.Contains("mexico") || v.Contains("sears point") || v.Contains("infineon") || v.Contains("roval");
         }
 
         private static string[] ParseCsvLine(string line)

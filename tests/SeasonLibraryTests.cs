@@ -74,6 +74,7 @@ namespace NR2003SeasonBuilder.Tests
                 Assert.Equal((44, "Review"), (talladega.MatchScore, talladega.MatchStatus));
                 HistoricalRow searsPoint = rows.Single(row => row.Venue == "Sears Point Raceway");
                 Assert.Equal(("", 0, "Missing", "No confident venue match"), (searsPoint.MatchedFolder, searsPoint.MatchScore, searsPoint.MatchStatus, searsPoint.MatchReason));
+                Assert.Equal(2, searsPoint.Source.StartingGrid);
                 Assert.StartsWith("33 races | ", UiTest.Field<Label>(form, "historicalStats").Text);
             });
         }
