@@ -131,24 +131,27 @@ namespace NR2003SeasonBuilder
         {
             var result = source.ToList();
             if (result.Count == 0) return result;
+            var anchors = new HashSet<TrackEntry>();
 
             Action<int, string[], string> place = (slot, names, reason) => {
                 // The slot is clamped to a valid index. For the later anchors, the Math.Max floors
                 // can still point past the end of a short schedule.
                 slot = Math.Max(0, Math.Min(result.Count - 1, slot));
                 // A matching track that is already scheduled is moved rather than duplicated. Only
-                // when none is present is the best-era version from the pool inserted, which makes
-                // the list one longer.
+                // when none is present is a copy of the best-era version from the pool inserted,
+                // which makes the list one longer.
                 TrackEntry hitInSchedule = result.FirstOrDefault(t => names.Any(n => TrackText(t).Contains(n)));
                 var candidate = hitInSchedule ?? pool
                     .Where(t => names.Any(n => TrackText(t).Contains(n)))
                     .OrderByDescending(t => EraVersionScore(t, year))
                     .FirstOrDefault();
                 if (candidate == null) return;
+                if (candidate != hitInSchedule) { candidate = CloneTrack(candidate); candidate.TrackTypeHint = TrackTypeCodeText(GetEffectiveTrackType(candidate)); }
                 int old = result.IndexOf(candidate);
                 if (old >= 0) result.RemoveAt(old);
                 if (slot > result.Count) slot = result.Count;
                 result.Insert(slot, candidate);
+                anchors.Add(candidate);
                 candidate.GenerationReason = reason + " / closest version to " + year;
             };
 
@@ -162,9 +165,10 @@ namespace NR2003SeasonBuilder
             // The finale venue depends on the year: up to 2000, then up to 2020, then later years.
             string[] finale = year <= 2000 ? new[] { "atlanta" } : (year <= 2020 ? new[] { "homestead" } : new[] { "phoenix" });
             place(result.Count - 1, finale, "Era-appropriate season finale");
-            // The take trims any growth caused by pool inserts back to the original length. The
-            // entries lost are the last ones, so a finale placed at the end can be cut in that
-            // case.
+            // Growth caused by pool inserts is trimmed back to the original length by dropping the
+            // last entries that are not anchors, so a finale placed at the end stays. The take
+            // cuts only when there are more anchors than the original length.
+            for (int i = result.Count - 1; i >= 0 && result.Count > source.Count; i--) if (!anchors.Contains(result[i])) result.RemoveAt(i);
             return result.Take(source.Count).ToList();
         }
 
@@ -179,6 +183,9 @@ namespace NR2003SeasonBuilder
             }
             var selected = new List<TrackEntry>();
             var venueUse = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            // Without repeats the cap is 1; every pick below skips a venue that has reached it.
+            maximumPerVenue = allowRepeats ? Math.Max(1, maximumPerVenue) : 1;
+            Func<TrackEntry, bool> hasCapacity = t => !venueUse.ContainsKey(NormalizeVenueKey(t)) || venueUse[NormalizeVenueKey(t)] < maximumPerVenue;
             for (int slot = 0; slot < requested; slot++) {
                 // Slots are spread evenly across the template so the first and last slots map to
                 // its ends. For example, 5 slots over a 9-event template pick indexes 0, 2, 4, 6,
@@ -187,21 +194,20 @@ namespace NR2003SeasonBuilder
                 var ev = template[Math.Max(0, Math.Min(template.Count - 1, templateIndex))];
                 string templateText = Normalize(ev.VenueName + " " + ev.VenueId);
                 string wantedType = TemplateTrackType(ev.VenueName);
-                var ranked = pool.Where(t => VenueTemplateMatch(t, templateText))
+                var ranked = pool.Where(t => hasCapacity(t) && VenueTemplateMatch(t, templateText))
                     .OrderByDescending(t => EraVersionScore(t, year))
                     .ThenBy(t => Math.Abs(TrackTypeOrder(GetEffectiveTrackType(t)) - TrackTypeOrder(wantedType)))
                     .FirstOrDefault();
                 // If no venue matches the template text, the fallback is a track of the same
-                // inferred type. Ordering first by a year-seeded hash keeps that choice repeatable
-                // for a given year.
-                if (ranked == null) ranked = pool.Where(t => string.Equals(GetEffectiveTrackType(t), wantedType, StringComparison.OrdinalIgnoreCase))
-                    .OrderBy(t => StableTrackHash(t, year))
-                    .ThenByDescending(t => EraVersionScore(t, year))
+                // inferred type, the best era fit first. Ties go by a hash seeded with the year and
+                // slot, which keeps the choice repeatable for a given year.
+                if (ranked == null) ranked = pool.Where(t => hasCapacity(t) && string.Equals(GetEffectiveTrackType(t), wantedType, StringComparison.OrdinalIgnoreCase))
+                    .OrderByDescending(t => EraVersionScore(t, year))
                     .ThenBy(t => StableTrackHash(t, year + slot))
                     .FirstOrDefault();
                 // The last fallback is any track allowed for the era. If even that finds nothing,
                 // the loop stops early and the result has fewer than requested entries.
-                if (ranked == null) ranked = pool.Where(t => EraTrackAllowed(t, year)).OrderBy(t => TrackTypeOrder(GetEffectiveTrackType(t))).ThenByDescending(t => EraVersionScore(t, year)).FirstOrDefault();
+                if (ranked == null) ranked = pool.Where(t => hasCapacity(t) && EraTrackAllowed(t, year)).OrderBy(t => TrackTypeOrder(GetEffectiveTrackType(t))).ThenByDescending(t => EraVersionScore(t, year)).FirstOrDefault();
                 if (ranked == null) break;
                 // Reasons are written onto the pool entries themselves, not copies. A track chosen
                 // for several slots keeps only the reason from its last slot.

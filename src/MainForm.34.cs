@@ -46,7 +46,7 @@ namespace NR2003SeasonBuilder
             // Each pass adds at most one entry per venue. A first-visit pass skips venues already
             // used, and a repeat pass skips venues not yet used. In mode 2, a repeat is allowed
             // only for a preferred venue or a preferred track type.
-            Action<IEnumerable<TrackEntry>, bool> add = (source, repeatsOnly) => { foreach (var t in source) { if (result.Count >= requested) break; string key = NormalizeVenueKey(t); int current = counts.ContainsKey(key) ? counts[key] : 0; if (repeatsOnly && current == 0) continue; if (!repeatsOnly && current > 0) continue; if (current >= maximumPerVenue) continue; if (current > 0 && mode==2 && !isPreferredRepeat(t)) continue; result.Add(t); counts[key] = current + 1; } };
+            Action<IEnumerable<TrackEntry>, bool> add = (source, repeatsOnly) => { var passKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase); foreach (var t in source) { if (result.Count >= requested) break; string key = NormalizeVenueKey(t); int current = counts.ContainsKey(key) ? counts[key] : 0; if (repeatsOnly && current == 0) continue; if (!repeatsOnly && current > 0) continue; if (current >= maximumPerVenue) continue; if (current > 0 && mode==2 && !isPreferredRepeat(t)) continue; if (!passKeys.Add(key)) continue; result.Add(t); counts[key] = current + 1; } };
             add(queue, false);
             // Repeat passes continue until nothing new fits. Because each pass adds at most one
             // entry per venue, second visits are handed out across venues before any venue gets a
@@ -120,7 +120,7 @@ namespace NR2003SeasonBuilder
             // Long Oval takes what rounding left over, so the four oval quotas add up to the
             // non-reserved count.
             want["Long Oval"] = Math.Max(0, roundedWanted - want["Short Track"] - want["Mile Oval"] - want["Medium Oval"]);
-            want["Superspeedway"] = roadWanted; want["Road Course"] = supers;
+            want["Superspeedway"] = supers; want["Road Course"] = roadWanted;
             var selected = new System.Collections.Generic.List<TrackEntry>();
             // Each type takes up to its quota from its ordered bucket. Types with too few tracks
             // leave slots open for the fill loop.

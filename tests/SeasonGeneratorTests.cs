@@ -491,6 +491,37 @@ namespace NR2003SeasonBuilder.Tests
         }
 
         [Fact]
+        public void ScheduleBuildersKeepTypeQuotasVenueLimitsEraFitAndTheFinale()
+        {
+            UiTest.Run(form =>
+            {
+                Func<string, string, TrackEntry> track = (name, type) => new TrackEntry { TrackName = name, TrackFolder = name.Replace(' ', '_'), TrackTypeHint = type };
+                Func<IEnumerable<TrackEntry>, string, int> count = (races, type) => races.Count(race => race.TrackTypeHint == type);
+
+                // Balanced, 10 races: two road courses and one superspeedway.
+                List<TrackEntry> candidates = Enumerable.Range(0, 18).Select(i => track("Track " + i, (i % 6).ToString())).ToList();
+                List<TrackEntry> balanced = (List<TrackEntry>)UiTest.Call(form, "BuildBalancedSelection", candidates, 10, 1);
+                Assert.Equal((2, 1), (count(balanced, "5"), count(balanced, "4")));
+
+                // Real season template: venues within the repeat settings; a substitute goes by era fit.
+                List<TrackEntry> pool = new[] { "Bristol Motor Speedway|0", "Alpha Oval 1998|2", "Beta Oval 1960|2", "Gamma Oval 2020|2", "Delta Oval|2" }
+                    .Select(entry => track(entry.Split('|')[0], entry.Split('|')[1])).ToList();
+                Func<bool, int, List<TrackEntry>> template = (repeats, maximum) => (List<TrackEntry>)UiTest.Call(form, "BuildRealSeasonTemplateSelection", pool, 33, "cup", 1998, false, repeats, maximum);
+                List<TrackEntry> once = template(false, 3);
+                Assert.Equal(pool.Count, once.Select(race => race.TrackName).Distinct().Count());
+                Assert.Equal(new[] { "Bristol Motor Speedway", "Alpha Oval 1998", "Gamma Oval 2020" }, new[] { once[0], once[1], once.Last() }.Select(race => race.TrackName));
+                Assert.Equal(2, template(true, 2).GroupBy(race => race.TrackName).Max(venue => venue.Count()));
+
+                // Anchors taken from the pool keep the schedule's length and its 1998 finale.
+                List<TrackEntry> schedule = Enumerable.Range(0, 10).Select(i => track("Oval " + i, "2")).ToList();
+                List<TrackEntry> anchors = new[] { "Daytona", "Bristol", "Atlanta" }.Select(name => track(name, "2")).ToList();
+                List<TrackEntry> anchored = (List<TrackEntry>)UiTest.Call(form, "ApplyAuthenticAnchors", schedule, schedule.Concat(anchors).ToList(), 1998, false, 1);
+                Assert.Equal((10, "Daytona", "Atlanta"), (anchored.Count, anchored[0].TrackName, anchored.Last().TrackName));
+                Assert.Contains(anchored, race => race.TrackName == "Bristol");
+            });
+        }
+
+        [Fact]
         public void GeneratorSettingsRoundTripAndOlderLayoutsMigrate()
         {
             GeneratorSettings settings = new GeneratorSettings
