@@ -72,8 +72,8 @@ namespace NR2003SeasonBuilder
                 string query = (search.Text ?? "").Trim();
                 // A null combo selection falls back to the "no filter" label, so an empty combo
                 // shows every row.
-                string selectedSource = Convert.ToString(sourceFilter.SelectedItem, CultureInfo.InvariantCulture) ?? "All Locations";
-                string selectedIssue = Convert.ToString(issueFilter.SelectedItem, CultureInfo.InvariantCulture) ?? "All Folders";
+                string selectedSource = Convert.ToString(sourceFilter.SelectedItem ?? "All Locations", CultureInfo.InvariantCulture);
+                string selectedIssue = Convert.ToString(issueFilter.SelectedItem ?? "All Folders", CultureInfo.InvariantCulture);
                 IEnumerable<TrackFileInventoryItem> filtered = axv.allItems;
                 if (!string.Equals(selectedSource, "All Locations", StringComparison.OrdinalIgnoreCase))
                 {
