@@ -17,6 +17,9 @@ namespace NR2003SeasonBuilder
         {
             DropDownStyle = ComboBoxStyle.DropDownList;
             IntegralHeight = true;
+            // Mouse presses are not passed to the native combo box, which would open its own list
+            // before OnMouseDown runs.
+            SetStyle(ControlStyles.UserMouse, true);
         }
 
         /// <summary>
@@ -36,7 +39,8 @@ namespace NR2003SeasonBuilder
         }
 
         /// <summary>
-        /// The base handler is skipped for the left button, so the native drop-down never opens.
+        /// The base handler is skipped for the left button; with the UserMouse style set in the
+        /// constructor, no drop-down list opens.
         /// </summary>
         protected override void OnMouseDown(MouseEventArgs e)
         {
