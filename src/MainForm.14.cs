@@ -372,7 +372,9 @@ namespace NR2003SeasonBuilder
                     }
                 }
             }
-            catch { loaded = false; }
+            // A file that exists but cannot be read (locked or malformed) is left as it is; the
+            // legacy migration below would overwrite it.
+            catch { return; }
             if (loaded && repairLegacyManualFantasyFlags)
             {
                 try
@@ -389,7 +391,7 @@ namespace NR2003SeasonBuilder
                 try { SaveTrackMetadataJson(); }
                 catch { }
             }
-            // Runs when the JSON file is absent, unreadable, or holds no track list.
+            // Runs when the JSON file is absent or holds no track list.
             if (!loaded)
             {
                 // Without a metadata file there is nothing to repair, so a Fantasy mark saved from
@@ -451,7 +453,7 @@ namespace NR2003SeasonBuilder
                 SaveTrackMetadataJson();
             }
         }
-        private void SaveTrackMetadataJson()
+        private bool SaveTrackMetadataJson()
         {
             try
             {
@@ -480,8 +482,9 @@ namespace NR2003SeasonBuilder
                     File.Replace(temporaryPath, finalPath, null);
                 }
                 else File.Move(temporaryPath, finalPath);
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
         /// <summary>
         /// A minimal pretty-printer. Characters inside strings are copied verbatim, honoring
@@ -690,10 +693,10 @@ namespace NR2003SeasonBuilder
             trackNotesOverrides[key] = sourceRow.Notes;
             foreach (TrackLibraryRow row in TrackRowsSharingMetadataKey(sourceRow))
                 row.Notes = sourceRow.Notes;
-            SaveTrackMetadataJson();
+            bool saved = SaveTrackMetadataJson();
             SaveTrackManagerCache();
             MetadataChangedInPlace(sourceRow);
-            statusLabel.Text = sourceRow.Folder + " note saved to track_metadata.json.";
+            statusLabel.Text = sourceRow.Folder + (saved ? " note saved to track_metadata.json." : " note could not be saved to track_metadata.json.");
         }
         private void ApplyTrackMetadata(TrackLibraryRow sourceRow)
         {
@@ -730,10 +733,10 @@ namespace NR2003SeasonBuilder
             }
             // Differences are recalculated only after every shared row has taken the new values.
             RecalculateSharedTrackDifferences(rows);
-            SaveTrackMetadataJson();
+            bool saved = SaveTrackMetadataJson();
             SaveTrackManagerCache();
             MetadataChangedInPlace(sourceRow);
-            statusLabel.Text = sourceRow.Folder + " metadata saved to track_metadata.json.";
+            statusLabel.Text = sourceRow.Folder + (saved ? " metadata saved to track_metadata.json." : " metadata could not be saved to track_metadata.json.");
         }
 
         private string TrackYearMetadataPath { get { return PortableDataStore.PathFor("track_year_metadata.tsv"); } }

@@ -332,6 +332,28 @@ namespace NR2003SeasonBuilder.Tests
         }
 
         [Fact]
+        public void AnUnreadableMetadataFileIsKeptAndAFailedSaveIsNotReportedAsSaved()
+        {
+            string json = PortableDataStore.PathFor("track_metadata.json");
+            UiTest.Run(form => Assert.Equal("{\"Tracks\":[{\"Key\":", File.ReadAllText(json)), () => File.WriteAllText(json, "{\"Tracks\":[{\"Key\":"));
+
+            Library library = NewLibrary();
+            TestTracks.Make(library.Pack, "alpha");
+            Run(library, form =>
+            {
+                // An immutable file cannot be replaced, even by root.
+                System.Diagnostics.Process.Start("chattr", "+i " + json).WaitForExit();
+                try
+                {
+                    EditCell(SelectRow(form, "alpha"), "Notes", "Fast");
+                    UiTest.WaitFor(() => Idle(form));
+                    Assert.Equal("alpha note could not be saved to track_metadata.json.", UiTest.Field<ToolStripStatusLabel>(form, "statusLabel").Text);
+                }
+                finally { System.Diagnostics.Process.Start("chattr", "-i " + json).WaitForExit(); }
+            });
+        }
+
+        [Fact]
         public void DoubleClickOpensTheRowFolder()
         {
             Library library = NewLibrary();
