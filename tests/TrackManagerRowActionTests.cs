@@ -341,15 +341,15 @@ namespace NR2003SeasonBuilder.Tests
             TestTracks.Make(library.Pack, "alpha");
             Run(library, form =>
             {
-                // An immutable file cannot be replaced, even by root.
-                System.Diagnostics.Process.Start("chattr", "+i " + json).WaitForExit();
+                // A folder where the save writes its temporary file makes the save fail.
+                Directory.CreateDirectory(json + ".tmp");
                 try
                 {
                     EditCell(SelectRow(form, "alpha"), "Notes", "Fast");
                     UiTest.WaitFor(() => Idle(form));
                     Assert.Equal("alpha note could not be saved to track_metadata.json.", UiTest.Field<ToolStripStatusLabel>(form, "statusLabel").Text);
                 }
-                finally { System.Diagnostics.Process.Start("chattr", "-i " + json).WaitForExit(); }
+                finally { Directory.Delete(json + ".tmp"); }
             });
         }
 
