@@ -562,7 +562,8 @@ namespace NR2003SeasonBuilder
                 MessageBox.Show("README.txt was not found beside the program.", "Help", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            var dlg = new Form
+            using (var font = new Font("Segoe UI", 10F))
+            using (var dlg = new Form
             {
                 Text = "NR Season Generator v1.5 - Help",
                 Icon = LoadAppIcon(),
@@ -570,15 +571,17 @@ namespace NR2003SeasonBuilder
                 Size = new Size(820, 680),
                 MinimumSize = new Size(620, 480),
                 AutoScaleMode = AutoScaleMode.Dpi
-            };
-            var box = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, BackColor = SystemColors.Window, BorderStyle = BorderStyle.None, Font = new Font("Segoe UI", 10F), Text = File.ReadAllText(path) };
-            dlg.Controls.Add(box);
-            dlg.ShowDialog(this);
+            })
+            {
+                var box = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, BackColor = SystemColors.Window, BorderStyle = BorderStyle.None, Font = font, Text = File.ReadAllText(path) };
+                dlg.Controls.Add(box);
+                dlg.ShowDialog(this);
+            }
         }
 
         private void ShowScheduleSources()
         {
-            var dialog = new Form
+            using (var dialog = new Form
             {
                 Text = "Schedule Sources",
                 Icon = LoadAppIcon(),
@@ -587,30 +590,31 @@ namespace NR2003SeasonBuilder
                 FormBorderStyle = FormBorderStyle.FixedDialog,
                 MaximizeBox = false,
                 MinimizeBox = false
-            };
-
-            Button openButton = MakeButton(dialog, "Open Racing-Reference in Browser", 18, 18, 300);
-            openButton.Click += (_, __) => OpenRacingReference();
-
-            Button importButton = MakeButton(dialog, "Import Schedule CSV", 18, 58, 300);
-            // The dialog is closed before the file picker opens so two modal windows are never
-            // stacked.
-            importButton.Click += (_, __) =>
+            })
             {
-                dialog.Close();
-                ImportScheduleCsv();
-            };
+                Button openButton = MakeButton(dialog, "Open Racing-Reference in Browser", 18, 18, 300);
+                openButton.Click += (_, __) => OpenRacingReference();
 
-            Button loadButton = MakeButton(dialog, "Load Cached Schedule", 18, 98, 300);
-            loadButton.Click += (_, __) =>
-            {
-                dialog.Close();
-                LoadCachedScheduleFromButton();
-            };
+                Button importButton = MakeButton(dialog, "Import Schedule CSV", 18, 58, 300);
+                // The dialog is closed before the file picker opens so two modal windows are never
+                // stacked.
+                importButton.Click += (_, __) =>
+                {
+                    dialog.Close();
+                    ImportScheduleCsv();
+                };
 
-            Label note = new Label { Text = "No website scraping is included in this version.", AutoSize = true, Location = new Point(18, 140) };
-            dialog.Controls.Add(note);
-            dialog.ShowDialog(this);
+                Button loadButton = MakeButton(dialog, "Load Cached Schedule", 18, 98, 300);
+                loadButton.Click += (_, __) =>
+                {
+                    dialog.Close();
+                    LoadCachedScheduleFromButton();
+                };
+
+                Label note = new Label { Text = "No website scraping is included in this version.", AutoSize = true, Location = new Point(18, 140) };
+                dialog.Controls.Add(note);
+                dialog.ShowDialog(this);
+            }
         }
 
         private void OpenRacingReference()

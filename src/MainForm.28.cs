@@ -326,7 +326,9 @@ namespace NR2003SeasonBuilder
             headingLabel.Text = heading;
             headingLabel.AutoSize = true;
             headingLabel.Location = new Point(38, y);
-            headingLabel.Font = new Font("Segoe UI Semibold", 10.5f, FontStyle.Bold);
+            Font headingFont = new Font("Segoe UI Semibold", 10.5f, FontStyle.Bold);
+            headingLabel.Font = headingFont;
+            headingLabel.Disposed += delegate { headingFont.Dispose(); };
             headingLabel.ForeColor = ThemeHeaderText;
             parent.Controls.Add(headingLabel);
 
@@ -358,7 +360,9 @@ namespace NR2003SeasonBuilder
             head.AutoSize = false;
             head.Location = new Point(16, 9);
             head.Size = new Size(175, 44);
-            head.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+            Font headFont = new Font("Segoe UI", 9f, FontStyle.Bold);
+            head.Font = headFont;
+            head.Disposed += delegate { headFont.Dispose(); };
             head.ForeColor = ThemeHeaderText;
             head.TextAlign = ContentAlignment.MiddleLeft;
             row.Controls.Add(head);

@@ -159,6 +159,8 @@ namespace NR2003SeasonBuilder
                 TrackBar balanceSlider = null;
                 Label balanceCounts = null;
                 Label balanceTotal = null;
+                Font balanceBold = new Font(Font, FontStyle.Bold);
+                dialog.Disposed += delegate { balanceBold.Dispose(); };
                 Dictionary<string, int> requestedTypeCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 GroupBox dupGroup = new GroupBox { Text = "Repeat venues", Location = new Point(18, 508), Size = new Size(614, 58) };
                 CheckBox allowRepeats = new CheckBox { Text = "Allow repeat venues", AutoSize = true, Location = new Point(12, 25), Checked = false };
@@ -237,7 +239,8 @@ namespace NR2003SeasonBuilder
                 // type is selected or the minimums add up to more than the race count.
                 syncBalanceControls = delegate
                 {
-                    balancePanel.Controls.Clear(); typeCountFields.Clear(); requestedTypeCounts.Clear(); balanceSlider = null; balanceCounts = null; balanceTotal = null;
+                    Control[] oldBalanceControls = balancePanel.Controls.Cast<Control>().ToArray();
+                    balancePanel.Controls.Clear(); foreach (Control removedControl in oldBalanceControls) removedControl.Dispose(); typeCountFields.Clear(); requestedTypeCounts.Clear(); balanceSlider = null; balanceCounts = null; balanceTotal = null;
                     List<KeyValuePair<string, CheckBox>> selected = selectedTypeBoxes();
                     int raceTotal = (int)count.Value;
                     if (selected.Count == 0)
@@ -256,7 +259,7 @@ namespace NR2003SeasonBuilder
                             Text = selected[0].Value.Text + ": " + raceTotal,
                             AutoSize = true,
                             Location = new Point(0, 8),
-                            Font = new Font(Font, FontStyle.Bold)
+                            Font = balanceBold
                         });
                         import.Enabled = true;
                         previewButton.Enabled = true;
@@ -274,7 +277,7 @@ namespace NR2003SeasonBuilder
                         typeCountFields[selected[i].Key] = field;
                         balancePanel.Controls.Add(label); balancePanel.Controls.Add(field);
                     }
-                    balanceTotal = new Label { AutoSize = true, Location = new Point(0, 70), Font = new Font(Font, FontStyle.Bold) };
+                    balanceTotal = new Label { AutoSize = true, Location = new Point(0, 70), Font = balanceBold };
                     balancePanel.Controls.Add(balanceTotal);
                     Action updateTotal = delegate
                     {

@@ -320,15 +320,18 @@ namespace NR2003SeasonBuilder
         private void PreviewCustom()
         {
             string season = BuildSeason(customTracks.ToList(), customSeasonName.Text.Trim(), (int)customYear.Value);
-            Form f = new Form
+            using (Font font = new Font("Consolas", 10f))
+            using (Form f = new Form
             {
                 Text = "season.ini Preview", Icon = LoadAppIcon(),
                 StartPosition = FormStartPosition.CenterParent,
                 Size = new Size(820, 650)
-            };
-            TextBox tb = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new Font("Consolas", 10f), Dock = DockStyle.Fill, Text = season };
-            f.Controls.Add(tb);
-            f.ShowDialog(this);
+            })
+            {
+                TextBox tb = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = font, Dock = DockStyle.Fill, Text = season };
+                f.Controls.Add(tb);
+                f.ShowDialog(this);
+            }
         }
 
         private void ExportCustom()
