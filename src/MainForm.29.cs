@@ -418,7 +418,7 @@ namespace NR2003SeasonBuilder
                     }
                     // Overrides the button text that syncStyleControls set for a fresh dialog.
                     // Historical keeps "Load Historical".
-                    if (fantasyPoolSelected()) import.Text = "Regenerate Fantasy";
+                    if (fantasyPoolSelected() && !historicalStyleSelected()) import.Text = "Regenerate Fantasy";
                     else if (!historicalStyleSelected()) import.Text = "Regenerate";
                 }
                 // Expanding the repeat group moves everything below it down by 190 px and grows

@@ -167,7 +167,7 @@ namespace NR2003SeasonBuilder
             }
 
             // Alias table for common venue-only locations that do not carry a state suffix.
-            for (int i = 1; i < segments.Count; i++)
+            for (int i = segments.Count == 1 ? 0 : 1; i < segments.Count; i++)
             {
                 // Alias keys are stored with spaces removed, so "new hampshire motor" is matched
                 // as "newhampshiremotor".
@@ -358,7 +358,7 @@ namespace NR2003SeasonBuilder
             if (raceIndex == raceCount - 1)
             {
                 if (year <= 2000 && HasAny(text, "atlanta")) score += 3600;
-                else if (year <= 2020 && HasAny(text, "homestead", "miami")) score += 3600;
+                else if (year > 2000 && year <= 2020 && HasAny(text, "homestead", "miami")) score += 3600;
                 else if (year > 2020 && HasAny(text, "phoenix", "ism")) score += 3600;
                 if (HasAny(text, "darlington", "charlotte", "lowe")) score += 900;
             }
