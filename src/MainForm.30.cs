@@ -434,7 +434,7 @@ namespace NR2003SeasonBuilder
                     lines.Add(string.Join("\t", new string[] {
                         "RACE",
                         t.Order.ToString(),
-                        t.RaceDate.ToString("yyyy-MM-dd"),
+                        t.RaceDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                         SafeProject(t.EventName), SafeProject(t.TrackFolder), SafeProject(t.TrackName),
                         SafeProject(t.Location),
                         t.Laps.ToString(), t.StartingGrid.ToString(), t.TrackLength.ToString(CultureInfo.InvariantCulture),

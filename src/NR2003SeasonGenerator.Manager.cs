@@ -103,7 +103,7 @@ namespace NR2003SeasonBuilder
                 // Fields are tab-separated, and SafeProject turns tabs and line breaks into spaces
                 // so one event always stays on one line with nine fields. Rows without a source
                 // event are written with an empty venue id and grid 1.
-                foreach (var r in historicalRows) lines.Add("EVENT\t" + r.Order + "\t" + r.Date.ToString("yyyy-MM-dd") + "\t" + SafeProject(r.RaceName) + "\t" + SafeProject(r.Venue) + "\t" + r.Laps + "\t" + SafeProject(r.MatchedFolder) + "\t" + SafeProject(r.Source == null ? "" : r.Source.VenueId) + "\t" + (r.Source == null ? 1 : r.Source.StartingGrid));
+                foreach (var r in historicalRows) lines.Add("EVENT\t" + r.Order + "\t" + r.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "\t" + SafeProject(r.RaceName) + "\t" + SafeProject(r.Venue) + "\t" + r.Laps + "\t" + SafeProject(r.MatchedFolder) + "\t" + SafeProject(r.Source == null ? "" : r.Source.VenueId) + "\t" + (r.Source == null ? 1 : r.Source.StartingGrid));
                 File.WriteAllLines(d.FileName, lines.ToArray(), Encoding.UTF8);
             }
         }
