@@ -286,7 +286,7 @@ namespace NR2003SeasonBuilder
         {
             string n=(t.TrackName+" "+t.TrackFolder).ToLowerInvariant();
             bool night=n.Contains("night")||n.Contains("nite")||n.Contains("lights");
-            bool day=n.Contains("day")||(!night&&!n.Contains("dusk")&&!n.Contains("sunset"));
+            bool day=Regex.IsMatch(n,@"(?<![a-z])day(?:time)?(?![a-z])")||(!night&&!n.Contains("dusk")&&!n.Contains("sunset"));
             if(mode==3)return day?0:20;
             if(mode==4)return night?0:20;
             // Modes 1 and 2 favour day or night by 6 points and add up to 4 points of jitter.
