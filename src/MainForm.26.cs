@@ -29,7 +29,7 @@ namespace NR2003SeasonBuilder
                 .Select(ParseCsvLine)
                 .Where(r => r.Length > 1 || r[0].Trim().Length > 0)
                 .ToList();
-            if (rows.Count < 2) throw new InvalidOperationException("The CSV does not contain any races.");
+            if (rows.Count == 0) throw new InvalidOperationException("The CSV does not contain any races.");
 
             Dictionary<string, int> header = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < rows[0].Length; i++)
