@@ -232,14 +232,14 @@ namespace NR2003SeasonBuilder
                 close.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
 
 
-                // The dialog's state and handlers live in FileIndexButtonRowCompensationHelper; the
+                // The dialog's state and handlers live in FileIndexDialogState; the
                 // lambdas below are the pieces it is handed.
                 Action layoutButtons;
                 Action updateSortGlyphs;
                 ContextMenuStrip fileMenu = new ContextMenuStrip();
-                FileIndexButtonRowCompensationHelper state = new FileIndexButtonRowCompensationHelper
+                FileIndexDialogState state = new FileIndexDialogState
                 {
-                    axv = new FileIndexButtonRowCompensationHelper.FileIndexDialogContext { allItems = allItems, dialog = dialog, axt = this },
+                    context = new FileIndexDialogState.FileIndexDialogContext { allItems = allItems, dialog = dialog, mainForm = this },
                     grid = grid,
                     openFolder = openFolder,
                     copyPath = copyPath,

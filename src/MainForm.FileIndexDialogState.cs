@@ -17,7 +17,7 @@ namespace NR2003SeasonBuilder
         /// <summary>
         /// Holds the File Index window state and handles its filtering, selection, menu and painting events.
         /// </summary>
-        private sealed partial class FileIndexButtonRowCompensationHelper
+        private sealed partial class FileIndexDialogState
         {
             /// <summary>
             /// Returns the only selected physical file-index row, or null when zero or more than one row is selected.
@@ -74,7 +74,7 @@ namespace NR2003SeasonBuilder
                 // shows every row.
                 string selectedSource = Convert.ToString(sourceFilter.SelectedItem ?? "All Locations", CultureInfo.InvariantCulture);
                 string selectedIssue = Convert.ToString(issueFilter.SelectedItem ?? "All Folders", CultureInfo.InvariantCulture);
-                IEnumerable<TrackFileInventoryItem> filtered = axv.allItems;
+                IEnumerable<TrackFileInventoryItem> filtered = context.allItems;
                 if (!string.Equals(selectedSource, "All Locations", StringComparison.OrdinalIgnoreCase))
                 {
                     filtered = filtered.Where(item => string.Equals(item.Source, selectedSource, StringComparison.OrdinalIgnoreCase));
@@ -172,8 +172,8 @@ namespace NR2003SeasonBuilder
                 if (paths.Count == 0) { return; }
                 // More than 10 folders needs confirmation, defaulting to No, to avoid flooding the
                 // desktop with Explorer windows; exactly 10 opens without asking.
-                if (paths.Count > 10 && MessageBox.Show(axv.dialog, "Open " + paths.Count.ToString(CultureInfo.InvariantCulture) + " folders in File Explorer?", "Open Selected Folders", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) { return; }
-                foreach (string path in paths) { axv.axt.OpenManagerPath(path); }
+                if (paths.Count > 10 && MessageBox.Show(context.dialog, "Open " + paths.Count.ToString(CultureInfo.InvariantCulture) + " folders in File Explorer?", "Open Selected Folders", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) { return; }
+                foreach (string path in paths) { context.mainForm.OpenManagerPath(path); }
             }
             /// <summary>
             /// Copies the distinct selected physical folder paths to the clipboard, one path per line.
@@ -214,7 +214,7 @@ namespace NR2003SeasonBuilder
                 fileMenu.Items.Add(selected.Count == 1 ? "Open Folder" : "Open Selected Folders", null, delegate(object openSender, EventArgs openArgs) { openSelected(); });
                 fileMenu.Items.Add(selected.Count == 1 ? "Copy Path" : "Copy Paths", null, delegate(object copySender, EventArgs copyArgs) { copySelectedPaths(); });
                 fileMenu.Items.Add(selected.Count == 1 ? "Copy Folder Name" : "Copy Folder Names", null, delegate(object nameSender, EventArgs nameArgs) { copySelectedFolderNames(); });
-                List<TrackFileInventoryItem> backupReady = selected.Where(axv.axt.CanBackUpFileIndexItem).ToList();
+                List<TrackFileInventoryItem> backupReady = selected.Where(context.mainForm.CanBackUpFileIndexItem).ToList();
                 bool resolverReady = single != null && (string.Equals(single.CopyCheck, "Different content", StringComparison.OrdinalIgnoreCase) || string.Equals(single.CopyCheck, "Intentional variants", StringComparison.OrdinalIgnoreCase));
                 if (backupReady.Count > 0 || resolverReady)
                 {
@@ -238,11 +238,11 @@ namespace NR2003SeasonBuilder
                                 backupTrackProgress.Visible = true;
                                 // Reported percentages are clamped to 0 to 100 because
                                 // ProgressBar.Value throws outside its Minimum and Maximum.
-                                await axv.axt.BackUpFileIndexSelectionAsync(axv.dialog, selected, delegate(string message) { summary.Text = message; }, delegate(int percent) { backupTrackProgress.Value = Math.Max(0, Math.Min(100, percent)); });
+                                await context.mainForm.BackUpFileIndexSelectionAsync(context.dialog, selected, delegate(string message) { summary.Text = message; }, delegate(int percent) { backupTrackProgress.Value = Math.Max(0, Math.Min(100, percent)); });
                                 // The inventory is rebuilt from disk after the backup so CopyCheck
                                 // values reflect new archive copies; applyFilter then restores the
                                 // selection by path.
-                                axv.allItems = axv.axt.BuildTrackFileInventoryItems(); applyFilter();
+                                context.allItems = context.mainForm.BuildTrackFileInventoryItems(); applyFilter();
                             }
                             finally
                             {
@@ -268,9 +268,9 @@ namespace NR2003SeasonBuilder
                             {
                                 // The inventory is rebuilt only when the resolver returns true; a
                                 // cancelled resolver leaves rows and selection untouched.
-                                if (axv.axt.ShowContentMismatchResolver(axv.dialog, single, axv.allItems))
+                                if (context.mainForm.ShowContentMismatchResolver(context.dialog, single, context.allItems))
                                 {
-                                    axv.allItems = axv.axt.BuildTrackFileInventoryItems();
+                                    context.allItems = context.mainForm.BuildTrackFileInventoryItems();
                                     applyFilter();
                                 }
                             }
@@ -286,7 +286,7 @@ namespace NR2003SeasonBuilder
                 if (single != null)
                 {
                     fileMenu.Items.Add(new ToolStripSeparator());
-                    fileMenu.Items.Add("Properties...", null, delegate(object propertiesSender, EventArgs propertiesArgs) { axv.axt.ShowTrackProperties(single.Row); });
+                    fileMenu.Items.Add("Properties...", null, delegate(object propertiesSender, EventArgs propertiesArgs) { context.mainForm.ShowTrackProperties(single.Row); });
                 }
             }
 
@@ -465,7 +465,7 @@ namespace NR2003SeasonBuilder
                 TrackFileInventoryItem item = grid.Rows[e.RowIndex].DataBoundItem as TrackFileInventoryItem;
                 // Only folders that still exist are opened; a folder removed since indexing is
                 // skipped silently.
-                if (item != null && Directory.Exists(item.PhysicalPath)) { axv.axt.OpenManagerPath(item.PhysicalPath); }
+                if (item != null && Directory.Exists(item.PhysicalPath)) { context.mainForm.OpenManagerPath(item.PhysicalPath); }
             }
             /// <summary>
             /// Applies presentation-only styling and tooltips to File Index Status and separate File Relation cells.
@@ -513,6 +513,6 @@ namespace NR2003SeasonBuilder
             /// </summary>
             internal void PanelResize(object sender, EventArgs e) { layoutButtons(); }
         }
-		// End FileIndexButtonRowCompensationHelper partial class.
+		// End FileIndexDialogState partial class.
 	} // End MainForm partial class.
 } // End NR2003SeasonBuilder root namespace.
