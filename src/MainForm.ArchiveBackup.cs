@@ -507,8 +507,8 @@ namespace NR2003SeasonBuilder
 			{
 				TrackFileInventoryItem activePeer = peers.FirstOrDefault(item => string.Equals(item.Source, "Active Tracks", StringComparison.OrdinalIgnoreCase));
 				if (activePeer != null) return activePeer;
-				TrackFileInventoryItem deployedPeer = peers.FirstOrDefault(item => string.Equals(item.Source, "Deactivated Tracks", StringComparison.OrdinalIgnoreCase));
-				if (deployedPeer != null) return deployedPeer;
+				TrackFileInventoryItem deactivatedPeer = peers.FirstOrDefault(item => string.Equals(item.Source, "Deactivated Tracks", StringComparison.OrdinalIgnoreCase));
+				if (deactivatedPeer != null) return deactivatedPeer;
 			}
 			return peers[0];
 		}
