@@ -213,8 +213,7 @@ namespace NR2003SeasonBuilder
         private static string PhysicalFileIndexSortText(TrackFileInventoryItem item, string propertyName)
         {
             if (item == null) return "";
-            string property = propertyName ?? "";
-            switch (property)
+            switch (propertyName ?? "")
             {
                 case "Folder": return item.Folder ?? "";
                 case "Source": return item.Source ?? "";
