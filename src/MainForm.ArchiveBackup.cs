@@ -406,7 +406,6 @@ namespace NR2003SeasonBuilder
 			// normalized path is kept so each folder is copied once.
 			List<TrackFileInventoryItem> selected = (selectedItems ?? new List<TrackFileInventoryItem>())
 				.Where(item => item != null)
-				// Collapse PhysicalFileInfo multi-row entries to one per physical folder.
 				.GroupBy(item => NormalizeTrackPath(item.PhysicalPath), StringComparer.OrdinalIgnoreCase)
 				.Select(group => group.First())
 				.ToList();
