@@ -366,11 +366,11 @@ namespace NR2003SeasonBuilder
                 }
                 catch { }
 
-                string path2 = PreferredExistingTrackPath(row);
-                TrackEntry hintEntry = new TrackEntry { TrackName = row.TrackVersion, TrackFolder = row.Folder, EventName = row.VenueName, Location = row.Location, TrackTypeHint = trackTypeHint, ChassisTypeHint = chassisTypeHint, SurfaceHint = surfaceHint, TrackLength = row.TrackLength, FolderPath = path2 };
+                string trackPath = PreferredExistingTrackPath(row);
+                TrackEntry hintEntry = new TrackEntry { TrackName = row.TrackVersion, TrackFolder = row.Folder, EventName = row.VenueName, Location = row.Location, TrackTypeHint = trackTypeHint, ChassisTypeHint = chassisTypeHint, SurfaceHint = surfaceHint, TrackLength = row.TrackLength, FolderPath = trackPath };
                 // Type and fantasy come from a single shared classifier, so a cache row and a
                 // freshly scanned track give the same result.
-                MainForm.EffectiveTrackClassification cls = GetEffectiveTrackClassification(hintEntry, path2);
+                MainForm.EffectiveTrackClassification cls = GetEffectiveTrackClassification(hintEntry, trackPath);
                 row.TrackType = cls.TrackType;
                 row.IsFantasy = cls.IsFantasy;
 
@@ -437,10 +437,10 @@ namespace NR2003SeasonBuilder
                 foreach (string line in File.ReadAllLines(PreferencesPath))
                 {
                     // Only the first tab splits the line, so a value may contain further tabs.
-                    int eq = line.IndexOf('\t');
-                    if (eq < 0) continue;
-                    string key = line.Substring(0, eq);
-                    string value = line.Substring(eq + 1);
+                    int tab = line.IndexOf('\t');
+                    if (tab < 0) continue;
+                    string key = line.Substring(0, tab);
+                    string value = line.Substring(tab + 1);
                     if (key == "TRACKSFOLDER")
                         lastTracksFolder = value;
                     else if (key == "TRACKLIBRARYFOLDER")
