@@ -141,7 +141,7 @@ namespace NR2003SeasonBuilder
 
                 // Set when there is no archive copy but an active or deactivated copy exists, so
                 // the row gets the warning mark even when no mismatch was flagged.
-                bool tripleScope = string.IsNullOrWhiteSpace(LibraryPath)
+                bool notInArchive = string.IsNullOrWhiteSpace(LibraryPath)
                     && (!string.IsNullOrWhiteSpace(ActivePath)
                         || !string.IsNullOrWhiteSpace(DeactivatedPath));
                 // A track present in both the active and deactivated folders at once is also
@@ -151,7 +151,7 @@ namespace NR2003SeasonBuilder
                 // The EndsWith check stops a second mark from being added when
                 // CopyLocationsSummary already ends with the warning sign, for example a summary
                 // that was set back through this property.
-                return (CopyMismatch || tripleScope || physicalMismatch)
+                return (CopyMismatch || notInArchive || physicalMismatch)
                     && !label.EndsWith("⚠", StringComparison.Ordinal)
                     ? label + "  ⚠"
                     : label;
