@@ -174,10 +174,9 @@ namespace NR2003SeasonBuilder
                     // rows too, so selected odd rows do not fall back to a different highlight.
                     if (string.Equals(grid.Name, "trackVersionGrid", StringComparison.Ordinal))
                     {
-                        Color pelbetecStrong = ThemeSelectionBack;
-                        grid.DefaultCellStyle.SelectionBackColor = pelbetecStrong;
+                        grid.DefaultCellStyle.SelectionBackColor = ThemeSelectionBack;
                         grid.DefaultCellStyle.SelectionForeColor = Color.White;
-                        grid.AlternatingRowsDefaultCellStyle.SelectionBackColor = pelbetecStrong;
+                        grid.AlternatingRowsDefaultCellStyle.SelectionBackColor = ThemeSelectionBack;
                         grid.AlternatingRowsDefaultCellStyle.SelectionForeColor = Color.White;
                     }
                 }
@@ -250,10 +249,9 @@ namespace NR2003SeasonBuilder
             historicalGrid.RowHeadersVisible = false;
             historicalGrid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             historicalGrid.MultiSelect = false;
-            Color pelbetecStrongSelection = ThemeSelectionBack;
-            historicalGrid.DefaultCellStyle.SelectionBackColor = pelbetecStrongSelection;
+            historicalGrid.DefaultCellStyle.SelectionBackColor = ThemeSelectionBack;
             historicalGrid.DefaultCellStyle.SelectionForeColor = Color.White;
-            historicalGrid.AlternatingRowsDefaultCellStyle.SelectionBackColor = pelbetecStrongSelection;
+            historicalGrid.AlternatingRowsDefaultCellStyle.SelectionBackColor = ThemeSelectionBack;
             historicalGrid.AlternatingRowsDefaultCellStyle.SelectionForeColor = Color.White;
             // Disable DataGridView auto-shrink; column widths are controlled manually.
             historicalGrid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
@@ -436,10 +434,9 @@ namespace NR2003SeasonBuilder
             customGrid.RowHeadersVisible = false;
             customGrid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             customGrid.MultiSelect = false;
-            Color pelbetecStrongSelection = ThemeSelectionBack;
-            customGrid.DefaultCellStyle.SelectionBackColor = pelbetecStrongSelection;
+            customGrid.DefaultCellStyle.SelectionBackColor = ThemeSelectionBack;
             customGrid.DefaultCellStyle.SelectionForeColor = Color.White;
-            customGrid.AlternatingRowsDefaultCellStyle.SelectionBackColor = pelbetecStrongSelection;
+            customGrid.AlternatingRowsDefaultCellStyle.SelectionBackColor = ThemeSelectionBack;
             customGrid.AlternatingRowsDefaultCellStyle.SelectionForeColor = Color.White;
             customGrid.EditMode = DataGridViewEditMode.EditOnEnter;
             // Disable DataGridView auto-shrink; column widths are controlled manually.
