@@ -205,7 +205,7 @@ namespace NR2003SeasonBuilder
             }
             else if (root is StatusStrip statusStrip)
             {
-                statusStrip.BackColor = Color.FromArgb(48, 48, 48);
+                statusStrip.BackColor = ThemeSurface;
                 statusStrip.ForeColor = ThemeText;
             }
 
