@@ -20,7 +20,7 @@ namespace NR2003SeasonBuilder
     {
         private readonly List<TrackEntry> installedTracks;
 
-        // v1.1: active season schedule and editable UI controls.
+        // Active season schedule and editable UI controls.
         private readonly BindingList<TrackEntry> customTracks;
         private readonly DataGridView customGrid;
         private readonly TextBox customSeasonName;
@@ -76,7 +76,7 @@ namespace NR2003SeasonBuilder
                 historicalSourceYear = year;
                 historicalSeasonModified = false;
 
-                // v2.0.5: Historical season loading is a bulk browser operation.
+                // Historical season loading is a bulk browser operation.
                 // Suspend per-row notifications and pump the UI between races so the
                 // window can repaint instead of appearing frozen while matching runs.
                 customTracks.RaiseListChangedEvents = true;
