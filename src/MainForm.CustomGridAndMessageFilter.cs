@@ -365,7 +365,7 @@ namespace NR2003SeasonBuilder
         private void ClearCustom()
         { if(!AllowHistoricalStructureChange()) return; SetHistoricalSeasonMode(false); customTracks.Clear(); customPaths.Clear(); customRaceCount.Value=1; }
         private List<TrackEntry> LoadInstalledTrackPool()
-        { if(string.IsNullOrWhiteSpace(lastTracksFolder)||!Directory.Exists(lastTracksFolder)) { MessageBox.Show("Open Season Generator once and choose your NR2003 tracks folder first.","Tracks folder required",MessageBoxButtons.OK,MessageBoxIcon.Information); return new List<TrackEntry>(); } int n1,n2; return LoadSeasonGeneratorCandidates(lastTracksFolder,false,out n1,out n2); }
+        { if(string.IsNullOrWhiteSpace(lastTracksFolder)||!Directory.Exists(lastTracksFolder)) { MessageBox.Show("Open Season Generator once and choose your NR2003 tracks folder first.","Tracks folder required",MessageBoxButtons.OK,MessageBoxIcon.Information); return new List<TrackEntry>(); } return LoadSeasonGeneratorCandidates(lastTracksFolder,false,out _,out _); }
         /// <summary>
         /// The list shows only the folder's own name, while Path keeps the full directory that is
         /// later added.

@@ -149,11 +149,10 @@ namespace NR2003SeasonBuilder
                     msg.Text = "Delete race " + entry.Order + ": " + entry.EventName + "?" + (historicalSeasonMode ? Environment.NewLine + Environment.NewLine + "This Historical Season will be marked as Modified." : "");
                     msg.Location = new Point(16, 16);
                     msg.Size = new Size(398, 62);
-                    Label msgLabel = msg;
                     CheckBox skipCheck = new CheckBox { Text = "Don't show this again", AutoSize = true, Location = new Point(16, 88) };
                     Button yes = new Button { Text = "Delete", DialogResult = DialogResult.Yes, Location = new Point(244, 112), Size = new Size(80, 28) };
                     Button no = new Button { Text = "Cancel", DialogResult = DialogResult.No, Location = new Point(334, 112), Size = new Size(80, 28) };
-                    confirm.Controls.AddRange(new Control[] { msgLabel, skipCheck, yes, no });
+                    confirm.Controls.AddRange(new Control[] { msg, skipCheck, yes, no });
                     confirm.AcceptButton = yes;
                     confirm.CancelButton = no;
                     if (confirm.ShowDialog(this) != DialogResult.Yes)

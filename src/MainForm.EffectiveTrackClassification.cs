@@ -296,7 +296,7 @@ namespace NR2003SeasonBuilder
             if(mode==2)return (night?0:6)+r.Next(5);
             // Other modes push a listed venue to the back when its name has no night marker, and
             // push any other venue there when it does have one.
-            string all=n; return ((all.Contains("bristol")||all.Contains("charlotte")||all.Contains("lowe")||all.Contains("richmond")||all.Contains("atlanta")||all.Contains("texas")||all.Contains("vegas")||all.Contains("nashville")||all.Contains("iowa"))!=night)?8:0;
+            return ((n.Contains("bristol")||n.Contains("charlotte")||n.Contains("lowe")||n.Contains("richmond")||n.Contains("atlanta")||n.Contains("texas")||n.Contains("vegas")||n.Contains("nashville")||n.Contains("iowa"))!=night)?8:0;
         }
         List<TrackEntry> BuildScheduleByStyle(List<TrackEntry> pool,int requested,int style,bool useReference,string series,int year,int orderMode,bool varyTypes,bool allowRepeats,int maximumPerVenue)
         {

@@ -417,8 +417,7 @@ namespace NR2003SeasonBuilder
                 HistoricalRow item = row.DataBoundItem as HistoricalRow;
                 if (item == null) continue;
 
-                Color selectedColor = ThemeSelectionBack;
-                row.DefaultCellStyle.SelectionBackColor = selectedColor;
+                row.DefaultCellStyle.SelectionBackColor = ThemeSelectionBack;
                 row.DefaultCellStyle.SelectionForeColor = Color.White;
                 // Clear stale cell-level colors so theme refreshes recolor every row.
                 foreach (DataGridViewCell ownedCell in row.Cells)

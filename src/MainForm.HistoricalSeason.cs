@@ -187,8 +187,7 @@ namespace NR2003SeasonBuilder
                 UpdateCustomScrollBars();
 
                 int missing = customTracks.Count(t => t.HistoricalMissing);
-                string finalStatus = year.ToString() + " " + SeriesDisplayName(series) + ": " + historical.Count.ToString() + "-race historical lineup loaded. " + missing.ToString() + " missing track" + (missing == 1 ? "" : "s") + ".";
-                EndStatusProgress(finalStatus);
+                EndStatusProgress(year.ToString() + " " + SeriesDisplayName(series) + ": " + historical.Count.ToString() + "-race historical lineup loaded. " + missing.ToString() + " missing track" + (missing == 1 ? "" : "s") + ".");
                 // The wait cursor is cleared before the modal summary box appears, so the user is
                 // not left with a busy cursor while reading it.
                 this.UseWaitCursor = false;

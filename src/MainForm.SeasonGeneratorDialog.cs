@@ -581,8 +581,7 @@ namespace NR2003SeasonBuilder
                 pool = ApplyLightingPreference(pool, lighting.SelectedIndex);
                 // Favourite venues sort first, and ties fall back to natural track-name order.
                 // Pool order therefore decides priority in the later selection steps.
-                var favoritePool = pool.OrderByDescending(t => favoriteVenueKeys.Contains(NormalizeVenueKey(t)));
-                pool = favoritePool.ThenBy(t => NaturalKey(t.TrackName), StringComparer.OrdinalIgnoreCase).ToList();
+                pool = pool.OrderByDescending(t => favoriteVenueKeys.Contains(NormalizeVenueKey(t))).ThenBy(t => NaturalKey(t.TrackName), StringComparer.OrdinalIgnoreCase).ToList();
                 UpdateStatusProgress("Building the season lineup...", 38);
                 Application.DoEvents();
                 List<TrackEntry> finalSchedule = BuildScheduleByStyle(pool, (int)count.Value, authenticity.SelectedIndex, styleUsesReference(), chosenSeriesKey, styleUsesReference() ? (int)eraYear.Value : (int)customYear.Value, order.SelectedIndex, avoidConsecutive.Checked, allowRepeats.Checked, allowRepeats.Checked ? (int)maxPerVenue.Value : 1);
