@@ -156,8 +156,6 @@ namespace NR2003SeasonBuilder
                 dialog.Controls.Add(balanceGroup);
 
                 Dictionary<string, NumericUpDown> typeCountFields = new Dictionary<string, NumericUpDown>(StringComparer.OrdinalIgnoreCase);
-                TrackBar balanceSlider = null;
-                Label balanceCounts = null;
                 Label balanceTotal = null;
                 Font balanceBold = new Font(Font, FontStyle.Bold);
                 dialog.Disposed += delegate { balanceBold.Dispose(); };
@@ -240,7 +238,7 @@ namespace NR2003SeasonBuilder
                 syncBalanceControls = delegate
                 {
                     Control[] oldBalanceControls = balancePanel.Controls.Cast<Control>().ToArray();
-                    balancePanel.Controls.Clear(); foreach (Control removedControl in oldBalanceControls) removedControl.Dispose(); typeCountFields.Clear(); requestedTypeCounts.Clear(); balanceSlider = null; balanceCounts = null; balanceTotal = null;
+                    balancePanel.Controls.Clear(); foreach (Control removedControl in oldBalanceControls) removedControl.Dispose(); typeCountFields.Clear(); requestedTypeCounts.Clear(); balanceTotal = null;
                     List<KeyValuePair<string, CheckBox>> selected = selectedTypeBoxes();
                     int raceTotal = (int)count.Value;
                     if (selected.Count == 0)
