@@ -362,24 +362,24 @@ namespace NR2003SeasonBuilder
         private static TrackSurfaceClassification ReadTrackSurfaceClassification(IniData data, string sourcePath, string sourceSignature)
         {
             if (data == null) return new TrackSurfaceClassification("Unknown", "track.ini unavailable");
-            string explicit_ = FirstUseful(
+            string explicitSurface = FirstUseful(
                 data.Get("track", "track_surface"),
                 data.Get("track", "surface_type"),
                 data.Get("track", "track_surface_type"),
                 data.Get("track", "racing_surface"),
                 data.Get("track", "track_surface_material"));
-            string normalizedExplicit = (explicit_ ?? "").Trim().ToLowerInvariant();
+            string normalizedExplicit = (explicitSurface ?? "").Trim().ToLowerInvariant();
             bool explicitAsphalt = HasAny(normalizedExplicit, new[] { "asphalt", "tarmac" });
             bool explicitConcrete = HasAny(normalizedExplicit, new[] { "concrete" });
             // Order matters here. Asphalt plus concrete is checked before dirt, and dirt before
             // single materials. "Paved" and "mixed" are tried only after all material words have
             // been checked.
-            if (explicitAsphalt && explicitConcrete) return new TrackSurfaceClassification("Asphalt / Concrete", "Explicit creator surface value in track.ini: " + explicit_);
-            if (HasAny(normalizedExplicit, new[] { "dirt", "clay", "mud", "soil" })) return new TrackSurfaceClassification("Dirt", "Explicit creator surface value in track.ini: " + explicit_);
-            if (explicitConcrete) return new TrackSurfaceClassification("Concrete", "Explicit creator surface value in track.ini: " + explicit_);
-            if (explicitAsphalt) return new TrackSurfaceClassification("Asphalt", "Explicit creator surface value in track.ini: " + explicit_);
-            if (HasAny(normalizedExplicit, new[] { "paved" })) return new TrackSurfaceClassification("Asphalt / Concrete", "Explicit creator surface value in track.ini: " + explicit_);
-            if (HasAny(normalizedExplicit, new[] { "mixed", "combination", "dual surface" })) return new TrackSurfaceClassification("Mixed", "Explicit creator surface value in track.ini: " + explicit_);
+            if (explicitAsphalt && explicitConcrete) return new TrackSurfaceClassification("Asphalt / Concrete", "Explicit creator surface value in track.ini: " + explicitSurface);
+            if (HasAny(normalizedExplicit, new[] { "dirt", "clay", "mud", "soil" })) return new TrackSurfaceClassification("Dirt", "Explicit creator surface value in track.ini: " + explicitSurface);
+            if (explicitConcrete) return new TrackSurfaceClassification("Concrete", "Explicit creator surface value in track.ini: " + explicitSurface);
+            if (explicitAsphalt) return new TrackSurfaceClassification("Asphalt", "Explicit creator surface value in track.ini: " + explicitSurface);
+            if (HasAny(normalizedExplicit, new[] { "paved" })) return new TrackSurfaceClassification("Asphalt / Concrete", "Explicit creator surface value in track.ini: " + explicitSurface);
+            if (HasAny(normalizedExplicit, new[] { "mixed", "combination", "dual surface" })) return new TrackSurfaceClassification("Mixed", "Explicit creator surface value in track.ini: " + explicitSurface);
 
             double dirtGrip;
             double grassGrip;
@@ -389,22 +389,22 @@ namespace NR2003SeasonBuilder
             // The word boundaries stop names like "Dirtwood" from counting as dirt evidence.
             bool hasDirtIdentityEvidence = Regex.IsMatch(identity ?? "", @"\b(dirt|clay)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             bool hasExplicitDocumentDirtEvidence = TrackDocumentsExplicitlyDescribeDirt(sourcePath);
-            bool hasDirtIdentityEvidence2 = hasDirtIdentityEvidence || hasExplicitDocumentDirtEvidence;
+            bool hasDirtEvidence = hasDirtIdentityEvidence || hasExplicitDocumentDirtEvidence;
 
             // The geometry scan is the primary classifier; track.ini grip values are the fallback.
-            var scan = Nr2003SurfaceScanner.Scan(sourcePath, hasDirtIdentityEvidence2, sourceSignature);
+            var scan = Nr2003SurfaceScanner.Scan(sourcePath, hasDirtEvidence, sourceSignature);
             if (!string.Equals(scan.Surface, "Unknown", StringComparison.OrdinalIgnoreCase)) return scan;
 
             // Grip keys alone never prove dirt. Identity or document evidence must agree as well.
-            if (hasDirtGrip && hasGrassGrip && hasDirtIdentityEvidence2)
+            if (hasDirtGrip && hasGrassGrip && hasDirtEvidence)
                 return new TrackSurfaceClassification("Dirt", "Creator identifies a dirt track and track.ini defines dirt/grass racing physics; geometry scan unavailable");
             double asphaltGrip; double concreteGrip;
-            bool hasAsphaltGripOnly = double.TryParse(data.Get("track", "track_asphalt_grip"), NumberStyles.Float, CultureInfo.InvariantCulture, out asphaltGrip);
-            bool hasConcreteGripOnly = double.TryParse(data.Get("track", "track_concrete_grip"), NumberStyles.Float, CultureInfo.InvariantCulture, out concreteGrip);
+            bool hasAsphaltGrip = double.TryParse(data.Get("track", "track_asphalt_grip"), NumberStyles.Float, CultureInfo.InvariantCulture, out asphaltGrip);
+            bool hasConcreteGrip = double.TryParse(data.Get("track", "track_concrete_grip"), NumberStyles.Float, CultureInfo.InvariantCulture, out concreteGrip);
             // Single-material grip counts only when no other grip key or dirt evidence is present.
-            if (hasAsphaltGripOnly && !hasConcreteGripOnly && !hasDirtGrip && !hasGrassGrip && !hasDirtIdentityEvidence2)
+            if (hasAsphaltGrip && !hasConcreteGrip && !hasDirtGrip && !hasGrassGrip && !hasDirtEvidence)
                 return new TrackSurfaceClassification("Asphalt", "Geometry unavailable; track.ini defines only asphalt racing grip");
-            if (hasConcreteGripOnly && !hasAsphaltGripOnly && !hasDirtGrip && !hasGrassGrip && !hasDirtIdentityEvidence2)
+            if (hasConcreteGrip && !hasAsphaltGrip && !hasDirtGrip && !hasGrassGrip && !hasDirtEvidence)
                 return new TrackSurfaceClassification("Concrete", "Geometry unavailable; track.ini defines only concrete racing grip");
 
             return new TrackSurfaceClassification("Unknown", "No reliable whole-track racing-surface evidence");
