@@ -278,12 +278,12 @@ namespace NR2003SeasonBuilder
                 string folderName = Path.GetFileName(folder);
                 string trackName = FirstUseful(data.Get("track_name"), data.Get("track_name_short"), CleanName(folderName));
                 TrackLibraryRow cachedRow;
-                bool hasFreshSharedSurface = TryGetFreshTrackManagerRow(folder, signature, out cachedRow);
+                bool hasTrackManagerRow = TryGetFreshTrackManagerRow(folder, signature, out cachedRow);
                 // A signature-fresh Track Manager row is tried first, then any row found by path.
                 // Either one supplies both the surface and the fantasy flag.
-                if (!hasFreshSharedSurface)
-                    hasFreshSharedSurface = TryGetTrackManagerRowByPath(folder, out cachedRow);
-                string surface = hasFreshSharedSurface
+                if (!hasTrackManagerRow)
+                    hasTrackManagerRow = TryGetTrackManagerRowByPath(folder, out cachedRow);
+                string surface = hasTrackManagerRow
                     ? NormalizeTrackSurface(cachedRow.Surface)
                     : ReadTrackSurfaceHint(data, folder);
                 var track = new TrackEntry
@@ -308,11 +308,11 @@ namespace NR2003SeasonBuilder
 
                 // Use the Track Manager row when one was found; otherwise local detection,
                 // then any per-track override.
-                track.IsFantasy = hasFreshSharedSurface ? cachedRow.IsFantasy : IsFantasyTrack(track, folder);
+                track.IsFantasy = hasTrackManagerRow ? cachedRow.IsFantasy : IsFantasyTrack(track, folder);
                 bool manualFantasy;
                 // A manual fantasy override applies only when no Track Manager row was found.
                 // Otherwise the row's value stands.
-                if (!hasFreshSharedSurface && fantasyOverrides.TryGetValue(TrackTypeOverrideKey(folderName), out manualFantasy))
+                if (!hasTrackManagerRow && fantasyOverrides.TryGetValue(TrackTypeOverrideKey(folderName), out manualFantasy))
                     track.IsFantasy = manualFantasy;
                 if (normalizedPath.Length > 0)
                 {
