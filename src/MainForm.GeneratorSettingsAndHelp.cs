@@ -54,13 +54,13 @@ namespace NR2003SeasonBuilder
                 // The version marker lives in field 24, so any string with 24 or fewer fields
                 // counts as the oldest layout and receives every migration step that follows.
                 bool currentVersion = parts.Length > 24 && parts[24] == "5";
-                bool version24 = parts.Length > 24 && parts[24] == "4";
-                bool version23 = parts.Length > 24 && parts[24] == "3";
-                bool version22 = parts.Length > 24 && parts[24] == "2";
+                bool version4 = parts.Length > 24 && parts[24] == "4";
+                bool version3 = parts.Length > 24 && parts[24] == "3";
+                bool version2 = parts.Length > 24 && parts[24] == "2";
                 // Only versioned layouts carry the split oval flags. Unversioned ones instead
                 // remap the category index, e.g. an old category 2 becomes 0 and 4 becomes 6. That
                 // result is then shifted again by the category step below.
-                if (currentVersion || version24 || version23 || version22)
+                if (currentVersion || version4 || version3 || version2)
                 {
                     settings.UseMile = parts[21] == "1";
                     settings.UseMedium = parts[22] == "1";
@@ -135,7 +135,7 @@ namespace NR2003SeasonBuilder
                 // first get this style and order remap, then the version-4 order remap, then the
                 // version-5 category shift. Reordering these blocks would change how older files
                 // load.
-                if (!version23 && !version24 && !currentVersion)
+                if (!version3 && !version4 && !currentVersion)
                 {
                     if (settings.StyleIndex == 4) settings.StyleIndex = 0;
                     else if (settings.StyleIndex >= 5) settings.StyleIndex = 4;
@@ -143,7 +143,7 @@ namespace NR2003SeasonBuilder
                     // shift by one before the next block collapses them.
                     if (settings.OrderIndex >= 3) settings.OrderIndex++;
                 }
-                if (!version24 && !currentVersion)
+                if (!version4 && !currentVersion)
                 {
                     // This maps a pre-version-4 order list onto the current one. For example, 3
                     // becomes 2, and any value other than 0 to 4 falls back to 0.
