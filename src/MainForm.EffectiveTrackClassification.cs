@@ -174,10 +174,10 @@ namespace NR2003SeasonBuilder
                 string leaf=(Path.GetFileName(directory)??"").ToLowerInvariant();
                 // Only documentation subfolders one level down are searched, not the whole tree.
                 if(leaf!="docs" && leaf!="doc" && leaf!="documentation" && leaf!="readme") continue;
-                List<string> docDconCandidates;
-                try{docDconCandidates=Directory.EnumerateFiles(directory,"*",System.IO.SearchOption.TopDirectoryOnly).ToList();}
+                List<string> docCandidates;
+                try{docCandidates=Directory.EnumerateFiles(directory,"*",System.IO.SearchOption.TopDirectoryOnly).ToList();}
                 catch{continue;}
-                foreach(string path in docDconCandidates)
+                foreach(string path in docCandidates)
                 {
                     string stem=Path.GetFileNameWithoutExtension(path)??"";
                     string extension=(Path.GetExtension(path)??"").ToLowerInvariant();
