@@ -62,7 +62,7 @@ namespace NR2003SeasonBuilder
             // Aliases are tried longest first, so a longer phrase claims a name before a shorter
             // one it contains: "charlotte motor speedway road course" resolves to charlotte_roval,
             // not charlotte. Equal-length order follows dictionary enumeration.
-            foreach (var entry in Map.SelectMany(kv => kv.Value.Select(@alias => new { kv.Key, Alias = NormalizeAlias(@alias) })).OrderByDescending(x => x.Alias.Length))
+            foreach (var entry in Map.SelectMany(kv => kv.Value.Select(alias => new { kv.Key, Alias = NormalizeAlias(alias) })).OrderByDescending(x => x.Alias.Length))
                 if (normalized == entry.Alias || ContainsPhrase(normalized, entry.Alias)) return entry.Key;
             // With no alias match, the normalized text becomes an id of lowercase letters and
             // digits joined by single underscores, e.g. "Some Raceway #2" gives "some_raceway_2".
