@@ -110,16 +110,16 @@ namespace NR2003SeasonBuilder
             // gives 2.
             int roadWanted = requested >= 24 ? 3 : requested >= 10 ? 2 : requested >= 4 ? 1 : 0;
             int supers = requested >= 18 ? 2 : requested >= 6 ? 1 : 0;
-            int roundedWanted = Math.Max(0, requested - roadWanted - supers);
+            int ovalWanted = Math.Max(0, requested - roadWanted - supers);
             var want = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             // For 20 requested, 2 and 2 are reserved, leaving 16. That gives Short round(3.2)=3,
             // Mile round(1.92)=2, Medium round(7.68)=8, and Long takes the remainder of 3.
-            want["Short Track"] = (int)Math.Round(roundedWanted * 0.2, MidpointRounding.AwayFromZero);
-            want["Mile Oval"] = (int)Math.Round(roundedWanted * 0.12, MidpointRounding.AwayFromZero);
-            want["Medium Oval"] = (int)Math.Round(roundedWanted * 0.48, MidpointRounding.AwayFromZero);
+            want["Short Track"] = (int)Math.Round(ovalWanted * 0.2, MidpointRounding.AwayFromZero);
+            want["Mile Oval"] = (int)Math.Round(ovalWanted * 0.12, MidpointRounding.AwayFromZero);
+            want["Medium Oval"] = (int)Math.Round(ovalWanted * 0.48, MidpointRounding.AwayFromZero);
             // Long Oval takes what rounding left over, so the four oval quotas add up to the
             // non-reserved count.
-            want["Long Oval"] = Math.Max(0, roundedWanted - want["Short Track"] - want["Mile Oval"] - want["Medium Oval"]);
+            want["Long Oval"] = Math.Max(0, ovalWanted - want["Short Track"] - want["Mile Oval"] - want["Medium Oval"]);
             want["Superspeedway"] = supers; want["Road Course"] = roadWanted;
             var selected = new System.Collections.Generic.List<TrackEntry>();
             // Each type takes up to its quota from its ordered bucket. Types with too few tracks
