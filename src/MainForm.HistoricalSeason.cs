@@ -417,7 +417,7 @@ namespace NR2003SeasonBuilder
 
                 var lines = new List<string>();
                 // Line format: a version header, then TAB-separated KEY/value lines, then one RACE
-                // line per row with 18 fields. SafeProject presumably removes tabs and line breaks
+                // line per row with 18 fields. SafeProject removes tabs and line breaks
                 // that would shift the columns.
                 lines.Add("NRSB2");
                 lines.Add("NAME\t" + SafeProject(customSeasonName.Text));
