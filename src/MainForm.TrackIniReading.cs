@@ -15,11 +15,6 @@ using System.Windows.Forms.VisualStyles;
 using System.Security.Cryptography;
 using System.IO.Compression;
 
-using WinFormsMessageBox = System.Windows.Forms.MessageBox;
-using WinFormsMessageBoxButtons = System.Windows.Forms.MessageBoxButtons;
-using WinFormsMessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
-using WinFormsDialogResult = System.Windows.Forms.DialogResult;
-
 namespace NR2003SeasonBuilder
 {
     public sealed partial class MainForm : Form, IMessageFilter
