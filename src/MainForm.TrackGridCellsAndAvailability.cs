@@ -428,7 +428,7 @@ namespace NR2003SeasonBuilder
         /// Left single clicks only. On the action cell this decides which half was hit; on the
         /// rating cell it sets or toggles the star rating.
         /// </summary>
-        void TrackVersionGrid_RatingCellMouseClick(object sender, DataGridViewCellMouseEventArgs e)
+        void TrackVersionGrid_CellMouseClick(object sender, DataGridViewCellMouseEventArgs e)
         {
             DataGridView clicked = sender as DataGridView;
             ActivateTrackManagerGrid(clicked);
@@ -449,11 +449,11 @@ namespace NR2003SeasonBuilder
                     trackVersionGrid.InvalidateCell(e.ColumnIndex, e.RowIndex);
                     return;
                 }
-                int actionWidth = Math.Max(1, trackVersionGrid.Rows[e.RowIndex].Cells[e.ColumnIndex].Size.Width);
+                int cellWidth = Math.Max(1, trackVersionGrid.Rows[e.RowIndex].Cells[e.ColumnIndex].Size.Width);
                 // This matches the painted layout: the action half is on the left for active
                 // tracks and on the right otherwise. The midpoint comes from the full cell width,
                 // ignoring the 5px inset.
-                bool toggleSide = e.X >= actionWidth / 2;
+                bool toggleSide = e.X >= cellWidth / 2;
                 bool active = string.Equals(TrackManagerStatusText(row), "Active", StringComparison.OrdinalIgnoreCase);
                 if (active ? !toggleSide : toggleSide) PerformSelectedTrackPrimaryAction();
                 return;

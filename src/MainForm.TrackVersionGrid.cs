@@ -226,7 +226,7 @@ namespace NR2003SeasonBuilder
                     gridThatScrolled.Invalidate();
                 }
             };
-            trackVersionGrid.CellMouseClick += new DataGridViewCellMouseEventHandler(TrackVersionGrid_RatingCellMouseClick);
+            trackVersionGrid.CellMouseClick += new DataGridViewCellMouseEventHandler(TrackVersionGrid_CellMouseClick);
             trackVersionGrid.CellClick += new DataGridViewCellEventHandler(TrackVersionGrid_CellClick);
             trackVersionGrid.CellBeginEdit += new DataGridViewCellCancelEventHandler(TrackVersionGrid_CellBeginEdit);
             trackVersionGrid.CellEndEdit += new DataGridViewCellEventHandler(TrackVersionGrid_CellEndEdit);

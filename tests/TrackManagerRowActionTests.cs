@@ -110,7 +110,7 @@ namespace NR2003SeasonBuilder.Tests
             int width = grid.Rows[rowIndex].Cells[columnIndex].Size.Width;
             bool active = (string)UiTest.Call(form, "TrackManagerStatusText", grid.Rows[rowIndex].DataBoundItem) == "Active";
             int x = star > 0 ? width * (2 * star - 1) / 10 : active ? width / 4 : width * 3 / 4;
-            UiTest.Call(form, "TrackVersionGrid_RatingCellMouseClick", grid, new DataGridViewCellMouseEventArgs(columnIndex, rowIndex, x, 10, new MouseEventArgs(MouseButtons.Left, 1, x, 10, 0)));
+            UiTest.Call(form, "TrackVersionGrid_CellMouseClick", grid, new DataGridViewCellMouseEventArgs(columnIndex, rowIndex, x, 10, new MouseEventArgs(MouseButtons.Left, 1, x, 10, 0)));
         }
 
         /// <summary>
