@@ -243,8 +243,8 @@ namespace NR2003SeasonBuilder
         {
             ActivateTrackManagerGrid(sender as DataGridView);
             if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
-            DataGridViewColumn property = trackVersionGrid.Columns[e.ColumnIndex];
-            if (!IsDeferredTrackManagerTextColumn(property)) return;
+            DataGridViewColumn column = trackVersionGrid.Columns[e.ColumnIndex];
+            if (!IsDeferredTrackManagerTextColumn(column)) return;
             TrackLibraryRow row = trackVersionGrid.Rows[e.RowIndex].DataBoundItem as TrackLibraryRow;
             // If the snapshot belongs to another cell, originalValue stays null, which is then
             // treated as a change so the edit is still saved.
@@ -257,9 +257,9 @@ namespace NR2003SeasonBuilder
             trackManagerDeferredTextOriginalValue = null;
             // An ordinal comparison means a change of letter case alone counts as a change.
             bool changed = row != null && (originalValue == null || !string.Equals(originalValue, newValue, StringComparison.Ordinal));
-            LogTrackManagerBreadcrumb("edit-end", "Column=" + (property.DataPropertyName ?? property.Name ?? "") + "; Changed=" + DiagnosticYesNo(changed));
+            LogTrackManagerBreadcrumb("edit-end", "Column=" + (column.DataPropertyName ?? column.Name ?? "") + "; Changed=" + DiagnosticYesNo(changed));
             if (!changed) return;
-            string propertyName = property.DataPropertyName ?? "";
+            string propertyName = column.DataPropertyName ?? "";
             if (string.Equals(propertyName, "Creator", StringComparison.OrdinalIgnoreCase))
             {
                 // A manual Creator edit is marked as such so its origin and confidence are
