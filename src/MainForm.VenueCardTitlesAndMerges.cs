@@ -235,12 +235,12 @@ namespace NR2003SeasonBuilder
                 dlg.Controls.Add(source);
                 Label targetLabel = new Label { Text = "Into:", AutoSize = true, Location = new Point(16, 105), ForeColor = ThemeMutedText };
                 dlg.Controls.Add(targetLabel);
-                ComboBox targetRadio = new ComboBox { Location = new Point(62, 101), Size = new Size(482, 26), DropDownStyle = ComboBoxStyle.DropDownList, BackColor = ThemeInput, ForeColor = ThemeText };
-                foreach (VenueMergeChoice choice in choices) targetRadio.Items.Add(choice);
+                ComboBox targetCombo = new ComboBox { Location = new Point(62, 101), Size = new Size(482, 26), DropDownStyle = ComboBoxStyle.DropDownList, BackColor = ThemeInput, ForeColor = ThemeText };
+                foreach (VenueMergeChoice choice in choices) targetCombo.Items.Add(choice);
                 // At least one choice is guaranteed by the count check above, so index 0 always
                 // exists.
-                targetRadio.SelectedIndex = 0;
-                dlg.Controls.Add(targetRadio);
+                targetCombo.SelectedIndex = 0;
+                dlg.Controls.Add(targetCombo);
                 Button cancel = MakeButton(dlg, "Cancel", 376, 154, 78);
                 Button ok = MakeButton(dlg, "Merge", 466, 154, 78);
                 cancel.DialogResult = DialogResult.Cancel;
@@ -249,7 +249,7 @@ namespace NR2003SeasonBuilder
                 dlg.CancelButton = cancel;
 
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                VenueMergeChoice selected = targetRadio.SelectedItem as VenueMergeChoice;
+                VenueMergeChoice selected = targetCombo.SelectedItem as VenueMergeChoice;
                 // The merge is applied to the group's effective key rather than the raw venue, so
                 // chained overrides resolve to a single target.
                 if (selected == null || String.IsNullOrWhiteSpace(selected.VenueKey)) return;
