@@ -375,7 +375,7 @@ namespace NR2003SeasonBuilder {
                 primaryTabs.SelectedIndex = 1;
                 // The tab control's window (and with it the form's) is made before the page's:
                 // a page made first is left outside the tab control under Mono and never shows.
-                IntPtr trackManagerHandle = primaryTabs.Handle;
+                IntPtr tabsHandle = primaryTabs.Handle;
                 ForceCreateControlTree(primaryTabs.TabPages[1]);
                 primaryTabs.TabPages[1].PerformLayout();
                 trackVenuePanel.PerformLayout();
@@ -392,7 +392,7 @@ namespace NR2003SeasonBuilder {
             parent.CreateControl();
             // Reading Handle forces the native window to exist, and CreateControl alone does not
             // guarantee that for hidden children.
-            IntPtr childHandle = parent.Handle;
+            IntPtr handle = parent.Handle;
             foreach (Control child in parent.Controls) ForceCreateControlTree(child);
         }
 
