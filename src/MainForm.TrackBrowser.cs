@@ -137,8 +137,7 @@ namespace NR2003SeasonBuilder
                 do
                 {
                     trackManagerRenderPending = false;
-                    int version = trackManagerRenderVersion;
-                    await RefreshVenueBrowserCoreAsync(version);
+                    await RefreshVenueBrowserCoreAsync(trackManagerRenderVersion);
                 }
                 while (trackManagerRenderPending);
             }

@@ -390,9 +390,7 @@ namespace NR2003SeasonBuilder
             if (row == null)
                 return;
 
-            string path = PreferredExistingTrackPath(row);
-
-            OpenManagerPath(path);
+            OpenManagerPath(PreferredExistingTrackPath(row));
         }
 
         /// <summary>

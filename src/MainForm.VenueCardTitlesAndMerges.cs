@@ -116,7 +116,7 @@ namespace NR2003SeasonBuilder
             // Offers every effective venue except the source's own group. Titles that differ from
             // the default also show the default in parentheses, so renamed cards stay
             // recognizable.
-            var candidates = trackManagerAllRows
+            return trackManagerAllRows
                 .Where(row => row != null && !String.IsNullOrWhiteSpace(row.Venue))
                 .Select(row => EffectiveTrackManagerVenueKey(row.Venue))
                 .Where(venue => !String.IsNullOrWhiteSpace(venue) && !string.Equals(VenueCardTitleOverrideKey(venue), sourceKey, StringComparison.OrdinalIgnoreCase))
@@ -125,7 +125,6 @@ namespace NR2003SeasonBuilder
                 .ThenBy(venue => venue, StringComparer.OrdinalIgnoreCase)
                 .Select(venue => new VenueMergeChoice { VenueKey = venue, DisplayText = VenueCardDisplayTitle(venue) + (string.Equals(VenueCardDisplayTitle(venue), DefaultVenueCardTitle(venue), StringComparison.OrdinalIgnoreCase) ? "" : "  (" + DefaultVenueCardTitle(venue) + ")") })
                 .ToList();
-            return candidates;
         }
 
         private void ApplyVenueMergeOverride(string sourceVenue, string targetVenue)
