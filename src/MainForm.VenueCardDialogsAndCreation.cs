@@ -286,18 +286,18 @@ namespace NR2003SeasonBuilder
 
             // Whether the venue is expanded is read once here to set the accent bar and
             // background. The menu and the open label check again when they build their own text.
-            bool activeView = TrackManagerViewHasExpandedVenue(venue, null);
+            bool expanded = TrackManagerViewHasExpandedVenue(venue, null);
             Panel selectionAccent = new Panel
             {
                 Name = "venueSelectionAccent", Location = new Point(0, 0), Size = new Size(5, card.Height),
                 Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left,
-                BackColor = ThemeBrandRed, Visible = activeView, Margin = Padding.Empty, TabStop = false
+                BackColor = ThemeBrandRed, Visible = expanded, Margin = Padding.Empty, TabStop = false
             };
             card.Controls.Add(selectionAccent);
             // BringToFront keeps the 5 px accent bar above the other children so it is never
             // covered by them.
             selectionAccent.BringToFront();
-            if (activeView) card.BackColor = ThemeButton;
+            if (expanded) card.BackColor = ThemeButton;
             Label title = new Label
             {
                 Text = displayTitle, AutoSize = true, Location = new Point(22, 6),
