@@ -29,7 +29,7 @@ namespace NR2003SeasonBuilder
             // fallback.
             string metadataFolder = !string.IsNullOrWhiteSpace(libraryPath) && Directory.Exists(libraryPath) ? libraryPath : actualPath;
             CreatorDetectionResult creator = DetectTrackCreator(metadataFolder, creatorFolder);
-            string creatorExecutable = creator.Creator;
+            string creatorName = creator.Creator;
             string trackTypeHint = "";
             string chassisTypeHint = "";
             string surfaceHint = "Unknown";
@@ -78,10 +78,10 @@ namespace NR2003SeasonBuilder
                 if (trimmedFromVenue || string.Equals(trimmedCreatorName, "BAR", StringComparison.OrdinalIgnoreCase))
                     venueName = creatorFreeVenue;
                 // The detected creator is kept only when it matches the stripped affix. This
-                // assignment leaves creatorExecutable unchanged, so it never substitutes the affix
+                // assignment leaves creatorName unchanged, so it never substitutes the affix
                 // name itself.
                 if (!string.IsNullOrWhiteSpace(creator.Creator) && CreatorNamesAreEquivalent(creator.Creator, trimmedCreatorName))
-                    creatorExecutable = creator.Creator;
+                    creatorName = creator.Creator;
             }
             // A year parsed from the ini takes precedence. Folder-only detection runs only when
             // the ini gave nothing or was missing.
@@ -132,7 +132,7 @@ namespace NR2003SeasonBuilder
                 TrackVersion = venueName,
                 Differences = DescribeTrackDifferences(folder, venueName, trackType, year, null),
                 Season = year,
-                Creator = creatorExecutable,
+                Creator = creatorName,
                 CreatorSource = creator.Source,
                 CreatorConfidence = creator.Confidence,
                 CreatorManual = false,
