@@ -114,7 +114,6 @@ namespace NR2003SeasonBuilder
             if (!TryParseChassisTypeCode(chassisTypeHint, out chassisTypeCode)) chassisTypeCode = 0;
             string chassisName = ChassisTypeName(chassisTypeCode);
             string venueKey = DisplayVenueName(NormalizeVenueKey(chassisEntry));
-            string trackVersionText = venueName;
             bool fantasy = classification.IsFantasy;
             string metadataKey = TrackMetadataKey(folder);
             // Two copies with the same folder name but different contents get separate metadata
@@ -128,7 +127,7 @@ namespace NR2003SeasonBuilder
             {
                 Active = activePath != null,
                 Venue = venueKey,
-                VenueName = trackVersionText,
+                VenueName = venueName,
                 TrackVersion = venueName,
                 Differences = DescribeTrackDifferences(folder, venueName, trackType, year, null),
                 Season = year,
