@@ -437,19 +437,19 @@ namespace NR2003SeasonBuilder
 
             // Only the last path segment is tested. Case is kept because the end-of-name check
             // below is case-sensitive.
-            string lowerBase = Path.GetFileName(folderName) ?? "";
-            if (lowerBase.Length == 0) return false;
+            string baseName = Path.GetFileName(folderName) ?? "";
+            if (baseName.Length == 0) return false;
 
             // Revamped Reloaded archives carry the word "revamped" rather than a code. The word
             // must stand alone, so "unrevamped" does not match.
             if (CreatorComparisonKey(primary).Contains("revampedreloaded") &&
-                Regex.IsMatch(lowerBase, @"(?:^|[^A-Za-z0-9])revamped(?:$|[^A-Za-z0-9])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
+                Regex.IsMatch(baseName, @"(?:^|[^A-Za-z0-9])revamped(?:$|[^A-Za-z0-9])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
             {
                 matchedSignature = "revamped";
                 return true;
             }
 
-            string[] tokens = Regex.Split(lowerBase, @"[^A-Za-z0-9]+")
+            string[] tokens = Regex.Split(baseName, @"[^A-Za-z0-9]+")
                 .Where(token => !string.IsNullOrWhiteSpace(token))
                 .ToArray();
 
@@ -472,7 +472,7 @@ namespace NR2003SeasonBuilder
                 // FSE_PLD... _AS.  Deliberately require the exact two-letter code at
                 // the end of the file base; do not scan the middle of arbitrary words.
                 if (compact.Length == 2 && compact.All(char.IsUpper) &&
-                    Regex.IsMatch(lowerBase, Regex.Escape(compact) + "$", RegexOptions.CultureInvariant))
+                    Regex.IsMatch(baseName, Regex.Escape(compact) + "$", RegexOptions.CultureInvariant))
                 {
                     matchedSignature = compact;
                     return true;
