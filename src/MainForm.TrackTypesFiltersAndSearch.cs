@@ -41,10 +41,10 @@ namespace NR2003SeasonBuilder
 
             // The group leader is the first name in this order. Example: "J Smith" x5 and "J.
             // Smith" x2 both map to "J Smith" when they compare as equivalent.
-            List<string> embedded = counts.Keys.OrderByDescending(delegate(string name) { return counts[name]; }).ThenBy(delegate(string name) { return name.Length; }).ToList();
+            List<string> rankedNames = counts.Keys.OrderByDescending(delegate(string name) { return counts[name]; }).ThenBy(delegate(string name) { return name.Length; }).ToList();
             Dictionary<string, string> canonical = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             List<string> groups = new List<string>();
-            foreach (string name in embedded)
+            foreach (string name in rankedNames)
             {
                 // Each name joins the first existing group it matches, so a name is never moved to
                 // a later group. Matching is pairwise, not transitive.
