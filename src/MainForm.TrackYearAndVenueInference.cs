@@ -100,9 +100,9 @@ namespace NR2003SeasonBuilder
             for (int i = matches.Count - 1; i >= 0; i--)
             {
                 Match match = matches[i];
-                int context_start = Math.Max(0, match.Index - 40);
-                int context_end = Math.Min(text.Length, match.Index + match.Length + 40);
-                string context = text.Substring(context_start, context_end - context_start);
+                int contextStart = Math.Max(0, match.Index - 40);
+                int contextEnd = Math.Min(text.Length, match.Index + match.Length + 40);
+                string context = text.Substring(contextStart, contextEnd - contextStart);
                 if (!Regex.IsMatch(context, @"[A-Za-z]"))
                 {
                     continue;
