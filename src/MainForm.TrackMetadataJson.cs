@@ -340,8 +340,7 @@ namespace NR2003SeasonBuilder
                                 }
                                 else
                                 {
-                                    string normalizedTrackType = NormalizeManagerTrackType(record.TrackType);
-                                    record.TrackType = normalizedTrackType;
+                                    record.TrackType = NormalizeManagerTrackType(record.TrackType);
                                 }
                                 record.Surface = NormalizeTrackSurface(record.Surface);
                                 // Ratings are clamped to the range 0..5. For example, 7 becomes 5
