@@ -195,7 +195,7 @@ namespace NR2003SeasonBuilder
             if (text.Contains("revamped") || Regex.IsMatch(text, @"(?:^|[ _-])rev(?:$|[ _-])")) parts.Add("Revamped");
             if (text.Contains("beta")) parts.Add("Beta");
 
-            if (parts.Count == 0 && !string.IsNullOrWhiteSpace(trackType) && !string.Equals(trackType, "Unknown", StringComparison.OrdinalIgnoreCase))
+            if (parts.Count == 0 && !string.IsNullOrWhiteSpace(trackType) && !string.Equals(trackType, UnknownManagerTrackType, StringComparison.OrdinalIgnoreCase))
             {
                 parts.Add(trackType);
             }
